@@ -42,6 +42,11 @@ namespace Agent.Core.Configuration
         private Dictionary<StringKey, object> _proxySettings = new Dictionary<StringKey, object>();
         private String _sLanguageStr;
 
+        /// <summary>
+        /// Interval between update checks, in milliseconds, used when none is stored.
+        /// </summary>
+        public const string DefaultUpdateCheckInterval = "3600000";
+
         public static ConfigWorker Instance
         {
             [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,5 @@
-using Csis.Utilities.Configuration;
-using Csis.Utilities.Storage;
+using Belrabex.Utilities.Configuration;
+using Belrabex.Utilities.Storage;
 using System;
 
 namespace Agent.Core.Configuration {

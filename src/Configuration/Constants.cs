@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using Csis.Utilities;
-using Csis.Utilities.Configuration;
+using Belrabex.Utilities;
+using Belrabex.Utilities.Configuration;
 
 namespace Agent.Core.Configuration
 {

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using log4net;
 using System.Reflection;
-using Csis.Utilities.Configuration;
-using Csis.Utilities.Storage;
+using Belrabex.Utilities.Configuration;
+using Belrabex.Utilities.Storage;
 
 namespace Agent.Core.Configuration
 {

@@ -4,8 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using log4net;
 using System.Reflection;
-using Csis.Utilities;
-using Csis.Utilities.Configuration;
+using Belrabex.Utilities;
+using Belrabex.Utilities.Configuration;
 
 namespace Agent.Core.Configuration
 {

@@ -1,5 +1,5 @@
-using CSIS.DownloadManager.Lib;
-using CSIS.DownloadManager.Lib.FileDownloads;
+using BELRABEX.DownloadManager.Lib;
+using BELRABEX.DownloadManager.Lib.FileDownloads;
 using System.Collections.Generic;
 
 namespace Agent.Core.Downloading

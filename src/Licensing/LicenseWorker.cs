@@ -254,7 +254,7 @@ namespace Agent.Core.Licensing
                             {
                                 tries++;
 
-                                using (var downloader = new Extensions.WebDownload(Convert.ToInt32(CommonAlvelioData.LicenseDownloadTimeout.TotalMilliseconds)))
+                                using (var downloader = new Belrabex.Utilities.Extensions.WebDownload(Convert.ToInt32(CommonAlvelioData.LicenseDownloadTimeout.TotalMilliseconds)))
                                 {
                                     // The API URL comes from the license in use, so the first
                                     // registration goes to the URL held by the free or cached

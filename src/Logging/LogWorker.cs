@@ -1,11 +1,9 @@
 using System;
 using System.Reflection;
 using System.ServiceModel;
-using Agent.Core.Logging.Policies;
 using log4net;
 using Belrabex.Utilities;
 using Belrabex.Utilities.BlackBoard;
-using Belrabex.Utilities.Eventing;
 using Belrabex.Utilities.Logging;
 using Belrabex.Utilities.Logging.StatsLog;
 using Belrabex.Utilities.Policy;
@@ -81,7 +79,7 @@ namespace Agent.Core.Logging
 
             // Construct log store
             _log = logStorage ?? LogStorageFactory.CreateStorage(
-                        Agent.Core.CommonAlvelioData.DataPath +
+                        Belrabex.Utilities.CommonAlvelioData.DataPath +
                         Belrabex.Utilities.CommonAlvelioData.SqlLiteLogsDat,
                         LogStorage.StorageType.SQLite);
 

@@ -18,16 +18,16 @@ namespace Agent.Core.Logging
         {
             // Older entries are copied into the registry before the file is deleted. If the copy
             // throws, the constructor stops here and the file is kept.
-            if (System.IO.File.Exists(Belrabex.Utilities.CommonHeimdalData.SqlLiteLogsDat))
+            if (System.IO.File.Exists(Belrabex.Utilities.CommonAlvelioData.SqlLiteLogsDat))
                 convertFromSqllite();
             // File.Delete does nothing when the file is already gone, so this also runs when there
             // was nothing to migrate.
-            System.IO.File.Delete(Belrabex.Utilities.CommonHeimdalData.SqlLiteLogsDat);
+            System.IO.File.Delete(Belrabex.Utilities.CommonAlvelioData.SqlLiteLogsDat);
         }
 
         private void convertFromSqllite()
         {
-            SQLiteLogStorage storage = new SQLiteLogStorage("Data Source=" + Belrabex.Utilities.CommonHeimdalData.SqlLiteLogsDat);
+            SQLiteLogStorage storage = new SQLiteLogStorage("Data Source=" + Belrabex.Utilities.CommonAlvelioData.SqlLiteLogsDat);
             storage.GetAllLogs().ForEach(SaveLog);
         }
 

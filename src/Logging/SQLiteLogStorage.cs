@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Reflection;
-using Belrabex.Exceptions;
-using Belrabex.Logging;
 using log4net;
 
 namespace Agent.Core.Logging {

@@ -13,14 +13,14 @@ namespace Agent.Core.Policy
 
         private readonly Agent.Core.Updating.UpdateWorker _updateWorker;
         private List<string> _userGroups;
-        private readonly Csis.Utilities.BlackBoard.IBlackBoard _blackBoard;
-        private Csis.Utilities.Policy.PolicyWrapper _policyWrapper;
+        private readonly Belrabex.Utilities.BlackBoard.IBlackBoard _blackBoard;
+        private Belrabex.Utilities.Policy.PolicyWrapper _policyWrapper;
         private readonly Agent.Core.XMLCatalogs.XmlCatalogManager _xmlCatalogManager;
 
-        private Csis.Utilities.Policy.Policy _policy;
+        private Belrabex.Utilities.Policy.Policy _policy;
         private System.Threading.Timer _groupMembershipTimer;
 
-        private Csis.Utilities.Policy.IPolicySetting<System.TimeSpan> _refreshIntervalSetting;
+        private Belrabex.Utilities.Policy.IPolicySetting<System.TimeSpan> _refreshIntervalSetting;
 
         /// <summary>
         ///     Construct new instance of the policy worker.
@@ -32,19 +32,19 @@ namespace Agent.Core.Policy
         /// <param name="xmlCatalogManager">The manager the current policy is read from.</param>
         /// <param name="licenseWorker">Not used.</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public PolicyWorker(Agent.Core.Updating.UpdateWorker updateWorker = null, Csis.Utilities.BlackBoard.IBlackBoard blackBoard = null, Csis.Utilities.Policy.PolicyWrapper pw = null, Agent.Core.XMLCatalogs.XmlCatalogManager xmlCatalogManager = null, Agent.Core.Licensing.LicenseWorker licenseWorker = null)
+        public PolicyWorker(Agent.Core.Updating.UpdateWorker updateWorker = null, Belrabex.Utilities.BlackBoard.IBlackBoard blackBoard = null, Belrabex.Utilities.Policy.PolicyWrapper pw = null, Agent.Core.XMLCatalogs.XmlCatalogManager xmlCatalogManager = null, Agent.Core.Licensing.LicenseWorker licenseWorker = null)
         {
             // Starts empty so that the first Start looks up the groups.
             _userGroups = new List<string>();
             _updateWorker = updateWorker ?? Agent.Core.Updating.UpdateWorker.Instance;
-            Csis.Utilities.BlackBoard.IBlackBoard f = blackBoard;
+            Belrabex.Utilities.BlackBoard.IBlackBoard f = blackBoard;
             if (blackBoard == null)
             {
-                f = Csis.Utilities.BlackBoard.BlackBoard.Instance;
+                f = Belrabex.Utilities.BlackBoard.BlackBoard.Instance;
             }
 
             _blackBoard = f;
-            _policyWrapper = pw ?? new Csis.Utilities.Policy.PolicyWrapper(_blackBoard);
+            _policyWrapper = pw ?? new Belrabex.Utilities.Policy.PolicyWrapper(_blackBoard);
             _xmlCatalogManager = xmlCatalogManager ?? Agent.Core.XMLCatalogs.XmlCatalogManager.Instance;
         }
 
@@ -52,7 +52,7 @@ namespace Agent.Core.Policy
         ///     Applies an updated policy to the BlackBoard for the current user groups.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void HandlePolicyUpdated(Csis.Utilities.Policy.Policy c)
+        private void HandlePolicyUpdated(Belrabex.Utilities.Policy.Policy c)
         {
             c.Apply(_blackBoard, _userGroups);
         }
@@ -61,7 +61,7 @@ namespace Agent.Core.Policy
         ///     Listens to refresh interval changes and recreates the group membership timer with the new period.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnRefreshRateChanged(object c, Csis.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> value)
+        private void OnRefreshRateChanged(object c, Belrabex.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> value)
         {
             if (_groupMembershipTimer != null)
             {
@@ -86,7 +86,7 @@ namespace Agent.Core.Policy
         {
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Csis.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
+                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
                 _refreshIntervalSetting = null;
             }
 
@@ -139,15 +139,15 @@ namespace Agent.Core.Policy
             // Drops any earlier setting before fetching it again, so Start can run more than once.
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Csis.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
+                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
                 _refreshIntervalSetting = null;
             }
 
-            _refreshIntervalSetting = _policyWrapper.Get<System.TimeSpan>(Csis.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys.RefreshGroupMembershipInterval);
+            _refreshIntervalSetting = _policyWrapper.Get<System.TimeSpan>(Belrabex.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys.RefreshGroupMembershipInterval);
             // A fresh subscription starts with no known interval, so its first notification always
             // creates a timer.
             c.currentInterval = default(System.Nullable<System.TimeSpan>);
-            _refreshIntervalSetting.Subscribe(new Csis.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(c.OnIntervalChanged));
+            _refreshIntervalSetting.Subscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(c.OnIntervalChanged));
         }
 
         /// <summary>
@@ -158,9 +158,9 @@ namespace Agent.Core.Policy
         {
             try
             {
-                System.String c = Csis.Utilities.SystemFunctions.GetExplorerUser();
+                System.String c = Belrabex.Utilities.SystemFunctions.GetExplorerUser();
                 System.String d = System.Environment.MachineName;
-                List<System.String> e = Csis.Utilities.SystemFunctions.GetGroups(c, d);
+                List<System.String> e = Belrabex.Utilities.SystemFunctions.GetGroups(c, d);
                 // Order-sensitive, so the same groups returned in another order count as a change
                 // and the policy is reapplied.
                 if (_userGroups.SequenceEqual(e))
@@ -209,7 +209,7 @@ namespace Agent.Core.Policy
         private sealed class RefreshIntervalSubscription
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void OnIntervalChanged(object sender, Csis.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> e)
+            public void OnIntervalChanged(object sender, Belrabex.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> e)
             {
                 System.TimeSpan c = e.PolicySetting.GetValue();
                 // The first notification always rebuilds the timer, because currentInterval starts

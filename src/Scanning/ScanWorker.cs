@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-using Agent.Core.Exceptions;
 using Agent.Core.Logging;
 using Agent.Core.Malwares;
 using Agent.Core.Softwares;
@@ -13,7 +12,7 @@ using Agent.Core.SystemStates;
 using Agent.Core.XMLCatalogs;
 
 using Belrabex.Utilities.BlackBoard;
-using Belrabex.Utilities.CommonAlvelioData.BlackBoard;
+using static Belrabex.Utilities.CommonAlvelioData.BlackBoard;
 using Belrabex.Utilities.Logging.StatsLog;
 using Belrabex.Utilities.Policy;
 

@@ -12,8 +12,8 @@ namespace Agent.Core.SecDNS
 
     using ARSoft.Tools.Net.Dns;
 
-    using Csis.Utilities;
-    using Csis.Utilities.Configuration.DebugFlags;
+    using Belrabex.Utilities;
+    using Belrabex.Utilities.Configuration.DebugFlags;
     using log4net;
 
     public class DnsSettingHelper

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using Csis.Utilities;
-using Csis.Utilities.DNS;
-using Csis.Utilities.Storage;
+using Belrabex.Utilities;
+using Belrabex.Utilities.DNS;
+using Belrabex.Utilities.Storage;
 using log4net;
 using log4net.Core;
 using Microsoft.Win32;
@@ -220,6 +220,33 @@ namespace Agent.Core.SecDNS
                 return;
             }
             CacheValue(id, backup);
+        }
+
+        /// <summary>
+        /// Whether the network interface gets its DNS servers by DHCP.
+        /// </summary>
+        /// <param name="interfaceId">Network interface id</param>
+        public bool HasDnsViaDhcp(string interfaceId)
+        {
+            throw new NotImplementedException("issue 7");
+        }
+
+        /// <summary>
+        /// Whether the registry marks the network interface as using the secure DNS server.
+        /// </summary>
+        /// <param name="interfaceId">Network interface id</param>
+        public bool HasSecureDnsEnabled(string interfaceId)
+        {
+            throw new NotImplementedException("issue 7");
+        }
+
+        /// <summary>
+        /// The name servers handed out by DHCP for the network interface, or null when unknown.
+        /// </summary>
+        /// <param name="interfaceId">Network interface id</param>
+        public IEnumerable<IPAddress> DhcpNameservers(string interfaceId)
+        {
+            throw new NotImplementedException("issue 7");
         }
 
         /// <summary>

@@ -6,15 +6,15 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
-using Csis.Utilities;
-using Csis.Utilities.BlackBoard;
-using Csis.Utilities.Configuration;
-using Csis.Utilities.DNS;
-using Csis.Utilities.Policy;
-using Csis.Utilities.State;
+using Belrabex.Utilities;
+using Belrabex.Utilities.BlackBoard;
+using DebugFlags = Belrabex.Utilities.Configuration.DebugFlags;
+using Belrabex.Utilities.DNS;
+using Belrabex.Utilities.Policy;
+using Belrabex.Utilities.State;
 using log4net;
-using BlackBoardExtensions = Csis.Utilities.BlackBoard.Extensions;
-using CommonAlvelioData = Csis.Utilities.CommonAlvelioData;
+using BlackBoardExtensions = Belrabex.Utilities.BlackBoard.Extensions;
+using CommonAlvelioData = Belrabex.Utilities.CommonAlvelioData;
 
 namespace Agent.Core.SecDNS
 {
@@ -1300,7 +1300,7 @@ namespace Agent.Core.SecDNS
                     {
                         Logger.DebugFormat("Secure DNS enabled {0}, DNS addresses {1}",
                                            NetworkInterfaceHelper.HasSecureDnsEnabled(current),
-                                           Csis.Utilities.Extensions.ToString(current.GetIPProperties().DnsAddresses, ", "));
+                                           Belrabex.Utilities.Extensions.ToString(current.GetIPProperties().DnsAddresses, ", "));
                         return;
                     }
 

@@ -5,7 +5,7 @@ namespace Agent.Core.Softwares
     using System.Collections.Generic;
     using System.Reflection;
     using System.Runtime.Serialization;
-    using Csis.Utilities;
+    using Belrabex.Utilities;
     using Microsoft.Win32;
 
     /// <summary>
@@ -16,6 +16,7 @@ namespace Agent.Core.Softwares
     [KnownType(typeof(MicrosoftWMPSoftware))]
     [KnownType(typeof(MicrosoftMDACSoftware))]
     [KnownType(typeof(MicrosoftIESoftware))]
+    [KnownType(typeof(Agent.Core.Malwares.Malware))]
     [DataContractAttribute]
     public abstract class BaseSoftware
     {

@@ -9,8 +9,6 @@ using System.Runtime.Serialization;
 using Microsoft.Win32;
 using Microsoft.VisualBasic;
 using System.Text.RegularExpressions;
-using BELRABEX.DownloadManager.Lib.Downloader;
-using BELRABEX.DownloadManager.Lib.Configuration;
 using System.ServiceModel;
 using System.ServiceModel.Dispatcher;
 using System.ServiceModel.Channels;

@@ -8,7 +8,7 @@ namespace Agent.Core.SystemStates
     using System.Runtime.Serialization;
     using System.Diagnostics;
     using Agent.Core.Softwares;
-    using Csis.Utilities.Logging;
+    using StatsLog = Belrabex.Utilities.Logging.StatsLog;
 
     /// <summary>
     /// Agent's system state.

@@ -7,16 +7,13 @@ using Agent.Core.Configuration;
 using Belrabex.Utilities;
 using Agent.Core.Logging;
 using System.Xml;
-using Agent.Core.Service;
 using Belrabex.Utilities.Policy;
 using Agent.Core.SystemStates;
 using Belrabex.Utilities.BlackBoard;
-using Belrabex.Utilities.CommonAlvelioData.BlackBoard;
+using static Belrabex.Utilities.CommonAlvelioData.BlackBoard;
 using System.Runtime.Serialization;
-using BELRABEX.DownloadManager.Lib.Exceptions;
 using BELRABEX.DownloadManager.Lib;
 using BELRABEX.DownloadManager.Lib.FileDownloads;
-using BELRABEX.DownloadManager.Lib.FileDownloads.Caching;
 using Agent.Core.XMLCatalogs;
 
 namespace Agent.Core.Updating
@@ -244,7 +241,7 @@ namespace Agent.Core.Updating
 
                 UpdateWorkerReturnState ret = new UpdateWorkerReturnState();
                 ret.ReturnStates = UpdateWorkerReturnStates.OK;
-                Policy policy;
+                Belrabex.Utilities.Policy.Policy policy;
                 try
                 {
                     // check XML's

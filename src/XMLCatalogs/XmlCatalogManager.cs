@@ -19,6 +19,8 @@ using log4net;
 
 namespace Agent.Core.XMLCatalogs
 {
+    using Policy = Belrabex.Utilities.Policy.Policy;
+
     public class XmlCatalogManager
     {
         /// <summary>

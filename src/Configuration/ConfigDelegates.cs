@@ -1,0 +1,6 @@
+namespace Agent.Core.Configuration
+{
+    public delegate void OnExceptionsChanged();
+
+    public delegate void OnSettingsChanged();
+}

@@ -1,0 +1,7 @@
+namespace Agent.Core.Configuration
+{
+    public interface IConfigWorker
+    {
+        string AgentId { get; }
+    }
+}

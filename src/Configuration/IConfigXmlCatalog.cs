@@ -1,0 +1,6 @@
+namespace Agent.Core.Configuration
+{
+    public interface IConfigXmlCatalog
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace Agent.Core.Patching
+{
+    public delegate void OnCompleted(PatchingProcess process);
+}
