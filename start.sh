@@ -1,17 +1,34 @@
 #!/usr/bin/env bash
-# Builds if needed and starts the agent in the foreground with its settings pointed at this machine.
+# Builds if needed, starts the backend stand-in and then the agent in the foreground, with their
+# settings pointed at this machine.
 set -euo pipefail
 cd "$(dirname "$0")"
 ROOT="$PWD"
 EXE="$ROOT/src/bin/Debug/net48/Agent.Core.exe"
-if [ ! -f "$EXE" ] || [ -n "$(find src stubs -name '*.cs' -newer "$EXE" -print -quit)" ]; then
-    dotnet build src/Agent.Core.csproj -nologo -v q
+BACKEND="$ROOT/stubs/Backend/bin/Debug/net48/Backend.exe"
+if [ ! -f "$EXE" ] || [ ! -f "$BACKEND" ] || [ -n "$(find src stubs -name '*.cs' -newer "$EXE" -print -quit)" ]; then
+    dotnet build Agent.sln -nologo -v q
 fi
+export BACKEND_PORT="${BACKEND_PORT:-8380}"
+export BACKEND_DATA_DIR="${BACKEND_DATA_DIR:-$ROOT/run/backend}"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$ROOT/run/registry}"
 export AGENT_DATA_DIR="${AGENT_DATA_DIR:-$ROOT/run/data}"
-export AGENT_API_URL="${AGENT_API_URL:-http://127.0.0.1:8380/api/}"
-export AGENT_CDN_URL="${AGENT_CDN_URL:-http://127.0.0.1:8380/cdn/}"
+export AGENT_API_URL="${AGENT_API_URL:-http://127.0.0.1:$BACKEND_PORT/api/}"
+export AGENT_CDN_URL="${AGENT_CDN_URL:-http://127.0.0.1:$BACKEND_PORT/cdn/}"
 export AGENT_SECDNS_BIND="${AGENT_SECDNS_BIND:-127.0.0.2}"
 export MONO_IOMAP=all
-mkdir -p "$MONO_REGISTRY_PATH" "$AGENT_DATA_DIR"
-exec mono "$EXE" "$@"
+mkdir -p "$MONO_REGISTRY_PATH" "$AGENT_DATA_DIR" "$BACKEND_DATA_DIR"
+
+mono "$BACKEND" > "$BACKEND_DATA_DIR/backend.out" 2>&1 &
+BACKEND_PID=$!
+trap 'kill $BACKEND_PID 2>/dev/null || true' EXIT
+until grep -q "listening" "$BACKEND_DATA_DIR/backend.out" 2>/dev/null; do
+    kill -0 $BACKEND_PID 2>/dev/null || { cat "$BACKEND_DATA_DIR/backend.out"; exit 1; }
+    sleep 0.2
+done
+
+# Ctrl+C and SIGTERM reach the agent as SIGTERM; it stops its workers and exits.
+mono "$EXE" "$@" &
+AGENT_PID=$!
+trap 'kill -TERM $AGENT_PID 2>/dev/null || true' INT TERM
+wait $AGENT_PID || wait $AGENT_PID

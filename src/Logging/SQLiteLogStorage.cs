@@ -167,9 +167,9 @@ namespace Agent.Core.Logging {
                               // A NULL ACTIONRESOURCEKEY or ACTIONPARAMS arrives as DBNull, whose
                               // ToString is an empty string.
                               aLog = new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
+                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                   reader["CATEGORY"].ToString(), 
                                   reader["EVENTTYPE"].ToString(), 
-                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                   reader["ACTIONPARAMS"].ToString());
                               list.Add(aLog);
                           }
@@ -201,9 +201,9 @@ namespace Agent.Core.Logging {
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {
                              aLog = new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
+                                 reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["CATEGORY"].ToString(), 
                                  reader["EVENTTYPE"].ToString(), 
-                                 reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["ACTIONPARAMS"].ToString());
                              list.Add(aLog);
                          }
@@ -238,9 +238,9 @@ namespace Agent.Core.Logging {
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {
                              list.Add(new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
+                                 reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["CATEGORY"].ToString(), 
                                  reader["EVENTTYPE"].ToString(), 
-                                 reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["ACTIONPARAMS"].ToString()));
                          }
                      }
@@ -323,9 +323,9 @@ namespace Agent.Core.Logging {
                       using (var reader = command.ExecuteReader()) {
                           while (reader.Read()) {
                               aLog = new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
+                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                   reader["CATEGORY"].ToString(), 
                                   reader["EVENTTYPE"].ToString(), 
-                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                   reader["ACTIONPARAMS"].ToString());
                               list.Add(aLog);
                           }

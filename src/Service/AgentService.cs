@@ -3,6 +3,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Agent.Core.Configuration;
+using Agent.Core.Licensing;
+using Agent.Core.Logging;
 using Belrabex.Utilities;
 using log4net;
 using log4net.Appender;
@@ -26,6 +28,10 @@ namespace Agent.Core.Service
             Constants.Directories.SetValues(Constants.GenerateEnvs());
             var configWorker = ConfigWorker.Instance;
             Logger.Info("Agent id " + configWorker.AgentId);
+            var licenseWorker = LicenseWorker.Instance;
+            LogWorker.Instance();
+            LicensingMonitoringWorker.Instance.Start();
+            Logger.Info("Licence type " + licenseWorker.GetLicenseType());
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
@@ -38,6 +44,7 @@ namespace Agent.Core.Service
 
             Logger.Info("Agent started");
             stop.WaitOne();
+            LicensingMonitoringWorker.Instance.Stop();
             Logger.Info("Agent stopped");
             LogManager.Shutdown();
             return 0;

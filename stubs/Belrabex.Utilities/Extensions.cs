@@ -2,17 +2,32 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using Belrabex.Utilities.Configuration.DebugFlags;
+using log4net;
 
 namespace Belrabex.Utilities
 {
     public static class Extensions
     {
+        private static readonly ILog Logger = LogManager.GetLogger(typeof(Extensions));
+
         /// <summary>
         /// Logs how the URL's host resolves.
         /// </summary>
         public static void DebugDnsInfo(this string url)
         {
-            throw new NotImplementedException("issue 3");
+            DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.ClientDnsResolveDebugFlag, () =>
+            {
+                try
+                {
+                    var host = new Uri(url).Host;
+                    Logger.DebugFormat("{0} resolves to {1}", host, Dns.GetHostAddresses(host).ToString(", "));
+                }
+                catch (Exception e)
+                {
+                    Logger.Debug("Could not resolve the host of " + url, e);
+                }
+            });
         }
 
         /// <summary>

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Backend;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,6 +22,37 @@ namespace Agent.Core.Tests
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Root, "registry")).FullName);
             Environment.SetEnvironmentVariable("AGENT_DATA_DIR", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            BackendPort = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable("AGENT_API_URL", "http://127.0.0.1:" + BackendPort + "/api/");
+        }
+
+        /// <summary>The loopback port of the backend stand-in for this run; the agent's API URL points at it.</summary>
+        public static readonly int BackendPort;
+
+        /// <summary>Starts the backend stand-in on the run's port with a data folder of its own.</summary>
+        public static BackendServer StartBackend(out string dataFolder)
+        {
+            dataFolder = NewFolder("backend");
+            var backend = new BackendServer(BackendPort, dataFolder);
+            backend.Start();
+            return backend;
+        }
+
+        /// <summary>Waits until the condition holds, at most the given seconds.</summary>
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                System.Threading.Thread.Sleep(200);
+            }
+
+            return true;
         }
 
         public static void Ensure()

@@ -6,6 +6,10 @@ namespace Belrabex.Utilities.Logging.StatsLog
     [Serializable]
     public class App
     {
+        public App()
+        {
+        }
+
         public App(Guid id, string name, string version, string status)
         {
             Id = id;
@@ -14,12 +18,12 @@ namespace Belrabex.Utilities.Logging.StatsLog
             Status = status;
         }
 
-        public Guid Id { get; }
+        public Guid Id { get; set; }
 
-        public string Name { get; }
+        public string Name { get; set; }
 
         public string Version { get; set; }
 
-        public string Status { get; }
+        public string Status { get; set; }
     }
 }

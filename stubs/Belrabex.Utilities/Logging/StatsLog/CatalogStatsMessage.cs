@@ -6,6 +6,10 @@ namespace Belrabex.Utilities.Logging.StatsLog
     [Serializable]
     public class CatalogStatsMessage : StatsLogMessage
     {
+        public CatalogStatsMessage()
+        {
+        }
+
         public CatalogStatsMessage(string agentId, string fileName, string checksum, string modified)
             : base(agentId)
         {
@@ -14,13 +18,13 @@ namespace Belrabex.Utilities.Logging.StatsLog
             Modified = modified;
         }
 
-        public string FileName { get; }
+        public string FileName { get; set; }
 
-        public string Checksum { get; }
+        public string Checksum { get; set; }
 
         /// <summary>
         /// The Last-Modified text of the download.
         /// </summary>
-        public string Modified { get; }
+        public string Modified { get; set; }
     }
 }

@@ -6,6 +6,10 @@ namespace Belrabex.Utilities.Logging.StatsLog
     [Serializable]
     public class PingEventStatsLog : StatsLogMessage
     {
+        public PingEventStatsLog()
+        {
+        }
+
         public PingEventStatsLog(string agentId, string activationKey, bool cid)
             : base(agentId)
         {
@@ -13,8 +17,8 @@ namespace Belrabex.Utilities.Logging.StatsLog
             Cid = cid;
         }
 
-        public string ActivationKey { get; }
+        public string ActivationKey { get; set; }
 
-        public bool Cid { get; }
+        public bool Cid { get; set; }
     }
 }

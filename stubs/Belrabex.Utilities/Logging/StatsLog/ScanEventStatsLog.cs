@@ -7,6 +7,10 @@ namespace Belrabex.Utilities.Logging.StatsLog
     [Serializable]
     public class ScanEventStatsLog : StatsLogMessage
     {
+        public ScanEventStatsLog()
+        {
+        }
+
         public ScanEventStatsLog(string agentId)
             : base(agentId)
         {

@@ -9,14 +9,18 @@ namespace Belrabex.Utilities.Logging.StatsLog
     [Serializable]
     public abstract class StatsLogMessage
     {
+        protected StatsLogMessage()
+        {
+        }
+
         protected StatsLogMessage(string agentId)
         {
             AgentId = agentId;
             Timestamp = DateTime.UtcNow;
         }
 
-        public string AgentId { get; }
+        public string AgentId { get; set; }
 
-        public DateTime Timestamp { get; }
+        public DateTime Timestamp { get; set; }
     }
 }
