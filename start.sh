@@ -17,7 +17,25 @@ export AGENT_API_URL="${AGENT_API_URL:-http://127.0.0.1:$BACKEND_PORT/api/}"
 export AGENT_CDN_URL="${AGENT_CDN_URL:-http://127.0.0.1:$BACKEND_PORT/cdn/}"
 export AGENT_SECDNS_BIND="${AGENT_SECDNS_BIND:-127.0.0.2}"
 export MONO_IOMAP=all
+# The sample catalogs identify software and malware by files in this folder (\%AGENT_SAMPLES%\...).
+export AGENT_SAMPLES="${AGENT_SAMPLES:-$ROOT/run/samples}"
 mkdir -p "$MONO_REGISTRY_PATH" "$AGENT_DATA_DIR" "$BACKEND_DATA_DIR"
+
+# Sample files: the identification files, and the catalogs and policy packed into the free
+# licence's CDN folder (corp id "free") under the names the agent asks for, with the patch files.
+SAMPLES="$ROOT/stubs/Backend/samples"
+CDN="$BACKEND_DATA_DIR/cdn/free"
+mkdir -p "$AGENT_SAMPLES" "$CDN"
+printf 'sample app 1.0\n' > "$AGENT_SAMPLES/sampleapp.bin"
+printf 'sample tool 3.1\n' > "$AGENT_SAMPLES/sampletool.bin"
+printf 'harmless stand-in for a known malware file\n' > "$AGENT_SAMPLES/samplemalware.bin"
+for NAME in patches bankers; do
+    sed "s#http://127.0.0.1:8380/#http://127.0.0.1:$BACKEND_PORT/#g" "$SAMPLES/$NAME.xml" > "$CDN/$NAME.xml.plain"
+    mono "$BACKEND" pack catalog "$CDN/$NAME.xml.plain" "$CDN/$NAME.xml.enc"
+    rm -f "$CDN/$NAME.xml.plain"
+done
+mono "$BACKEND" pack policy "$SAMPLES/policy.xml" "$CDN/policy.xml.enc"
+cp "$SAMPLES"/*-update.sh "$CDN/"
 
 mono "$BACKEND" > "$BACKEND_DATA_DIR/backend.out" 2>&1 &
 BACKEND_PID=$!

@@ -5,6 +5,8 @@ using System.Threading;
 using Agent.Core.Configuration;
 using Agent.Core.Licensing;
 using Agent.Core.Logging;
+using Agent.Core.Policy;
+using Agent.Core.Updating;
 using Belrabex.Utilities;
 using log4net;
 using log4net.Appender;
@@ -32,6 +34,8 @@ namespace Agent.Core.Service
             LogWorker.Instance();
             LicensingMonitoringWorker.Instance.Start();
             Logger.Info("Licence type " + licenseWorker.GetLicenseType());
+            var policyWorker = new PolicyWorker(UpdateWorker.Instance);
+            policyWorker.Start();
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
@@ -44,6 +48,7 @@ namespace Agent.Core.Service
 
             Logger.Info("Agent started");
             stop.WaitOne();
+            policyWorker.Stop();
             LicensingMonitoringWorker.Instance.Stop();
             Logger.Info("Agent stopped");
             LogManager.Shutdown();

@@ -547,11 +547,11 @@ namespace Agent.Core.Softwares
                 {
                     case "AND":
                         // The result after this loop is the result of the child it stopped on, or
-                        // of the last child. The loop stops at the first true child unless
-                        // condition is "OR", and at the first false child when it is. An empty
+                        // of the last child. The loop stops at the first false child when
+                        // condition is "AND", and at the first true child otherwise (OR). An empty
                         // child array leaves the result true, while a missing one makes it false.
                         // A null type or condition throws.
-                        isOneCondition = mainCustomizationPatchCheck.condition.ToUpper().Equals("OR") ? true : false;
+                        isOneCondition = mainCustomizationPatchCheck.condition.ToUpper().Equals("AND") ? true : false;
 
                         if (mainCustomizationPatchCheck.check != null)
                         {

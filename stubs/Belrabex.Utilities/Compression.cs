@@ -69,9 +69,25 @@ namespace Belrabex.Utilities
             File.Move(temporaryPath, archivePath);
         }
 
+        /// <summary>
+        /// GZip-decompresses the data; <paramref name="decompressedLength"/> is set to the length of the result.
+        /// </summary>
         public static byte[] Decompress(byte[] data, ref int decompressedLength)
         {
-            throw new NotImplementedException("issue 4");
+            if (data == null)
+            {
+                throw new ArgumentNullException("data");
+            }
+
+            using (var input = new MemoryStream(data))
+            using (var gzip = new GZipStream(input, CompressionMode.Decompress))
+            using (var output = new MemoryStream())
+            {
+                gzip.CopyTo(output);
+                byte[] result = output.ToArray();
+                decompressedLength = result.Length;
+                return result;
+            }
         }
     }
 }

@@ -9,6 +9,8 @@ namespace Belrabex.Utilities
 {
     public static class Extensions
     {
+        private const int WebRequestTimeoutMilliseconds = 60000;
+
         private static readonly ILog Logger = LogManager.GetLogger(typeof(Extensions));
 
         /// <summary>
@@ -38,9 +40,18 @@ namespace Belrabex.Utilities
             return string.Join(separator, items);
         }
 
+        /// <summary>
+        /// A request for the URL through the given proxy (the default proxy when null), timing out after a minute.
+        /// </summary>
         public static HttpWebRequest ToWebReq(this string url, IWebProxy proxy)
         {
-            throw new NotImplementedException("issue 4");
+            var request = (HttpWebRequest) WebRequest.Create(url);
+            if (proxy != null)
+            {
+                request.Proxy = proxy;
+            }
+            request.Timeout = WebRequestTimeoutMilliseconds;
+            return request;
         }
 
         /// <summary>

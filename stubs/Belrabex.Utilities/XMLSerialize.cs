@@ -1,5 +1,6 @@
 // Stand-in for the maker's utility library: XML (de)serialisation.
-using System;
+using System.IO;
+using System.Xml.Serialization;
 
 namespace Belrabex.Utilities
 {
@@ -7,7 +8,11 @@ namespace Belrabex.Utilities
     {
         public static T FromXMLToObject<T>(string xml)
         {
-            throw new NotImplementedException("issue 4");
+            var serializer = new XmlSerializer(typeof(T));
+            using (var reader = new StringReader(xml))
+            {
+                return (T) serializer.Deserialize(reader);
+            }
         }
     }
 }

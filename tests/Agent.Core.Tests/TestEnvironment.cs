@@ -27,6 +27,7 @@ namespace Agent.Core.Tests
             BackendPort = ((IPEndPoint) listener.LocalEndpoint).Port;
             listener.Stop();
             Environment.SetEnvironmentVariable("AGENT_API_URL", "http://127.0.0.1:" + BackendPort + "/api/");
+            Environment.SetEnvironmentVariable("AGENT_CDN_URL", "http://127.0.0.1:" + BackendPort + "/cdn/");
         }
 
         /// <summary>The loopback port of the backend stand-in for this run; the agent's API URL points at it.</summary>

@@ -137,28 +137,7 @@ namespace Belrabex.Utilities.Policy
 
         public T Convert(string value)
         {
-            try
-            {
-                object converted;
-                if (typeof(T) == typeof(string))
-                    converted = value;
-                else if (typeof(T) == typeof(ExceptionList))
-                    converted = new ExceptionList(value.Split(','));
-                else if (typeof(T) == typeof(TimeSpan))
-                {
-                    double milliseconds;
-                    converted = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out milliseconds)
-                                    ? TimeSpan.FromMilliseconds(milliseconds)
-                                    : TimeSpan.Parse(value, CultureInfo.InvariantCulture);
-                }
-                else
-                    converted = System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
-                return (T) converted;
-            }
-            catch (Exception e) when (!(e is InvalidCastException))
-            {
-                throw new InvalidCastException(string.Format("'{0}' is no {1}", value, typeof(T).Name), e);
-            }
+            return (T) PolicyValueConverter.Convert(typeof(T), value);
         }
 
         public T Convert(string[] values)
@@ -193,6 +172,41 @@ namespace Belrabex.Utilities.Policy
             if (boxed is TimeSpan)
                 return ((TimeSpan) boxed).TotalMilliseconds.ToString(CultureInfo.InvariantCulture);
             return System.Convert.ToString(boxed, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>
+    /// Turns the text of a policy value into a value of the setting's type.
+    /// </summary>
+    internal static class PolicyValueConverter
+    {
+        /// <summary>
+        /// Text as it is for strings, a comma-separated list for <see cref="ExceptionList"/>, milliseconds or
+        /// TimeSpan text for <see cref="TimeSpan"/>, invariant-culture text otherwise. Text that does not
+        /// convert throws <see cref="InvalidCastException"/>.
+        /// </summary>
+        internal static object Convert(Type type, string value)
+        {
+            try
+            {
+                if (type == typeof(string))
+                    return value;
+                if (type == typeof(ExceptionList))
+                    return new ExceptionList(value.Split(','));
+                if (type == typeof(TimeSpan))
+                {
+                    double milliseconds;
+                    return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out milliseconds)
+                               ? TimeSpan.FromMilliseconds(milliseconds)
+                               : TimeSpan.Parse(value, CultureInfo.InvariantCulture);
+                }
+
+                return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (!(e is InvalidCastException))
+            {
+                throw new InvalidCastException(string.Format("'{0}' is no {1}", value, type.Name), e);
+            }
         }
     }
 }
