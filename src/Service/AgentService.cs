@@ -5,7 +5,9 @@ using System.Threading;
 using Agent.Core.Configuration;
 using Agent.Core.Licensing;
 using Agent.Core.Logging;
+using Agent.Core.Monitoring;
 using Agent.Core.Policy;
+using Agent.Core.Scanning;
 using Agent.Core.Updating;
 using Belrabex.Utilities;
 using log4net;
@@ -36,6 +38,7 @@ namespace Agent.Core.Service
             Logger.Info("Licence type " + licenseWorker.GetLicenseType());
             var policyWorker = new PolicyWorker(UpdateWorker.Instance);
             policyWorker.Start();
+            Logger.Info("Scan worker " + ScanWorker.Instance.State + ", system monitor " + SysMonWorker.Instance.State);
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>

@@ -540,7 +540,7 @@ namespace Agent.Core.SystemStates
             double Count = 0;
             try
             {
-                String[] MemoryParams = ExecuteManagementQuery("_PhysicalMemory", "Capacity").Split('|');
+                String[] MemoryParams = ExecuteManagementQuery("Win32_PhysicalMemory", "Capacity").Split('|');
                 foreach (String Param in MemoryParams)
                 {
                     // Values are parsed with the current culture.

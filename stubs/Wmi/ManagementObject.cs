@@ -105,9 +105,13 @@ namespace System.Management
 
         public ObjectQuery Query { get; set; }
 
+        /// <summary>
+        /// The objects of this machine that the query selects; see <see cref="DataQuery"/> for what is
+        /// understood. A malformed query or an unknown class throws.
+        /// </summary>
         public ManagementObjectCollection Get()
         {
-            throw new NotImplementedException("issue 5");
+            return new ManagementObjectCollection(DataQuery.Run(Query == null ? null : Query.QueryString));
         }
     }
 }

@@ -35,7 +35,9 @@ namespace Agent.Core.Tests
         {
             if (type == LogStorage.StorageType.Registry)
             {
+                // The registry store migrates the agent's own SQLite log file, which other tests of the run write.
                 Registry.LocalMachine.DeleteSubKeyTree(RegistryLogKey, false);
+                File.Delete(CommonAlvelioData.SqlLiteLogsDat);
                 return LogStorageFactory.CreateStorage(null, type);
             }
             return LogStorageFactory.CreateStorage(NewSqliteConnection(), type);
