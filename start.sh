@@ -16,10 +16,11 @@ export AGENT_DATA_DIR="${AGENT_DATA_DIR:-$ROOT/run/data}"
 export AGENT_API_URL="${AGENT_API_URL:-http://127.0.0.1:$BACKEND_PORT/api/}"
 export AGENT_CDN_URL="${AGENT_CDN_URL:-http://127.0.0.1:$BACKEND_PORT/cdn/}"
 export AGENT_SECDNS_BIND="${AGENT_SECDNS_BIND:-127.0.0.2}"
+export TEMP="${TEMP:-$ROOT/run/temp}"
 export MONO_IOMAP=all
 # The sample catalogs identify software and malware by files in this folder (\%AGENT_SAMPLES%\...).
 export AGENT_SAMPLES="${AGENT_SAMPLES:-$ROOT/run/samples}"
-mkdir -p "$MONO_REGISTRY_PATH" "$AGENT_DATA_DIR" "$BACKEND_DATA_DIR"
+mkdir -p "$MONO_REGISTRY_PATH" "$AGENT_DATA_DIR" "$BACKEND_DATA_DIR" "$TEMP"
 
 # Sample files: the identification files, and the catalogs and policy packed into the free
 # licence's CDN folder (corp id "free") under the names the agent asks for, with the patch files.

@@ -405,7 +405,8 @@ namespace Agent.Core.Patching
 			Logger.DebugFormat("PatchWorker.OnExceptionsChanged() : Exceptions Control Halted!");
 
 			DownloadManager.Start();
-			if (this.patchingEnabled) this.PopulatePatchingQueue();
+			// Without the licence feature the worker is DISABLED and has no system state to patch from.
+			if (this.patchingEnabled && this.State != WorkerState.DISABLED) this.PopulatePatchingQueue();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -4,7 +4,9 @@ using System.Reflection;
 using System.Threading;
 using Agent.Core.Configuration;
 using Agent.Core.Licensing;
+using Agent.Core.Downloading;
 using Agent.Core.Logging;
+using Agent.Core.Patching;
 using Agent.Core.Monitoring;
 using Agent.Core.Policy;
 using Agent.Core.Scanning;
@@ -39,6 +41,8 @@ namespace Agent.Core.Service
             var policyWorker = new PolicyWorker(UpdateWorker.Instance);
             policyWorker.Start();
             Logger.Info("Scan worker " + ScanWorker.Instance.State + ", system monitor " + SysMonWorker.Instance.State);
+            var patchWorker = PatchWorker.Instance;
+            Logger.Info("Patch worker " + patchWorker.State);
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
@@ -51,6 +55,8 @@ namespace Agent.Core.Service
 
             Logger.Info("Agent started");
             stop.WaitOne();
+            patchWorker.StopProcessMonitoring();
+            DownloadManagerService.ShutDown();
             policyWorker.Stop();
             LicensingMonitoringWorker.Instance.Stop();
             Logger.Info("Agent stopped");

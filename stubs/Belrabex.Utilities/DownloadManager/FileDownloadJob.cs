@@ -53,5 +53,23 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
         public System.Guid Prerequisite { get; set; }
 
         public int SequencetialDownloadRank { get; set; }
+
+        internal void RaiseCompleted()
+        {
+            var handler = OnCompleted;
+            if (handler != null)
+            {
+                handler(this);
+            }
+        }
+
+        internal void RaiseError()
+        {
+            var handler = OnError;
+            if (handler != null)
+            {
+                handler(this);
+            }
+        }
     }
 }

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Agent.Core.Configuration;
+using Agent.Core.Downloading;
+using Agent.Core.Patching;
+using Agent.Core.Scanning;
+using Agent.Core.Softwares;
+using Agent.Core.SystemStates;
+using Agent.Core.Updating;
+using Backend;
+using Belrabex.Utilities;
+using Belrabex.Utilities.BlackBoard;
+using Belrabex.Utilities.Licensing;
+using Xunit;
+
+namespace Agent.Core.Tests
+{
+    /// <summary>
+    /// Patching of the software a scan finds vulnerable, with patches downloaded from the CDN stand-in.
+    /// The patching licence feature is published by the test, as a registered licence would.
+    /// </summary>
+    public class PatchingTests : IDisposable
+    {
+        private const string App = @"<app id=""{0}"" type=""VULNERABLE"" name=""{1}"" version=""1.0"" language=""en"" priority=""1"" displayname=""{1}"" displayversion=""1.0""><path regkey="""" suffix="""" /><identification><check type=""DIRECTORY"" value=""\%PATCHDIR%"" /></identification><solution><customization>{2}</customization></solution></app>";
+        private const string Patch = @"<patch id=""{0}"" url=""{1}"" version=""{2}"" md5=""{3}"" uninstall="""" auto=""true"" requireflagging=""false"" requiremd5check=""true""><check type=""OSPLATFORM"" name=""Linux"" arch="""" servicepack="""" /><checksums><md5>{3}</md5></checksums><installparameters exitcode=""0"" /><installparams><param cmd=""WAIT"" priority=""1"">/bin/sh LocalInstaller</param></installparams></patch>";
+
+        private readonly BackendServer _backend;
+        private readonly string _served;
+        private readonly string _folder;
+        private readonly string _trace;
+
+        public PatchingTests()
+        {
+            TestEnvironment.Ensure();
+            _backend = TestEnvironment.StartBackend(out var backendData);
+            _served = Directory.CreateDirectory(Path.Combine(backendData, "cdn", "free")).FullName;
+            _folder = TestEnvironment.NewFolder("patching");
+            _trace = Path.Combine(_folder, "trace.log");
+            Environment.SetEnvironmentVariable("PATCHDIR", _folder);
+            Environment.SetEnvironmentVariable("TEMP", Directory.CreateDirectory(Path.Combine(_folder, "temp")).FullName);
+            Constants.Directories.SetValues(Constants.GenerateEnvs());
+        }
+
+        public void Dispose()
+        {
+            _backend.Dispose();
+        }
+
+        /// <summary>A patch script on the CDN that leaves a trace and exits with the given code.</summary>
+        private string Script(string name, int exitCode, string md5 = null)
+        {
+            File.WriteAllText(Path.Combine(_served, name), "echo " + name + " >> '" + _trace + "'\nexit " + exitCode + "\n");
+            return string.Format(Patch, Guid.NewGuid(), "http://127.0.0.1:" + TestEnvironment.BackendPort + "/cdn/free/" + name, name,
+                md5 ?? SecurityUtility.CalculateChecksum(Path.Combine(_served, name)));
+        }
+
+        private List<string> Traces()
+        {
+            return File.Exists(_trace) ? File.ReadAllLines(_trace).ToList() : new List<string>();
+        }
+
+        private static BaseSoftware.SoftwareStatus Status(string name)
+        {
+            return SystemStateService.Singleton.GetCurrentState().InstalledSoftwares.Single(s => s.Name == name).Status;
+        }
+
+        [Fact]
+        public void VulnerableSoftwareIsPatchedInOrderAndFailuresAreKeptApart()
+        {
+            var catalog = "<application>" +
+                          string.Format(App, Guid.NewGuid(), "Patch Me", Script("fix1.sh", 0) + Script("fix2.sh", 0)) +
+                          string.Format(App, Guid.NewGuid(), "Fail Me", Script("fail.sh", 3)) +
+                          string.Format(App, Guid.NewGuid(), "Corrupt Me", Script("corrupt.sh", 0, "0123456789abcdef0123456789abcdef")) +
+                          "</application>";
+            File.WriteAllBytes(Path.Combine(_served, "patches.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes(catalog)));
+            File.WriteAllBytes(Path.Combine(_served, "bankers.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application />")));
+            File.WriteAllBytes(Path.Combine(_served, "policy.xml.enc"), Packer.Pack("policy", Encoding.UTF8.GetBytes("<policy />")));
+            UpdateWorker.Instance.CheckForUpdate(false);
+            BlackBoard.Instance.SetValue(new FeatureKey(Features.Patching, FeatureAspect.LICENSE), true);
+            Assert.Equal(PatchWorker.WorkerState.SLEEPING, PatchWorker.Instance.State);
+            var jobs = new List<string>();
+            DownloadManagerService.SubscribeOnJobAddedMethod(job => jobs.Add(job.FileDownload.Name));
+
+            new ScanWorker().StartScan();
+
+            Assert.True(TestEnvironment.WaitFor(() => Traces().Contains("fix2.sh") && Status("Patch Me") == BaseSoftware.SoftwareStatus.PATCHED
+                                                      && Status("Fail Me") == BaseSoftware.SoftwareStatus.FAILED, 60), string.Join(",", Traces()));
+            var traces = Traces();
+            Assert.True(traces.IndexOf("fix1.sh") < traces.IndexOf("fix2.sh"));
+            Assert.Contains("fail.sh", traces);
+            Assert.Contains("corrupt.sh", jobs);
+            Assert.True(TestEnvironment.WaitFor(() => Directory.GetFiles(Path.Combine(_folder, "temp"), "corrupt.sh.corrupted.*").Length == 1, 30));
+            Assert.DoesNotContain("corrupt.sh", Traces());
+        }
+    }
+}
