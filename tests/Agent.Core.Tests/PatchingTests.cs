@@ -14,6 +14,9 @@ using Backend;
 using Belrabex.Utilities;
 using Belrabex.Utilities.BlackBoard;
 using Belrabex.Utilities.Licensing;
+using Belrabex.Utilities.Policy;
+using BELRABEX.DownloadManager.Lib;
+using PolicyKeys = Belrabex.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys;
 using Xunit;
 
 namespace Agent.Core.Tests
@@ -74,6 +77,7 @@ namespace Agent.Core.Tests
                           string.Format(App, Guid.NewGuid(), "Patch Me", Script("fix1.sh", 0) + Script("fix2.sh", 0)) +
                           string.Format(App, Guid.NewGuid(), "Fail Me", Script("fail.sh", 3)) +
                           string.Format(App, Guid.NewGuid(), "Corrupt Me", Script("corrupt.sh", 0, "0123456789abcdef0123456789abcdef")) +
+                          string.Format(App, Guid.NewGuid(), "Skip Me", Script("skip.sh", 0)) +
                           "</application>";
             File.WriteAllBytes(Path.Combine(_served, "patches.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes(catalog)));
             File.WriteAllBytes(Path.Combine(_served, "bankers.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application />")));
@@ -81,10 +85,18 @@ namespace Agent.Core.Tests
             UpdateWorker.Instance.CheckForUpdate(false);
             BlackBoard.Instance.SetValue(new FeatureKey(Features.Patching, FeatureAspect.LICENSE), true);
             Assert.Equal(PatchWorker.WorkerState.SLEEPING, PatchWorker.Instance.State);
+            BlackBoard.Instance.SetValue(PolicyKeys.Exceptions.PolicyAspect(PolicyAspect.Policy), new ExceptionList {"skip me"});
             var jobs = new List<string>();
             DownloadManagerService.SubscribeOnJobAddedMethod(job => jobs.Add(job.FileDownload.Name));
+            DownloadManager.Pause();
 
             new ScanWorker().StartScan();
+
+            // Paused, the queued downloads can be listed and counted by software.
+            var patchMe = SystemStateService.Singleton.GetCurrentState().InstalledSoftwares.Single(s => s.Name == "Patch Me");
+            Assert.Equal(new[] {"corrupt.sh", "fail.sh", "fix1.sh", "fix2.sh"}, DownloadManagerService.GetAllJobs().Select(j => j.FileDownload.Name).OrderBy(n => n));
+            Assert.Equal(2, DownloadManagerService.GetDownloadCountByContext(patchMe.ID));
+            DownloadManager.Resume();
 
             Assert.True(TestEnvironment.WaitFor(() => Traces().Contains("fix2.sh") && Status("Patch Me") == BaseSoftware.SoftwareStatus.PATCHED
                                                       && Status("Fail Me") == BaseSoftware.SoftwareStatus.FAILED, 60), string.Join(",", Traces()));
@@ -94,6 +106,8 @@ namespace Agent.Core.Tests
             Assert.Contains("corrupt.sh", jobs);
             Assert.True(TestEnvironment.WaitFor(() => Directory.GetFiles(Path.Combine(_folder, "temp"), "corrupt.sh.corrupted.*").Length == 1, 30));
             Assert.DoesNotContain("corrupt.sh", Traces());
+            Assert.DoesNotContain("skip.sh", jobs);
+            Assert.Equal(BaseSoftware.SoftwareStatus.VULNERABLE, Status("Skip Me"));
         }
     }
 }
