@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -60,6 +61,15 @@ namespace Agent.Core.Tests
                 md5 ?? SecurityUtility.CalculateChecksum(Path.Combine(_served, name)));
         }
 
+        private void ServeCatalog(string apps)
+        {
+            File.WriteAllBytes(Path.Combine(_served, "patches.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application>" + apps + "</application>")));
+            File.WriteAllBytes(Path.Combine(_served, "bankers.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application />")));
+            File.WriteAllBytes(Path.Combine(_served, "policy.xml.enc"), Packer.Pack("policy", Encoding.UTF8.GetBytes("<policy />")));
+            UpdateWorker.Instance.CheckForUpdate(false);
+            BlackBoard.Instance.SetValue(new FeatureKey(Features.Patching, FeatureAspect.LICENSE), true);
+        }
+
         private List<string> Traces()
         {
             return File.Exists(_trace) ? File.ReadAllLines(_trace).ToList() : new List<string>();
@@ -73,17 +83,10 @@ namespace Agent.Core.Tests
         [Fact]
         public void VulnerableSoftwareIsPatchedInOrderAndFailuresAreKeptApart()
         {
-            var catalog = "<application>" +
-                          string.Format(App, Guid.NewGuid(), "Patch Me", Script("fix1.sh", 0) + Script("fix2.sh", 0)) +
+            ServeCatalog(string.Format(App, Guid.NewGuid(), "Patch Me", Script("fix1.sh", 0) + Script("fix2.sh", 0)) +
                           string.Format(App, Guid.NewGuid(), "Fail Me", Script("fail.sh", 3)) +
                           string.Format(App, Guid.NewGuid(), "Corrupt Me", Script("corrupt.sh", 0, "0123456789abcdef0123456789abcdef")) +
-                          string.Format(App, Guid.NewGuid(), "Skip Me", Script("skip.sh", 0)) +
-                          "</application>";
-            File.WriteAllBytes(Path.Combine(_served, "patches.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes(catalog)));
-            File.WriteAllBytes(Path.Combine(_served, "bankers.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application />")));
-            File.WriteAllBytes(Path.Combine(_served, "policy.xml.enc"), Packer.Pack("policy", Encoding.UTF8.GetBytes("<policy />")));
-            UpdateWorker.Instance.CheckForUpdate(false);
-            BlackBoard.Instance.SetValue(new FeatureKey(Features.Patching, FeatureAspect.LICENSE), true);
+                         string.Format(App, Guid.NewGuid(), "Skip Me", Script("skip.sh", 0)));
             Assert.Equal(PatchWorker.WorkerState.SLEEPING, PatchWorker.Instance.State);
             BlackBoard.Instance.SetValue(PolicyKeys.Exceptions.PolicyAspect(PolicyAspect.Policy), new ExceptionList {"skip me"});
             var jobs = new List<string>();
@@ -108,6 +111,29 @@ namespace Agent.Core.Tests
             Assert.DoesNotContain("corrupt.sh", Traces());
             Assert.DoesNotContain("skip.sh", jobs);
             Assert.Equal(BaseSoftware.SoftwareStatus.VULNERABLE, Status("Skip Me"));
+        }
+
+        [Fact]
+        public void ARunningBlockerPausesPatchingUntilItEnds()
+        {
+            var blocker = Path.Combine(_folder, "blockr4711");
+            File.Copy("/bin/sleep", blocker);
+            Process.Start("chmod", "+x '" + blocker + "'").WaitForExit();
+            using (var running = Process.Start(blocker, "60"))
+            {
+                ServeCatalog(string.Format(App, Guid.NewGuid(), "Blocked App", Script("unblocked.sh", 0))
+                    .Replace("<identification>", @"<conflicts><blockers><check type=""PROCESS"" name=""blockr4711.exe"" Friendlyname=""Blocker"" /></blockers></conflicts><identification>"));
+                Assert.Equal(PatchWorker.WorkerState.SLEEPING, PatchWorker.Instance.State);
+
+                new ScanWorker().StartScan();
+
+                Assert.True(TestEnvironment.WaitFor(() => Status("Blocked App") == BaseSoftware.SoftwareStatus.PAUSED, 30));
+                Assert.DoesNotContain("unblocked.sh", Traces());
+                running.Kill();
+            }
+
+            Assert.True(TestEnvironment.WaitFor(() => Status("Blocked App") == BaseSoftware.SoftwareStatus.PATCHED, 30));
+            Assert.Contains("unblocked.sh", Traces());
         }
     }
 }
