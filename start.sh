@@ -38,9 +38,43 @@ done
 mono "$BACKEND" pack policy "$SAMPLES/policy.xml" "$CDN/policy.xml.enc"
 cp "$SAMPLES"/*-update.sh "$CDN/"
 
+# The secure DNS server stand-in: Debian's dnsmasq copied as `dns` (the process name the agent checks),
+# with no upstream, answering from /etc/hosts on AGENT_SECDNS_BIND port 53 (UDP and TCP), registered in
+# the run's registry as the service DnsService (the service control manager stand-in starts and stops it
+# by that entry). It needs root for port 53 and runs as nobody once listening.
+DNS_DIR="$ROOT/run/dns"
+DNSMASQ="$(command -v dnsmasq || echo /usr/sbin/dnsmasq)"
+stop_dns() {
+    local pid
+    pid="$(cat "$DNS_DIR/dns.pid" 2>/dev/null || true)"
+    if [ -n "$pid" ] && [ "$(cat "/proc/$pid/comm" 2>/dev/null || true)" = dns ]; then
+        kill "$pid" 2>/dev/null || true
+        for _ in $(seq 50); do
+            kill -0 "$pid" 2>/dev/null || break
+            sleep 0.1
+        done
+    fi
+}
+if [ ! -x "$DNSMASQ" ]; then
+    echo "dnsmasq is not installed (apt-get install dnsmasq-base): the secure DNS server stand-in is not started" >&2
+elif [ "$(id -u)" != 0 ]; then
+    echo "not root: the secure DNS server stand-in (port 53) is not started" >&2
+else
+    mkdir -p "$DNS_DIR"
+    stop_dns
+    cp "$DNSMASQ" "$DNS_DIR/dns.new"
+    mv -f "$DNS_DIR/dns.new" "$DNS_DIR/dns"
+    DNS_ARGS="--keep-in-foreground --conf-file=/dev/null --no-resolv --no-poll --bind-interfaces"
+    DNS_ARGS="$DNS_ARGS --listen-address=$AGENT_SECDNS_BIND --port=53"
+    DNS_ARGS="$DNS_ARGS --pid-file=$DNS_DIR/dns.pid --log-facility=$DNS_DIR/dns.log"
+    mono "$BACKEND" register-service DnsService "$DNS_DIR/dns $DNS_ARGS"
+    # shellcheck disable=SC2086
+    "$DNS_DIR/dns" $DNS_ARGS &
+fi
+
 mono "$BACKEND" > "$BACKEND_DATA_DIR/backend.out" 2>&1 &
 BACKEND_PID=$!
-trap 'kill $BACKEND_PID 2>/dev/null || true' EXIT
+trap 'kill $BACKEND_PID 2>/dev/null || true; stop_dns' EXIT
 until grep -q "listening" "$BACKEND_DATA_DIR/backend.out" 2>/dev/null; do
     kill -0 $BACKEND_PID 2>/dev/null || { cat "$BACKEND_DATA_DIR/backend.out"; exit 1; }
     sleep 0.2

@@ -223,12 +223,12 @@ namespace Agent.Core.SecDNS
         }
 
         /// <summary>
-        /// Whether the network interface gets its DNS servers by DHCP.
+        /// Whether the network interface gets its DNS servers by DHCP, that is, has no static name servers.
         /// </summary>
         /// <param name="interfaceId">Network interface id</param>
         public bool HasDnsViaDhcp(string interfaceId)
         {
-            throw new NotImplementedException("issue 7");
+            return !InterfaceNameServers(interfaceId, CommonAlvelioData.SecDNS.NameServersField).Any();
         }
 
         /// <summary>
@@ -237,7 +237,7 @@ namespace Agent.Core.SecDNS
         /// <param name="interfaceId">Network interface id</param>
         public bool HasSecureDnsEnabled(string interfaceId)
         {
-            throw new NotImplementedException("issue 7");
+            return InterfaceNameServers(interfaceId, CommonAlvelioData.SecDNS.NameServersField).Contains(CommonAlvelioData.SecDNS.BindAddress);
         }
 
         /// <summary>
@@ -246,7 +246,20 @@ namespace Agent.Core.SecDNS
         /// <param name="interfaceId">Network interface id</param>
         public IEnumerable<IPAddress> DhcpNameservers(string interfaceId)
         {
-            throw new NotImplementedException("issue 7");
+            var nameServers = InterfaceNameServers(interfaceId, "DhcpNameServer");
+            return nameServers.Any() ? nameServers : null;
+        }
+
+        /// <summary>
+        /// The name servers stored in the given field of the interface's key; empty when the key or field is missing.
+        /// </summary>
+        private List<IPAddress> InterfaceNameServers(string interfaceId, string field)
+        {
+            return _registryLocalMachine.UsingReadableSubkey(CommonAlvelioData.SecDNS.Interfaces,
+                key => key.UsingReadableSubkey(interfaceId,
+                    ikey => RegistryFunctions.RegistryObject2NameServerList(ikey.GetValue(field)),
+                    name => new List<IPAddress>()),
+                name => new List<IPAddress>());
         }
 
         /// <summary>

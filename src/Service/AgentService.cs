@@ -10,6 +10,7 @@ using Agent.Core.Patching;
 using Agent.Core.Monitoring;
 using Agent.Core.Policy;
 using Agent.Core.Scanning;
+using Agent.Core.SecDNS;
 using Agent.Core.Updating;
 using Belrabex.Utilities;
 using log4net;
@@ -43,6 +44,7 @@ namespace Agent.Core.Service
             Logger.Info("Scan worker " + ScanWorker.Instance.State + ", system monitor " + SysMonWorker.Instance.State);
             var patchWorker = PatchWorker.Instance;
             Logger.Info("Patch worker " + patchWorker.State);
+            var secDnsWorker = new SecDNSWorker2();
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>
@@ -55,6 +57,7 @@ namespace Agent.Core.Service
 
             Logger.Info("Agent started");
             stop.WaitOne();
+            secDnsWorker.Stop();
             patchWorker.StopProcessMonitoring();
             DownloadManagerService.ShutDown();
             policyWorker.Stop();

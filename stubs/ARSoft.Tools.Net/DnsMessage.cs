@@ -22,6 +22,11 @@ namespace ARSoft.Tools.Net.Dns
     /// </summary>
     public class DnsMessage
     {
+        internal DnsMessage(ReturnCode returnCode)
+        {
+            ReturnCode = returnCode;
+        }
+
         public List<DnsRecordBase> AnswerRecords { get; } = new List<DnsRecordBase>();
 
         public ReturnCode ReturnCode { get; }
@@ -33,16 +38,44 @@ namespace ARSoft.Tools.Net.Dns
 
     public class ARecord : DnsRecordBase
     {
+        internal ARecord(IPAddress address)
+        {
+            Address = address;
+        }
+
         public IPAddress Address { get; }
     }
 
+    /// <summary>
+    /// An alias; the canonical name is written with its final dot ("host.example.").
+    /// </summary>
     public class CNameRecord : DnsRecordBase
     {
+        internal CNameRecord(string canonicalName)
+        {
+            CanonicalName = canonicalName;
+        }
+
         public string CanonicalName { get; }
     }
 
+    /// <summary>
+    /// A text record; its strings joined without separator.
+    /// </summary>
     public class TxtRecord : DnsRecordBase
     {
+        internal TxtRecord(string textData)
+        {
+            TextData = textData;
+        }
+
         public string TextData { get; }
+    }
+
+    /// <summary>
+    /// An answer record of another type.
+    /// </summary>
+    internal class OtherRecord : DnsRecordBase
+    {
     }
 }

@@ -1,13 +1,16 @@
-// Stand-in for the product's servers, on loopback only: runs BackendServer until Ctrl+C, or packs a file.
+// Stand-in for the product's servers, on loopback only: runs BackendServer until Ctrl+C, packs a file, or
+// registers a service for the service control manager stand-in.
 using System;
 using System.IO;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace Backend
 {
     public static class Program
     {
-        private const string Usage = "usage: Backend.exe [pack catalog|policy|bloomfilter <input file> <output file>]";
+        private const string Usage = "usage: Backend.exe [pack catalog|policy|bloomfilter <input file> <output file>"
+            + " | register-service <name> <image path>]";
 
         public static int Main(string[] args)
         {
@@ -42,6 +45,10 @@ namespace Backend
 
         private static int Run(string[] args)
         {
+            if (args.Length == 3 && args[0] == "register-service")
+            {
+                return RegisterService(args[1], args[2]);
+            }
             if (args.Length != 4 || args[0] != "pack")
             {
                 Console.Error.WriteLine(Usage);
@@ -58,6 +65,27 @@ namespace Backend
             catch (Exception e)
             {
                 Console.Error.WriteLine("pack: " + e.Message);
+                return 1;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Writes HKLM\SYSTEM\CurrentControlSet\Services\&lt;name&gt; with ImagePath (the registry that
+        /// MONO_REGISTRY_PATH names), as an installed service is known on Windows.
+        /// </summary>
+        private static int RegisterService(string name, string imagePath)
+        {
+            try
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + name))
+                {
+                    key.SetValue("ImagePath", imagePath);
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("register-service: " + e.Message);
                 return 1;
             }
             return 0;

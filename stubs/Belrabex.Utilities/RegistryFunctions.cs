@@ -1,6 +1,7 @@
 // Stand-in for the maker's utility library: registry look-ups and name-server values.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using log4net;
 using Microsoft.Win32;
@@ -71,7 +72,11 @@ namespace Belrabex.Utilities
         /// </summary>
         public static object NameServers2RegistryObject(List<IPAddress> nameServers)
         {
-            throw new NotImplementedException("issue 7");
+            if (nameServers == null)
+            {
+                return string.Empty;
+            }
+            return string.Join(",", nameServers.Where(a => a != null).Select(a => a.ToString()));
         }
 
         /// <summary>
@@ -79,7 +84,28 @@ namespace Belrabex.Utilities
         /// </summary>
         public static List<IPAddress> RegistryObject2NameServerList(object value)
         {
-            throw new NotImplementedException("issue 7");
+            var nameServers = new List<IPAddress>();
+            if (value == null)
+            {
+                return nameServers;
+            }
+            var entries = value as string[] ?? new[] {value.ToString()};
+            foreach (string entry in entries.Where(e => e != null))
+            {
+                foreach (string part in entry.Split(new[] {',', ' '}, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    IPAddress address;
+                    if (IPAddress.TryParse(part.Trim(), out address))
+                    {
+                        nameServers.Add(address);
+                    }
+                    else
+                    {
+                        Logger.DebugFormat("Skipping name server entry that is no address: {0}", part);
+                    }
+                }
+            }
+            return nameServers;
         }
 
         /// <summary>

@@ -36,14 +36,32 @@ namespace System.Management
         {
         }
 
+        /// <summary>
+        /// The in-parameters of the method, each set to null, to be filled in and passed to InvokeMethod.
+        /// A method the object does not have throws.
+        /// </summary>
         public ManagementBaseObject GetMethodParameters(string methodName)
         {
-            throw new NotImplementedException("issue 7");
+            return MethodParameters(methodName);
         }
 
+        /// <summary>
+        /// Runs the method; the result holds its out-parameters, among them ReturnValue.
+        /// A method the object does not have throws.
+        /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
-            throw new NotImplementedException("issue 7");
+            return Invoke(methodName, inParameters);
+        }
+
+        internal virtual ManagementBaseObject MethodParameters(string methodName)
+        {
+            throw new NotSupportedException("Invalid method: " + methodName);
+        }
+
+        internal virtual ManagementBaseObject Invoke(string methodName, ManagementBaseObject inParameters)
+        {
+            throw new NotSupportedException("Invalid method: " + methodName);
         }
     }
 
@@ -55,18 +73,35 @@ namespace System.Management
     }
 
     /// <summary>
-    /// A WMI class, e.g. "Win32_NetworkAdapterConfiguration", and its instances.
+    /// A WMI class, e.g. "Win32_NetworkAdapterConfiguration", and its instances. The path is the class
+    /// name, optionally after a namespace ("root\cimv2:Win32_NetworkAdapterConfiguration"). Only
+    /// Win32_NetworkAdapterConfiguration has instances here (see <see cref="NetworkAdapterConfiguration"/>).
     /// </summary>
     public class ManagementClass : ManagementObject
     {
+        private readonly string className;
+
         public ManagementClass(string path)
         {
-            throw new NotImplementedException("issue 7");
+            className = path ?? string.Empty;
+            int colon = className.LastIndexOf(':');
+            if (colon >= 0)
+            {
+                className = className.Substring(colon + 1);
+            }
+            className = className.Trim();
         }
 
+        /// <summary>
+        /// The instances of the class on this machine, read now; another class throws.
+        /// </summary>
         public ManagementObjectCollection GetInstances()
         {
-            throw new NotImplementedException("issue 7");
+            if (className.Equals(NetworkAdapterConfiguration.ClassName, StringComparison.OrdinalIgnoreCase))
+            {
+                return new ManagementObjectCollection(NetworkAdapterConfiguration.Instances());
+            }
+            throw new NotSupportedException("Invalid class: " + className);
         }
     }
 

@@ -10,7 +10,11 @@ namespace Belrabex.Utilities.BlackBoard
         /// </summary>
         public static BBKeyCondition AsCondition(this BBKey key)
         {
-            throw new NotImplementedException("issue 7");
+            if (key == null)
+            {
+                throw new ArgumentNullException("key");
+            }
+            return new BBKeyCondition(key.ToString(), true, false);
         }
 
         /// <summary>
@@ -18,12 +22,23 @@ namespace Belrabex.Utilities.BlackBoard
         /// </summary>
         public static BBKeyCondition Not(this BBKey key)
         {
-            throw new NotImplementedException("issue 7");
+            if (key == null)
+            {
+                throw new ArgumentNullException("key");
+            }
+            return new BBKeyCondition(key.ToString(), false, false);
         }
 
+        /// <summary>
+        /// The same condition, but false until the key's value has actually been set.
+        /// </summary>
         public static BBKeyCondition Explicit(this BBKeyCondition condition)
         {
-            throw new NotImplementedException("issue 7");
+            if (condition == null)
+            {
+                throw new ArgumentNullException("condition");
+            }
+            return new BBKeyCondition(condition.Name, condition.Expected, true);
         }
     }
 }
