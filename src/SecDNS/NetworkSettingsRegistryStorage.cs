@@ -193,7 +193,7 @@ namespace Agent.Core.SecDNS
         {
             // This DHCP backup is used whenever the Interfaces key or the interface's own key is
             // missing.
-            var def = new InterfaceBackup {UseDhcp = true};
+            var def = new InterfaceBackup {UseDhcp = true, NameServers = new List<IPAddress>()};
             InterfaceBackup backup = _registryLocalMachine.UsingReadableSubkey<InterfaceBackup>(
                 CommonAlvelioData.SecDNS.Interfaces,
                 key => key.UsingReadableSubkey<InterfaceBackup>(id,
