@@ -28,6 +28,7 @@ namespace BELRABEX.DownloadManager.Lib
         private static readonly ILog Logger = LogManager.GetLogger(typeof(DownloadManager));
 
         private static readonly object Sync = new object();
+        private static readonly object NotifySync = new object();
 
         // Queued and running jobs, in insertion order.
         private static readonly List<FileDownloadJob> Jobs = new List<FileDownloadJob>();
@@ -354,31 +355,44 @@ namespace BELRABEX.DownloadManager.Lib
                 {
                     return;
                 }
+                job.State = state;
+            }
+
+            // Handlers run one at a time and before the job leaves the queue, so a job waiting on
+            // this one starts only after its completion has been handled.
+            lock (NotifySync)
+            {
+                try
+                {
+                    if (state == FileDownloadJob.DownloadState.COMPLETED)
+                    {
+                        job.RaiseCompleted();
+                    }
+                    else
+                    {
+                        job.RaiseError();
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.Warn("DownloadManager: a handler of " + file.Name + " failed", e);
+                }
+            }
+
+            lock (Sync)
+            {
+                if (download.Cancelled)
+                {
+                    return;
+                }
                 Running.Remove(job);
                 Jobs.Remove(job);
-                job.State = state;
                 if (state != FileDownloadJob.DownloadState.COMPLETED)
                 {
                     // Jobs waiting on a failed download cannot follow it.
                     RemoveChain(file.ID);
                 }
                 Dispatch();
-            }
-
-            try
-            {
-                if (state == FileDownloadJob.DownloadState.COMPLETED)
-                {
-                    job.RaiseCompleted();
-                }
-                else
-                {
-                    job.RaiseError();
-                }
-            }
-            catch (Exception e)
-            {
-                Logger.Warn("DownloadManager: a handler of " + file.Name + " failed", e);
             }
         }
 
