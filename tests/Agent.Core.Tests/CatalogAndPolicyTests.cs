@@ -58,7 +58,7 @@ namespace Agent.Core.Tests
 
         private void Serve(string fileName, string kind, string plain)
         {
-            File.WriteAllBytes(Path.Combine(_served, fileName), Packer.Pack(kind, Encoding.UTF8.GetBytes(plain)));
+            TestEnvironment.Serve(_backendData, fileName, kind, plain);
         }
 
         private static string[] TabledPatches()

@@ -32,6 +32,7 @@ namespace Agent.Core.Tests
         private const string Patch = @"<patch id=""{0}"" url=""{1}"" version=""{2}"" md5=""{3}"" uninstall="""" auto=""true"" requireflagging=""false"" requiremd5check=""true""><check type=""OSPLATFORM"" name=""Linux"" arch="""" servicepack="""" /><checksums><md5>{3}</md5></checksums><installparameters exitcode=""0"" /><installparams><param cmd=""WAIT"" priority=""1"">/bin/sh LocalInstaller</param></installparams></patch>";
 
         private readonly BackendServer _backend;
+        private readonly string _backendData;
         private readonly string _served;
         private readonly string _folder;
         private readonly string _trace;
@@ -39,8 +40,8 @@ namespace Agent.Core.Tests
         public PatchingTests()
         {
             TestEnvironment.Ensure();
-            _backend = TestEnvironment.StartBackend(out var backendData);
-            _served = Directory.CreateDirectory(Path.Combine(backendData, "cdn", "free")).FullName;
+            _backend = TestEnvironment.StartBackend(out _backendData);
+            _served = Directory.CreateDirectory(Path.Combine(_backendData, "cdn", "free")).FullName;
             _folder = TestEnvironment.NewFolder("patching");
             _trace = Path.Combine(_folder, "trace.log");
             Environment.SetEnvironmentVariable("PATCHDIR", _folder);
@@ -63,9 +64,9 @@ namespace Agent.Core.Tests
 
         private void ServeCatalog(string apps)
         {
-            File.WriteAllBytes(Path.Combine(_served, "patches.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application>" + apps + "</application>")));
-            File.WriteAllBytes(Path.Combine(_served, "bankers.xml.enc"), Packer.Pack("catalog", Encoding.UTF8.GetBytes("<application />")));
-            File.WriteAllBytes(Path.Combine(_served, "policy.xml.enc"), Packer.Pack("policy", Encoding.UTF8.GetBytes("<policy />")));
+            TestEnvironment.Serve(_backendData, "patches.xml.enc", "catalog", "<application>" + apps + "</application>");
+            TestEnvironment.Serve(_backendData, "bankers.xml.enc", "catalog", "<application />");
+            TestEnvironment.Serve(_backendData, "policy.xml.enc", "policy", "<policy />");
             UpdateWorker.Instance.CheckForUpdate(false);
             BlackBoard.Instance.SetValue(new FeatureKey(Features.Patching, FeatureAspect.LICENSE), true);
         }
@@ -130,6 +131,8 @@ namespace Agent.Core.Tests
                 Assert.True(TestEnvironment.WaitFor(() => Status("Blocked App") == BaseSoftware.SoftwareStatus.PAUSED, 30));
                 Assert.DoesNotContain("unblocked.sh", Traces());
                 running.Kill();
+                // Reaped here, as its parent would, so it leaves the process list.
+                running.WaitForExit();
             }
 
             Assert.True(TestEnvironment.WaitFor(() => Status("Blocked App") == BaseSoftware.SoftwareStatus.PATCHED, 30));

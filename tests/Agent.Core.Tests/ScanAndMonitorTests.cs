@@ -30,14 +30,13 @@ namespace Agent.Core.Tests
         private const string Missing = @"<check type=""BINARY"" path=""\%SCANDIR%\missing.bin"" value=""&lt;empty&gt;"" />";
 
         private readonly BackendServer _backend;
-        private readonly string _served;
+        private readonly string _backendData;
         private readonly string _folder;
 
         public ScanAndMonitorTests()
         {
             TestEnvironment.Ensure();
-            _backend = TestEnvironment.StartBackend(out var backendData);
-            _served = System.IO.Directory.CreateDirectory(Path.Combine(backendData, "cdn", "free")).FullName;
+            _backend = TestEnvironment.StartBackend(out _backendData);
             _folder = TestEnvironment.NewFolder("scan");
             File.WriteAllText(Path.Combine(_folder, "patched.bin"), "patched");
             File.WriteAllText(Path.Combine(_folder, "vulnerable.bin"), "vulnerable");
@@ -62,7 +61,7 @@ namespace Agent.Core.Tests
 
         private void Serve(string fileName, string kind, string plain)
         {
-            File.WriteAllBytes(Path.Combine(_served, fileName), Packer.Pack(kind, Encoding.UTF8.GetBytes(plain)));
+            TestEnvironment.Serve(_backendData, fileName, kind, plain);
         }
 
         private void ServeCatalogs()

@@ -42,6 +42,13 @@ namespace Agent.Core.Tests
             return backend;
         }
 
+        /// <summary>Packs a plain catalog or policy into the backend's CDN folder of the free licence.</summary>
+        public static void Serve(string backendData, string fileName, string kind, string plain)
+        {
+            var served = Directory.CreateDirectory(Path.Combine(backendData, "cdn", "free")).FullName;
+            File.WriteAllBytes(Path.Combine(served, fileName), Packer.Pack(kind, System.Text.Encoding.UTF8.GetBytes(plain)));
+        }
+
         /// <summary>Waits until the condition holds, at most the given seconds.</summary>
         public static bool WaitFor(Func<bool> condition, int seconds)
         {
