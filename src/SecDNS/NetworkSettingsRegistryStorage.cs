@@ -98,17 +98,15 @@ namespace Agent.Core.SecDNS
 
         private static IEnumerable<string> ParseNetworkBindingGuids(string c)
         {
-            // Pieces that are empty or do not parse as a GUID are dropped. A braced GUID is
-            // accepted and re-emitted without braces, as the lowercase hyphenated form under the
-            // Tcpip interface root with a trailing backslash.
+            // Pieces that are empty or do not parse as a GUID are dropped. A GUID is re-emitted as
+            // the lowercase braced form, as ByBindingOrder matches it with NetworkInterface.Id.
             return c.Split(new[] {CommonAlvelioData.SecDNS.TCPIP_PREFIX},StringSplitOptions.RemoveEmptyEntries)
                 .Select(s =>
                 {
                     Guid guid;
                     if (!Guid.TryParse(s, out guid))
                         return string.Empty;
-                    return _registryLocalMachine.TcpipInterfaceRoot() + @"\" + guid.ToString().ToLower() +
-                           @"\";
+                    return guid.ToString("B").ToLower();
                 })
                 .Where(s => !string.IsNullOrWhiteSpace(s));
         }

@@ -23,8 +23,6 @@ namespace Belrabex.Utilities.Storage
         /// </summary>
         void SetValue(string name, object value);
 
-        string TcpipInterfaceRoot();
-
         /// <summary>
         /// Opens the subkey for reading and passes it to <paramref name="found"/>. When it does not
         /// exist, <paramref name="missing"/> gets its name, or <paramref name="found"/> gets null

@@ -72,14 +72,6 @@ namespace Belrabex.Utilities.Storage
             }
         }
 
-        /// <summary>
-        /// The path, under HKEY_LOCAL_MACHINE, of the key holding one subkey per TCP/IP interface.
-        /// </summary>
-        public string TcpipInterfaceRoot()
-        {
-            return CommonAlvelioData.SecDNS.Interfaces;
-        }
-
         public T UsingReadableSubkey<T>(string name, Func<IRegistryKey, T> found, Func<string, T> missing = null)
         {
             using (RegistryKey subKey = _key.OpenSubKey(name, false))
