@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Text;
 using Agent.Core.Configuration;
 using Agent.Core.Downloading;
@@ -130,6 +131,8 @@ namespace Agent.Core.Tests
 
                 Assert.True(TestEnvironment.WaitFor(() => Status("Blocked App") == BaseSoftware.SoftwareStatus.PAUSED, 30));
                 Assert.DoesNotContain("unblocked.sh", Traces());
+                // The WMI stand-in polls the process list every 500 ms and reports the end of processes it has seen running.
+                Thread.Sleep(1000);
                 running.Kill();
                 // Reaped here, as its parent would, so it leaves the process list.
                 running.WaitForExit();
