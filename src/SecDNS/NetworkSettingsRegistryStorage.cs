@@ -106,7 +106,7 @@ namespace Agent.Core.SecDNS
                     Guid guid;
                     if (!Guid.TryParse(s, out guid))
                         return string.Empty;
-                    return guid.ToString("B").ToLower();
+                    return guid.ToString("B");
                 })
                 .Where(s => !string.IsNullOrWhiteSpace(s));
         }

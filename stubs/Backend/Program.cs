@@ -74,7 +74,7 @@ namespace Backend
         /// Writes HKLM\SYSTEM\CurrentControlSet\Services\&lt;name&gt; with ImagePath (the registry that
         /// MONO_REGISTRY_PATH names), as an installed service is known on Windows.
         /// </summary>
-        private static int RegisterService(string name, string imagePath)
+        public static int RegisterService(string name, string imagePath)
         {
             try
             {

@@ -37,9 +37,8 @@ namespace Agent.Core.Tests
             File.Copy("/usr/sbin/dnsmasq", dns);
             Process.Start("chmod", "+x '" + dns + "'").WaitForExit();
             _pidFile = Path.Combine(folder, "dns.pid");
-            using (var service = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\DnsService"))
-                service.SetValue("ImagePath", dns + " --keep-in-foreground --conf-file=/dev/null --no-resolv --no-poll --bind-interfaces --listen-address="
-                                              + CommonAlvelioData.SecDNS.BindAddress + " --port=53 --pid-file=" + _pidFile);
+            Assert.Equal(0, Backend.Program.RegisterService("DnsService", dns + " --keep-in-foreground --conf-file=/dev/null --no-resolv --no-poll --bind-interfaces --listen-address="
+                                                                          + CommonAlvelioData.SecDNS.BindAddress + " --port=53 --pid-file=" + _pidFile));
             Registry.LocalMachine.DeleteSubKeyTree(CommonAlvelioData.SecDNS.CachedStorage, false);
             Registry.LocalMachine.DeleteSubKeyTree(CommonAlvelioData.SecDNS.Interfaces + @"\" + _adapter.Id, false);
             DnsSettingHelper.WmiSetDns(_adapter.Id, new List<IPAddress>(), false);
