@@ -458,7 +458,7 @@ namespace Agent.Core.SecDNS
                     var setting = false;
                     // Reverted without clearing SecDNSRunning and without a flush per adapter. One
                     // flush follows if anything was reverted.
-                    SetDnsSetting(currentInterface, true, setting, setFlag);
+                    SetDnsSetting(currentInterface, setFlag, setting, true);
                     hasResetCache = true;
                 }
 

@@ -48,8 +48,8 @@ namespace Agent.Core.Tests
         {
             if (_worker != null)
                 _worker.Stop();
-            foreach (var process in Process.GetProcessesByName("dns"))
-                process.Kill();
+            if (File.Exists(_pidFile))
+                Process.Start("kill", File.ReadAllText(_pidFile).Trim()).WaitForExit();
         }
 
         /// <summary>
@@ -124,6 +124,19 @@ namespace Agent.Core.Tests
             Assert.True(TestEnvironment.WaitFor(() => !NetworkInterfaceHelper.HasSecureDnsEnabled(_adapter), 60));
             Assert.Equal(ownServers, NetworkInterfaceHelper.CurrentDnsString(_adapter));
             Assert.True(_storage.HasDnsViaDhcp(_adapter.Id));
+        }
+
+        [Fact]
+        public void AdapterWithoutBackupIsResetToDhcpWhenTheLicenceFeatureIsLost()
+        {
+            SetAdapterDns("10.0.0.5");
+            Enable();
+            Registry.LocalMachine.DeleteSubKeyTree(CommonAlvelioData.SecDNS.CachedStorage);
+
+            _board.SetValue(new FeatureKey(Features.SecDNS, FeatureAspect.LICENSE), false);
+            Assert.True(TestEnvironment.WaitFor(() => !NetworkInterfaceHelper.HasSecureDnsEnabled(_adapter), 60));
+            Assert.True(_storage.HasDnsViaDhcp(_adapter.Id));
+            Assert.True(Running());
         }
 
         [Fact]
