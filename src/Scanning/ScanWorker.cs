@@ -308,8 +308,7 @@ namespace Agent.Core.Scanning
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetSystemState(SystemState systemState)
         {
-            // The monitored software count is a constant here, not a counted value.
-            systemState.MonitoredSoftwareCount = 10;
+            systemState.MonitoredSoftwareCount = _totalKnownInstalledSoftware;
             systemState.MonitoredMalwareCount = _totalKnownInstalledMalware;
             systemState.PatchedSoftwareCount = _totalKnownPatchedSoftware;
             systemState.VulnerableSoftwareCount = _totalNumberOfVulnerableSoftware;

@@ -117,7 +117,7 @@ namespace Agent.Core.Tests
             events.Clear();
             scanner.StartScan();
             Assert.Empty(state.DetectedMalwares);
-            Assert.Equal(1f - 2f / 30f, state.LocalThreatScore, 3);
+            Assert.Equal(1f - 2f / 15f, state.LocalThreatScore, 3);
 
             board.SetValue(PolicyKeys.ScanningFeature.PolicyAspect(PolicyAspect.Policy), false);
             events.Clear();
