@@ -106,9 +106,9 @@ namespace Agent.Core.Configuration
 		{
 			try
 			{
-				// Removes every subkey of ProxySettings; any exception yields false.
-				_registryLocalMachine.UsingWritableSubKey("Software\\Csis\\MultiThreadedDownloaderSettings\\ProxySettings",
-				key => key.GetSubKeyNames().ToList().ForEach(key.DeleteSubKey));
+				// Removes the ProxySettings key with its values; any exception yields false.
+				_registryLocalMachine.UsingWritableSubKey("Software\\Csis\\MultiThreadedDownloaderSettings",
+				key => key.DeleteSubKey("ProxySettings"));
 			}
 			catch (Exception)
 			{

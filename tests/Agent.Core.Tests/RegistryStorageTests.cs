@@ -31,10 +31,11 @@ namespace Agent.Core.Tests
             Assert.Equal("HTTP", read.ProxyType);
             Assert.Equal(created, read.CreateDate);
 
-            Assert.True(storage.InsertProxySettings(null, null, null, null, null, null, created));
+            Assert.True(storage.DeleteProxySettings());
             Assert.Equal(string.Empty, storage.GetProxySettings().ProxyHost);
 
-            Assert.True(storage.DeleteProxySettings());
+            Assert.True(storage.InsertProxySettings(null, null, null, null, null, null, created));
+            Assert.Equal(string.Empty, storage.GetProxySettings().ProxyHost);
         }
     }
 }
