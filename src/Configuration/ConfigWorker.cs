@@ -281,7 +281,7 @@ namespace Agent.Core.Configuration
             logger.Debug("Trying to reach webserver using proxy, using " +
                          (tryDefaultCredentials ? "default" : "direct") + " credentials");
 
-            if (!tryDefaultCredentials)
+            if (tryDefaultCredentials)
             {
                 // Ports above 32767 make Convert.ToInt16 throw OverflowException.
                 var webproxy = new System.Net.WebProxy(host, Convert.ToInt16(port));

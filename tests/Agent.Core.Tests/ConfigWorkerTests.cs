@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Web;
 using Agent.Core.Configuration;
 using Belrabex.Utilities;
@@ -100,6 +102,47 @@ namespace Agent.Core.Tests
             Assert.Equal(worker.AgentId, token["AgentID"]);
             Assert.Equal("Bronze", token["LicenseType"]);
             Assert.Equal(new OSInfo().Arch, token["Arch"]);
+        }
+
+        [Fact]
+        public void TryProxyInstallsAProxyThatAnswersAndLeavesItWhenOneDoesNot()
+        {
+            var worker = new ConfigWorker(blackBoard: new BlackBoard());
+            var previous = WebRequest.DefaultWebProxy;
+            // TryProxy takes the port as a short, so the proxy listens below the ephemeral range.
+            var port = 20000;
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            while (!TryStart(listener))
+                listener = new TcpListener(IPAddress.Loopback, ++port);
+            try
+            {
+                Assert.Equal("Default", worker.TryProxy("127.0.0.1", port));
+                var installed = WebRequest.DefaultWebProxy;
+                Assert.Equal(new Uri("http://127.0.0.1:" + port + "/"), installed.GetProxy(new Uri("http://example.com/")));
+                Assert.Same(CredentialCache.DefaultNetworkCredentials, installed.Credentials);
+
+                listener.Stop();
+                Assert.Equal("Direct", worker.TryProxy("127.0.0.1", port + 1));
+                Assert.Same(installed, WebRequest.DefaultWebProxy);
+            }
+            finally
+            {
+                listener.Stop();
+                WebRequest.DefaultWebProxy = previous;
+            }
+        }
+
+        private static bool TryStart(TcpListener listener)
+        {
+            try
+            {
+                listener.Start();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         [Fact]
