@@ -200,7 +200,7 @@ namespace Agent.Core.Logging {
                      
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {
-                             aLog = new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
+                             aLog = new Log((DateTime)reader["TIMESTAMP"], 
                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["CATEGORY"].ToString(), 
                                  reader["EVENTTYPE"].ToString(), 

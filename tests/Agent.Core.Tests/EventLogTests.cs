@@ -92,6 +92,7 @@ namespace Agent.Core.Tests
             {
                 var before = NewWorker(LogStorageFactory.CreateStorage(CommonAlvelioData.DataPath + file, LogStorage.StorageType.SQLite));
                 before.WriteToLogWithDate("Migrated", "old", LogCategory.USER, LogEventType.UPDATER, Today.AddDays(-5));
+                before.WriteToLogWithDate("Migrated", "same second", LogCategory.USER, LogEventType.UPDATER, Today.AddDays(-5).AddMilliseconds(300));
                 Assert.True(File.Exists(file));
 
                 var worker = NewWorker(LogStorageFactory.CreateStorage(null, LogStorage.StorageType.Registry));
@@ -100,7 +101,7 @@ namespace Agent.Core.Tests
                 worker.WriteToLogWithDate("Other", "x", LogCategory.SYSTEM, LogEventType.UPDATER, Today.AddHours(-1));
 
                 var all = worker.GetLogs(LogCategory.USER, LogEventType.UPDATER, DateTime.MinValue, DateTime.Now, "Timestamp", "asc", 10);
-                Assert.Equal(new[] {"Migrated|old", "Updated|new"}, Texts(all));
+                Assert.Equal(new[] {"Migrated|old", "Migrated|same second", "Updated|new"}, Texts(all));
                 Assert.Equal(Today.AddDays(-5), all[0].Timestamp);
                 Assert.All(all, l => Assert.Equal(LogCategory.USER, l.Category));
                 Assert.All(all, l => Assert.Equal(LogEventType.UPDATER, l.EventType));
