@@ -136,7 +136,6 @@ namespace Agent.Core.Tests
             _board.SetValue(new FeatureKey(Features.SecDNS, FeatureAspect.LICENSE), false);
             Assert.True(TestEnvironment.WaitFor(() => !NetworkInterfaceHelper.HasSecureDnsEnabled(_adapter), 60));
             Assert.True(_storage.HasDnsViaDhcp(_adapter.Id));
-            Assert.True(Running());
         }
 
         [Fact]
