@@ -283,8 +283,7 @@ namespace Agent.Core.Configuration
 
             if (tryDefaultCredentials)
             {
-                // Ports above 32767 make Convert.ToInt16 throw OverflowException.
-                var webproxy = new System.Net.WebProxy(host, Convert.ToInt16(port));
+                var webproxy = new System.Net.WebProxy(host, port);
                 webproxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
                 System.Net.WebRequest.DefaultWebProxy = webproxy;
                 logger.Debug("Using default credentials for proxy");
@@ -350,7 +349,7 @@ namespace Agent.Core.Configuration
                 // uses these credentials.
                 var proxy = new System.Net.WebProxy(_proxySettings[PolicyKeys.ProxyHost].ToString(),
                                                     (int) _proxySettings[PolicyKeys.ProxyPort]);
-                proxy.Credentials = new System.Net.NetworkCredential(_proxySettings[PolicyKeys.ProxyUserName].ToString(), _proxySettings[PolicyKeys.ProxyPwd].ToString());
+                proxy.Credentials = new System.Net.NetworkCredential(_proxySettings[PolicyKeys.ProxyUserName].ToString(), _proxySettings[PolicyKeys.ProxyPwd].ToString(), (string) _proxySettings[PolicyKeys.ProxyDomain]);
                 System.Net.WebRequest.DefaultWebProxy = proxy;
             }
         }
@@ -416,8 +415,8 @@ namespace Agent.Core.Configuration
             {
                 var agentId = GetValue(Keys.AgentID, true);
                 // A missing id gets a new GUID, which is saved immediately so later reads return
-                // the same value.
-                if (String.IsNullOrEmpty(agentId))
+                // the same value. A stored id that could not be read is kept.
+                if (String.IsNullOrEmpty(agentId) && String.IsNullOrEmpty(GetValue(Keys.AgentID, false)))
                 {
                     agentId = Guid.NewGuid().ToString();
                     SetValue(Keys.AgentID, agentId, true);

@@ -1,6 +1,7 @@
 using System;
 using log4net;
 using System.Reflection;
+using Belrabex.Utilities;
 using Belrabex.Utilities.Configuration;
 using Belrabex.Utilities.Storage;
 
@@ -78,11 +79,12 @@ namespace Agent.Core.Configuration
 				// is logged and reported as false.
 				_registryLocalMachine.UsingWritableSubKey("Software\\Csis\\MultiThreadedDownloaderSettings\\ProxySettings", key =>
 				{
-					// Nulls are stored as empty strings, so they read back as empty, not missing.
+					// Nulls are stored as empty strings, so they read back as empty, not missing. The
+					// password is stored encrypted.
 					key.SetValue("PROXY_HOST", proxyhost ?? string.Empty);
 					key.SetValue("PROXY_PORT", proxyport ?? string.Empty);
 					key.SetValue("PROXY_USERNAME", proxyuserid ?? string.Empty);
-					key.SetValue("PROXY_PWD", proxypwd ?? string.Empty);
+					key.SetValue("PROXY_PWD", SecurityUtility.CreateSecurityUtilityObject().EncryptString(proxypwd ?? string.Empty));
 					key.SetValue("PROXY_DOMAIN", proxydomain ?? string.Empty);
 					key.SetValue("PROXY_TYPE", proxytype ?? string.Empty);
 					// Stored as a tick count; BuildProxySettings parses it back with long.Parse.
@@ -169,7 +171,7 @@ namespace Agent.Core.Configuration
 				ProxyHost = paramHost == null ? string.Empty : paramHost.ToString(),
 				ProxyPort = paramPort == null ? string.Empty : paramPort.ToString(),
 				ProxyUsername = paramUser == null ? string.Empty : paramUser.ToString(),
-				ProxyPwd = paramPwd == null ? string.Empty : paramPwd.ToString(),
+				ProxyPwd = paramPwd == null ? string.Empty : SecurityUtility.CreateSecurityUtilityObject().DecryptString(paramPwd.ToString()),
 				ProxyDomain = paramDomain == null ? string.Empty : paramDomain.ToString(),
 				ProxyType = paramType == null ? string.Empty : paramType.ToString(),
 				CreateDate = new DateTime(long.Parse(paramCreateDate == null ? "645582272000000000" : paramCreateDate.ToString()))

@@ -55,7 +55,7 @@ namespace Agent.Core.Configuration
 		/// <summary>
 		/// The CREATEDATABASEIFNOTEXIST
 		/// </summary>
-		private static void CREATEDATABASEIFNOTEXIST()
+		private static void CREATEDATABASEIFNOTEXIST(bool retry = true)
 		{
 			try
 			{
@@ -69,11 +69,11 @@ namespace Agent.Core.Configuration
 			catch (Exception ex)
 			{
 				Logger.Debug("An error occurred creating Configurations table", ex);
-				// A malformed-image error makes the method call itself again with a fresh
-				// connection; other errors are only logged.
-				if (ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
+				// A malformed-image error makes the method call itself once more with a fresh
+				// connection; other errors, and a second failure, are only logged.
+				if (retry && ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
 				{
-					CREATEDATABASEIFNOTEXIST();
+					CREATEDATABASEIFNOTEXIST(false);
 				}
 			}
 		}
@@ -81,7 +81,7 @@ namespace Agent.Core.Configuration
 		/// <summary>
 		/// The CREATEDATABASEIFNOTEXISTWAL
 		/// </summary>
-		private static void CREATEDATABASEIFNOTEXISTWAL()
+		private static void CREATEDATABASEIFNOTEXISTWAL(bool retry = true)
 		{
 			try
 			{
@@ -92,9 +92,9 @@ namespace Agent.Core.Configuration
 			catch (Exception ex)
 			{
 				Logger.Debug("An error occurred CreateDatabaseIfNotExistWal" + ex);
-				if (ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
+				if (retry && ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
 				{
-					CREATEDATABASEIFNOTEXISTWAL();
+					CREATEDATABASEIFNOTEXISTWAL(false);
 				}
 			}
 		}
@@ -102,7 +102,7 @@ namespace Agent.Core.Configuration
 		/// <summary>
 		/// The CREATEDATABASEIFNOTEXISTSYNCHRONOUS
 		/// </summary>
-		private static void CREATEDATABASEIFNOTEXISTSYNCHRONOUS()
+		private static void CREATEDATABASEIFNOTEXISTSYNCHRONOUS(bool retry = true)
 		{
 			try
 			{
@@ -112,9 +112,9 @@ namespace Agent.Core.Configuration
 			catch (Exception ex)
 			{
 				Logger.Debug("An error occurred CreateDatabaseIfNotExistSynchronous" + ex);
-				if (ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
+				if (retry && ex.Message.ToLower().IndexOf("database disk image is malformed") > 0)
 				{
-					CREATEDATABASEIFNOTEXISTSYNCHRONOUS();
+					CREATEDATABASEIFNOTEXISTSYNCHRONOUS(false);
 				}
 			}
 		}

@@ -38,6 +38,10 @@ namespace Agent.Core.Tests
             Assert.Equal(id, new ConfigWorker(blackBoard: new BlackBoard()).AgentId);
             Assert.True(board.TryGetValue(CommonAlvelioData.BlackBoard.NonPolicyKeys.AgentID, out string published));
             Assert.Equal(id, published);
+
+            _stored.SaveValue(Keys.AgentID, "unreadable");
+            new ConfigWorker(blackBoard: new BlackBoard());
+            Assert.Equal("unreadable", _stored.GetValue(Keys.AgentID));
         }
 
         [Fact]
@@ -109,7 +113,6 @@ namespace Agent.Core.Tests
         {
             var worker = new ConfigWorker(blackBoard: new BlackBoard());
             var previous = WebRequest.DefaultWebProxy;
-            // TryProxy takes the port as a short, so the proxy listens below the ephemeral range.
             var port = 20000;
             var listener = new TcpListener(IPAddress.Loopback, port);
             while (!TryStart(listener))

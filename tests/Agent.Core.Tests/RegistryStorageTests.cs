@@ -27,6 +27,8 @@ namespace Agent.Core.Tests
             Assert.Equal("3128", read.ProxyPort);
             Assert.Equal("user", read.ProxyUsername);
             Assert.Equal("secret", read.ProxyPwd);
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\Csis\MultiThreadedDownloaderSettings\ProxySettings"))
+                Assert.DoesNotContain("secret", (string) key.GetValue("PROXY_PWD"));
             Assert.Equal("DOMAIN", read.ProxyDomain);
             Assert.Equal("HTTP", read.ProxyType);
             Assert.Equal(created, read.CreateDate);
