@@ -157,6 +157,9 @@ namespace Agent.Core.Logging
         }
 
         public void ReloadLogForwarder() {
+            if (_logForwarder != null) {
+                _logForwarder.Dispose();
+            }
             _logForwarder = CreateLogForwarder();
         }
 

@@ -14,6 +14,8 @@ namespace Agent.Core.Logging
     {
         private const string LOG_KEY_BOT = @"SOFTWARE\BELRABEX\Heimdal\Logs";
         private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        // The subkey names of the entries that GetLogsToForward returned last.
+        private List<string> namesToForward = new List<string>();
         public RegistryLogStorage()
         {
             // Older entries are copied into the registry before the file is deleted. If the copy
@@ -35,12 +37,13 @@ namespace Agent.Core.Logging
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LOG_KEY_BOT))
             {
-                // Every stored entry is marked, including ones already forwarded.
-                key.GetSubKeyNames().Select(key.CreateSubKey).ToList().ForEach(subKey =>
+                // Only the entries GetLogsToForward returned are marked; later ones stay unforwarded.
+                key.GetSubKeyNames().Intersect(namesToForward).Select(key.CreateSubKey).ToList().ForEach(subKey =>
                 {
                     // A bool is written as the string "True" or "False", which GetAllLogs reads
                     // back with bool.Parse.
-                    subKey.SetValue("Forwarded", true);
+                    using (subKey)
+                        subKey.SetValue("Forwarded", true);
                 });
             }
         }
@@ -114,6 +117,7 @@ namespace Agent.Core.Logging
             {
                 return key.GetSubKeyNames().Select(key.CreateSubKey).Select(e =>
                 {
+                    using (e)
                     return new Log
                         {
                             ActionParams = e.GetValue("ActionParams").ToString(),
@@ -129,7 +133,9 @@ namespace Agent.Core.Logging
 
         public override List<Log> GetLogsToForward()
         {
-            return GetAllLogs().Where(c => c.Forwarded == false).ToList();
+            var logs = GetAllLogs().Where(c => c.Forwarded == false).ToList();
+            namesToForward = logs.Select(c => c.Timestamp.Ticks.ToString()).ToList();
+            return logs;
         }
 
         public override void ClearLogs(DateTime upto, string[] categories)

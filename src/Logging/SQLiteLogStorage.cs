@@ -9,6 +9,8 @@ namespace Agent.Core.Logging {
         private static readonly ILog logger = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
         private static readonly string[] sortableColumns = { "LOG_ID", "TIMESTAMP", "CATEGORY", "EVENTTYPE", "ACTIONRESOURCEKEY", "ACTIONPARAMS", "FORWARDED" };
         private readonly string connectionString;
+        // The highest LOG_ID that GetLogsToForward has returned; SetLogsAsForwarded marks no later row.
+        private long lastLogIdToForward;
 
         public SQLiteLogStorage(string conn) {
             connectionString = conn;
@@ -43,19 +45,11 @@ namespace Agent.Core.Logging {
         }
 
         /// <summary>
-        /// Drops only tbl_Log and does not recreate it. Recreation is left to the error path in
-        /// SaveLog.
+        /// Replaces the file, which is not a database and so runs no statement, with an empty
+        /// database without tables. Recreation is left to the error path in SaveLog.
         /// </summary>
         private void resetTable() {
-            using (var conn = new SQLiteConnection(connectionString)) {
-                using (var command = conn.CreateCommand()) {
-                    conn.Open();
-                    command.CommandText = "DROP TABLE main.tbl_Log";
-                    command.Connection = conn;
-                    command.ExecuteNonQuery();
-                    conn.Close();
-                }
-            }
+            SQLiteConnection.CreateFile(new SQLiteConnectionStringBuilder(connectionString).DataSource);
         }
 
         /// <summary>
@@ -83,9 +77,10 @@ namespace Agent.Core.Logging {
             using (var conn = new SQLiteConnection(connectionString)) {
                 using (var command = conn.CreateCommand()) {
                     conn.Open();
-                    // Marks every row that still has FORWARDED = 0. This includes rows saved after
-                    // GetLogsToForward built its list, so those rows are never returned by it.
-                    command.CommandText = "UPDATE tbl_Log SET FORWARDED = 1 WHERE FORWARDED = 0";
+                    // Marks only the rows GetLogsToForward returned; rows saved after it built its
+                    // list have a higher LOG_ID and are returned by its next call.
+                    command.CommandText = "UPDATE tbl_Log SET FORWARDED = 1 WHERE FORWARDED = 0 AND LOG_ID <= @LastLogId";
+                    command.Parameters.AddWithValue("@LastLogId", lastLogIdToForward);
                     command.Connection = conn;
                     command.ExecuteNonQuery();
                     conn.Close();
@@ -114,11 +109,12 @@ namespace Agent.Core.Logging {
                         command.ExecuteNonQuery();
                     } catch (SQLiteException e) {
                         logger.Debug(e.ToString());
-                        // A file that is not an SQLite database has tbl_Log dropped, then SaveLog
-                        // runs again. That retry fails with "no such table: tbl_Log", which the
+                        // A file that is not an SQLite database is replaced by an empty one, then
+                        // SaveLog runs again. That retry fails with "no such table: tbl_Log", which the
                         // next branch handles by creating the tables and retrying once more.
                         if(e.Message.ToLower().Contains("not a database")){
                             logger.Debug("Log database not found, recreating with tables");
+                            conn.Close();
                             this.resetTable();
                             this.SaveLog(aLog);
                         }else if(e.Message.ToLower().IndexOf("tbl_log") >= 0){
@@ -230,13 +226,14 @@ namespace Agent.Core.Logging {
                  using (var command = conn.CreateCommand()) {
                      conn.Open();
                      command.CommandText = String.Format(@"
-                        SELECT TIMESTAMP, CATEGORY, EVENTTYPE, ACTIONRESOURCEKEY, ACTIONPARAMS 
+                        SELECT LOG_ID, TIMESTAMP, CATEGORY, EVENTTYPE, ACTIONRESOURCEKEY, ACTIONPARAMS 
                         FROM tbl_Log 
                         WHERE FORWARDED = 0
                       ");
                      
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {
+                             lastLogIdToForward = Math.Max(lastLogIdToForward, (long) reader["LOG_ID"]);
                              list.Add(new Log(DateTime.Parse(reader["TIMESTAMP"].ToString()), 
                                  reader["ACTIONRESOURCEKEY"].ToString(), 
                                  reader["CATEGORY"].ToString(), 

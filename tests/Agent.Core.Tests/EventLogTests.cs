@@ -137,6 +137,47 @@ namespace Agent.Core.Tests
         [Theory]
         [InlineData(LogStorage.StorageType.SQLite)]
         [InlineData(LogStorage.StorageType.Registry)]
+        public void OnlyTheLogsHandedOutForForwardingAreMarkedForwarded(LogStorage.StorageType type)
+        {
+            var storage = NewStore(type);
+            storage.SaveLog(new Log(Today.AddMinutes(-2), "first", "USER", "SCANNER", ""));
+            Assert.Single(storage.GetLogsToForward());
+
+            storage.SaveLog(new Log(Today.AddMinutes(-1), "second", "USER", "SCANNER", ""));
+            storage.SetLogsAsForwarded();
+            Assert.Equal(new[] {"second"}, storage.GetLogsToForward().Select(l => l.ActionResourceKey));
+        }
+
+        [Fact]
+        public void SqliteFileThatIsNoDatabaseIsReplacedOnSave()
+        {
+            var connection = NewSqliteConnection();
+            File.WriteAllText(connection.Substring("Data Source=".Length), new string('x', 4096));
+            var worker = NewWorker(new SQLiteLogStorage(connection));
+
+            worker.WriteToLog("Scan started", "1 file", LogCategory.USER, LogEventType.SCANNER);
+
+            Assert.Equal(new[] {"Scan started|1 file"}, Texts(worker.GetLogs(LogCategory.USER, LogEventType.SCANNER, DateTime.MinValue, DateTime.Now, null, null, 10)));
+        }
+
+        [Fact]
+        public void ReloadingTheForwarderStopsThePreviousOne()
+        {
+            var worker = NewWorker(NewStore(LogStorage.StorageType.SQLite));
+            var forwarder = typeof(LogWorker).GetField("_logForwarder", BindingFlags.Instance | BindingFlags.NonPublic);
+            worker.ReloadLogForwarder();
+            var first = (LogForwarder) forwarder.GetValue(worker);
+
+            worker.ReloadLogForwarder();
+
+            Assert.NotSame(first, forwarder.GetValue(worker));
+            Assert.True((bool) typeof(LogForwarder).GetField("disposed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(first));
+            ((LogForwarder) forwarder.GetValue(worker)).Dispose();
+        }
+
+        [Theory]
+        [InlineData(LogStorage.StorageType.SQLite)]
+        [InlineData(LogStorage.StorageType.Registry)]
         public void StoredResourceKeyAndParamsAreEncrypted(LogStorage.StorageType type)
         {
             var connection = NewSqliteConnection();
