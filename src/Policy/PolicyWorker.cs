@@ -21,6 +21,7 @@ namespace Agent.Core.Policy
         private System.Threading.Timer _groupMembershipTimer;
 
         private Belrabex.Utilities.Policy.IPolicySetting<System.TimeSpan> _refreshIntervalSetting;
+        private PolicyWorker.RefreshIntervalSubscription _refreshIntervalSubscription;
 
         /// <summary>
         ///     Construct new instance of the policy worker.
@@ -54,6 +55,8 @@ namespace Agent.Core.Policy
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandlePolicyUpdated(Belrabex.Utilities.Policy.Policy c)
         {
+            // Kept, so that a change of the user's groups reapplies this policy.
+            _policy = c;
             c.Apply(_blackBoard, _userGroups);
         }
 
@@ -86,7 +89,7 @@ namespace Agent.Core.Policy
         {
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
+                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(_refreshIntervalSubscription.OnIntervalChanged));
                 _refreshIntervalSetting = null;
             }
 
@@ -139,7 +142,7 @@ namespace Agent.Core.Policy
             // Drops any earlier setting before fetching it again, so Start can run more than once.
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(OnRefreshRateChanged));
+                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(_refreshIntervalSubscription.OnIntervalChanged));
                 _refreshIntervalSetting = null;
             }
 
@@ -147,6 +150,7 @@ namespace Agent.Core.Policy
             // A fresh subscription starts with no known interval, so its first notification always
             // creates a timer.
             c.currentInterval = default(System.Nullable<System.TimeSpan>);
+            _refreshIntervalSubscription = c;
             _refreshIntervalSetting.Subscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(c.OnIntervalChanged));
         }
 

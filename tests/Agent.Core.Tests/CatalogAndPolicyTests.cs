@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Agent.Core.Policy;
 using Agent.Core.Softwares;
@@ -127,7 +128,28 @@ namespace Agent.Core.Tests
             Serve("policy.xml.enc", "policy", @"<policy><setting key=""ScanningFeature"" value=""true"" /></policy>");
             UpdateWorker.Instance.CheckForUpdate(false);
             Assert.Equal(new[] {true, false, true}, scanning);
+
+            // A change of the groups reapplies the updated policy, not the one read at the start.
+            typeof(PolicyWorker).GetField("_userGroups", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(worker, new List<string>());
+            typeof(PolicyWorker).GetMethod("OnGroupMembershipTimerElapsed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(worker, new object[] {null});
+            Assert.Equal(new[] {true, false, true}, scanning);
             worker.Stop();
+        }
+
+        [Fact]
+        public void AStoppedPolicyWorkerNoLongerFollowsTheRefreshInterval()
+        {
+            var board = new BlackBoard();
+            var worker = new PolicyWorker(UpdateWorker.Instance, board);
+            var timer = typeof(PolicyWorker).GetField("_groupMembershipTimer", BindingFlags.Instance | BindingFlags.NonPublic);
+            worker.Start();
+            worker.Start();
+            worker.Stop();
+            var stopped = timer.GetValue(worker);
+
+            board.SetValue(PolicyKeys.RefreshGroupMembershipInterval.PolicyAspect(PolicyAspect.Policy), TimeSpan.FromMinutes(5));
+
+            Assert.Same(stopped, timer.GetValue(worker));
         }
     }
 }
