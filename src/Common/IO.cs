@@ -28,10 +28,10 @@ namespace Agent.Core.Common
         {
             var dirExistOnDisk = false;
 
-            // Replace rewrites every "Root\" in the string, not only the leading one.
+            // Only the leading "Root\" is rewritten.
             if (dirPath.StartsWith("Root\\"))
             {
-                dirPath = dirPath.Replace("Root\\", "Pathname\\");
+                dirPath = "Pathname\\" + dirPath.Substring("Root\\".Length);
             }
 
             var parsedDir = ExtractDirVariable(dirPath);
@@ -40,11 +40,10 @@ namespace Agent.Core.Common
                 // The backslash before the variable is replaced too. The folder from GetPath must
                 // therefore supply everything up to the next separator.
                 dirPath = dirPath.Replace(@"\%" + parsedDir + @"%", Agent.Core.Configuration.Constants.Directories.GetPath(parsedDir));
-                dirExistOnDisk = Directory.Exists(dirPath);
             }
+            dirExistOnDisk = Directory.Exists(dirPath);
 
-            // A path without a variable is never checked and always reports false. A null dirPath
-            // throws at StartsWith.
+            // A path without a variable is checked as given. A null dirPath throws at StartsWith.
             return dirExistOnDisk;
         }
 
@@ -190,7 +189,7 @@ namespace Agent.Core.Common
 
             if (fileName.StartsWith("Root\\"))
             {
-                fileName = fileName.Replace("Root\\", "Pathname\\");
+                fileName = "Pathname\\" + fileName.Substring("Root\\".Length);
             }
 
             // Parse the file name for variables to replace for proper processing:
@@ -234,7 +233,8 @@ namespace Agent.Core.Common
                 }
             }
 
-            if (!string.IsNullOrEmpty(pathX86) && !existOnDisk)
+            // Both candidates are kept when both exist, so BinaryExists can compare each.
+            if (!string.IsNullOrEmpty(pathX86))
             {
                 // Look for X86 complete file path
                 existOnDisk = File.Exists(pathX86);

@@ -42,7 +42,8 @@ namespace Agent.Core.Tests
             Assert.True(IO.FileExists(@"\%SAMPLEDIR%\sample.bin"));
             Assert.False(IO.FileExists(@"\%SAMPLEDIR%\missing.bin"));
             Assert.True(IO.DirectoryExists(@"\%SAMPLEDIR%"));
-            Assert.False(IO.DirectoryExists(_folder));
+            Assert.True(IO.DirectoryExists(_folder));
+            Assert.False(IO.DirectoryExists(Path.Combine(_folder, "missing")));
             Assert.Equal(_folder + @"\sample.bin", IO.GetParsedPath(@"\%SAMPLEDIR%\sample.bin"));
 
             Assert.True(IO.CheckInfection(@"\%SAMPLEDIR%\sample.bin", out var location));
@@ -60,6 +61,13 @@ namespace Agent.Core.Tests
             Assert.True(IO.BinaryExists(@"\%SAMPLEDIR%\sample.bin", "<empty>", null));
             Assert.False(IO.BinaryExists(@"\%SAMPLEDIR%\sample.bin", "0123456789abcdef0123456789abcdef", null));
             Assert.True(IO.BinaryExists(@"\sample.bin", md5, _folder));
+
+            // The same name in the base and the X86 folder: the one whose checksum matches counts.
+            var x86 = TestEnvironment.NewFolder("x86");
+            File.WriteAllText(Path.Combine(x86, "sample.bin"), "x86 build");
+            Constants.Directories.SetValues(new Dictionary<string, string> {{"BASE_PATH", _folder}, {"BASE_PATH_X86", x86}});
+            Assert.True(IO.BinaryExists(@"\sample.bin", SecurityUtility.CalculateChecksum(Path.Combine(x86, "sample.bin")), null));
+            Assert.True(IO.BinaryExists(@"\sample.bin", md5, null));
         }
     }
 }
