@@ -79,8 +79,8 @@ namespace Agent.Core.Monitoring
                     newState.DiskSpaceState = getCriticalDiskSpaceState();
                     newState.BankerXMLMD5 = XmlCatalogManager.Instance.BankerXMLMD5;
                     newState.PatcherXMLMD5 = XmlCatalogManager.Instance.PatcherXMLMD5;
-                    if (newState.OnSystemStateChanged != null)
-                        newState.OnSystemStateChanged(newState);
+                    if (OnSystemStateChanged != null)
+                        OnSystemStateChanged(newState);
                 }
                 catch (Exception e)
                 {

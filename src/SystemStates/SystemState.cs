@@ -274,9 +274,8 @@ namespace Agent.Core.SystemStates
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetInstalledSoftwareStatus(Guid id, BaseSoftware.SoftwareStatus status)
         {
-            // This locks the current list instance, while SynchInstalledSoftwares locks
-            // monitorObject and swaps in a new list.
-            lock (this.InstalledSoftwares)
+            // The same lock as SynchInstalledSoftwares, which swaps in a new list.
+            lock (monitorObject)
             {
                 foreach (BaseSoftware software in this.InstalledSoftwares)
                 {

@@ -130,7 +130,7 @@ namespace Agent.Core.Tests
         {
             var state = SystemStateService.Singleton.GetCurrentState();
             SystemState reported = null;
-            state.OnSystemStateChanged += changed => reported = changed;
+            SysMonWorker.Instance.OnSystemStateChanged += changed => reported = changed;
 
             SysMonWorker.Instance.GetSystemState();
 
