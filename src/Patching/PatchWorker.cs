@@ -309,7 +309,7 @@ namespace Agent.Core.Patching
 
 							if (patch.CanAutoPatch && !patchInstalled)
 							{
-								Logger.DebugFormat("PopulatePatchingQueue: Queuing for download - {0} - {1} for Software: {3} - {2}. Prereq: {4} - {5}",
+								Logger.DebugFormat("PopulatePatchingQueue: Queuing for download - {4} {0} - {1} for Software: {2}. Prereq: {3}",
 									patch.ID, patch.DownloadUrl, installedSoftware.Name, prevDownloadID, patch.Name);
 
 								var patchFileDownload = new FileDownload(patch.ID, patch.DownloadUrl, Belrabex.Utilities.CommonAlvelioData.AlvelioCommonDataDirectory, ("")/*Remote directory*/);
@@ -416,22 +416,26 @@ namespace Agent.Core.Patching
 
 			Logger.InfoFormat(("Download Complete: {0} - {1} from {2}"), fileDownload.FileDownload.ID, fileDownload.FileDownload.CompletePath, fileDownload.FileDownload.SourceURL);
 
-			if (sw != null && !this.patchingQueue.Contains(sw))
+			// The queue is shared with Patch, so it is read and changed under the same lock.
+			lock (PatchWorker.readOnlyLock)
 			{
-				sw.Context = fileDownload.Context;
-				sw.LocalInstallerPath = fileDownload.FileDownload.CompletePath;
+				if (sw != null && !this.patchingQueue.Contains(sw))
+				{
+					sw.Context = fileDownload.Context;
+					sw.LocalInstallerPath = fileDownload.FileDownload.CompletePath;
 
-				this.patchingQueue.Enqueue(sw);
+					this.patchingQueue.Enqueue(sw);
 
-				Logger.DebugFormat(("Queued for patching: Software {0} - {1}"), sw.Name, sw.ID);
-			}
-			else if (sw != null && this.patchingQueue.Contains(sw))
-			{
-				Logger.DebugFormat(("OnDownloadCompleted : Software : {0} is already in the patching queue. Not adding."), sw.Name);
-			}
-			else if (sw == null)
-			{
-				Logger.DebugFormat(("OnDownloadCompleted: Could not find any software matching this patch: {0} - {1}"), fileDownload.FileDownload.Name, fileDownload.FileDownload.ID);
+					Logger.DebugFormat(("Queued for patching: Software {0} - {1}"), sw.Name, sw.ID);
+				}
+				else if (sw != null && this.patchingQueue.Contains(sw))
+				{
+					Logger.DebugFormat(("OnDownloadCompleted : Software : {0} is already in the patching queue. Not adding."), sw.Name);
+				}
+				else if (sw == null)
+				{
+					Logger.DebugFormat(("OnDownloadCompleted: Could not find any software matching this patch: {0} - {1}"), fileDownload.FileDownload.Name, fileDownload.FileDownload.ID);
+				}
 			}
 
 			this.Patch();

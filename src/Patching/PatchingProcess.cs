@@ -236,7 +236,10 @@ namespace Agent.Core.Patching
 			string copy = vals[0].Trim();
 			string paste = vals[1].Trim();
 			try {
-				ExecuteDelete(paste);
+				// The destination is replaced only by a source that exists as a folder or a file.
+				if (Directory.Exists(copy) || File.Exists(copy)) {
+					ExecuteDelete(paste);
+				}
 
 				if (Directory.Exists(copy)) {
 					Computer computer = new Computer();
@@ -432,11 +435,11 @@ namespace Agent.Core.Patching
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void FlagVersion(string name, string version) {
-			RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.Registry.FlaggingStoragePath, true)
-			                  ?? Registry.LocalMachine.CreateSubKey(Constants.Registry.FlaggingStoragePath);
-
-			if (key != null) {
-				key.SetValue(name + "-" + version, Guid.NewGuid().ToString());
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.Registry.FlaggingStoragePath, true)
+			                  ?? Registry.LocalMachine.CreateSubKey(Constants.Registry.FlaggingStoragePath)) {
+				if (key != null) {
+					key.SetValue(name + "-" + version, Guid.NewGuid().ToString());
+				}
 			}
 		}
 
@@ -488,7 +491,7 @@ namespace Agent.Core.Patching
 					_logWorker.WriteToLog("MULTIPATCH_0033", Software.Name, LogCategory.USER, LogEventType.PATCHER);
 					ExitCode = package.ExitCode;
 
-					ExitCode = Software.InstallSuccessExitCode;
+					State = ExitCode.Equals(Software.InstallSuccessExitCode) ? PatcherState.OK : PatcherState.FAILED;
 				}
 			}
 		}
@@ -515,7 +518,7 @@ namespace Agent.Core.Patching
 
 					_logWorker.WriteToLog("MULTIPATCH_0029", Software.Name, LogCategory.USER, LogEventType.PATCHER);
 					ExitCode = package.ExitCode;
-					ExitCode = Software.InstallSuccessExitCode;
+					State = ExitCode.Equals(Software.InstallSuccessExitCode) ? PatcherState.OK : PatcherState.FAILED;
 				}
 
 				arguments = string.Format("/S /L{0}\\flash_uninstall_log.log", Constants.Directories.Temp);

@@ -166,8 +166,8 @@ namespace Agent.Core.Updating
         /// <param name="notifyUser">A bool specifying if the user needs to be notified of a special error.</param>
         public void CheckForUpdate(bool notifyUser)
         {
-            // Errors are only logged here; no retry is scheduled for a failed call through this
-            // overload.
+            // Errors are logged here, and reported to OnUpdateException when the user is to be
+            // notified; no retry is scheduled for a failed call through this overload.
             try
             {
                 CheckForUpdate(notifyUser, false);
@@ -175,6 +175,10 @@ namespace Agent.Core.Updating
             catch (Exception e)
             {
                 s_log.Error("Something went wrong when checking for updates", e);
+                if (notifyUser && this.OnUpdateException != null)
+                {
+                    this.OnUpdateException.Invoke(notifyUser);
+                }
             }
         }
 
@@ -358,14 +362,13 @@ namespace Agent.Core.Updating
         /// <param name="fileDownload">Reference to the failed FileDownload</param>
         private void downloadJob_OnDownloadFailed(FileDownloadJob fileDownload)
         {
-            // If the failed download left no file, the error listeners are not called.
             if (File.Exists(fileDownload.FileDownload.CompletePath))
             {
                 File.Delete(fileDownload.FileDownload.CompletePath);
-
-                if (this.OnUpdateDownloadError != null)
-                    this.OnUpdateDownloadError(true);
             }
+
+            if (this.OnUpdateDownloadError != null)
+                this.OnUpdateDownloadError(true);
         }
         #endregion
     }

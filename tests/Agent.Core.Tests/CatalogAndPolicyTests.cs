@@ -108,6 +108,29 @@ namespace Agent.Core.Tests
         }
 
         [Fact]
+        public void ACheckThatCannotReadACatalogIsReportedWhenTheUserIsToBeNotified()
+        {
+            var reported = new List<bool>();
+            OnUpdateException report = notifyUser => reported.Add(notifyUser);
+            UpdateWorker.Instance.OnUpdateException += report;
+            try
+            {
+                File.Delete(Path.Combine(_served, "bankers.xml.enc"));
+                File.Delete(Path.Combine(CommonAlvelioData.AlvelioCommonDataDirectory, "bankers.xml.enc"));
+                UpdateWorker.Instance.CheckForUpdate(false);
+                UpdateWorker.Instance.CheckForUpdate(true);
+                Assert.Equal(new[] {true}, reported);
+            }
+            finally
+            {
+                UpdateWorker.Instance.OnUpdateException -= report;
+                // A catalog the stored ETag does not name, so the next check downloads it again.
+                Serve("bankers.xml.enc", "catalog", Catalog() + "<!-- " + Guid.NewGuid() + " -->");
+                UpdateWorker.Instance.CheckForUpdate(false);
+            }
+        }
+
+        [Fact]
         public void PolicyReachesTheBlackboardForTheUsersGroups()
         {
             var group = SystemFunctions.GetGroups(SystemFunctions.GetExplorerUser(), Environment.MachineName).First();

@@ -85,8 +85,16 @@ namespace Agent.Core.Tests
         [Fact]
         public void VulnerableSoftwareIsPatchedInOrderAndFailuresAreKeptApart()
         {
+            // Installed by its install parameters alone, without install steps.
+            var unmanaged = Script("unmanaged.sh", 3).Replace(@"<installparameters exitcode=""0"" /><installparams><param cmd=""WAIT"" priority=""1"">/bin/sh LocalInstaller</param></installparams>",
+                @"<installparameters exitcode=""0"">/bin/sh LocalInstaller</installparameters><installparams />");
+            // A copy step whose source matches no file or folder, as in a wildcard.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "db")).FullName, "keep.bck"), "kept");
+            var copy = Script("copy.sh", 0).Replace("<installparams>", @"<installparams><param cmd=""COPY"" priority=""1"">%PATCHDIR%\db\*.bck&gt;%PATCHDIR%\db</param>");
             ServeCatalog(string.Format(App, Guid.NewGuid(), "Patch Me", Script("fix1.sh", 0) + Script("fix2.sh", 0)) +
                           string.Format(App, Guid.NewGuid(), "Fail Me", Script("fail.sh", 3)) +
+                          string.Format(App, Guid.NewGuid(), "Fail Unmanaged", unmanaged) +
+                          string.Format(App, Guid.NewGuid(), "Copy Me", copy) +
                           string.Format(App, Guid.NewGuid(), "Corrupt Me", Script("corrupt.sh", 0, "0123456789abcdef0123456789abcdef")) +
                          string.Format(App, Guid.NewGuid(), "Skip Me", Script("skip.sh", 0)));
             Assert.Equal(PatchWorker.WorkerState.SLEEPING, PatchWorker.Instance.State);
@@ -99,12 +107,15 @@ namespace Agent.Core.Tests
 
             // Paused, the queued downloads can be listed and counted by software.
             var patchMe = SystemStateService.Singleton.GetCurrentState().InstalledSoftwares.Single(s => s.Name == "Patch Me");
-            Assert.Equal(new[] {"corrupt.sh", "fail.sh", "fix1.sh", "fix2.sh"}, DownloadManagerService.GetAllJobs().Select(j => j.FileDownload.Name).OrderBy(n => n));
+            Assert.Equal(new[] {"copy.sh", "corrupt.sh", "fail.sh", "fix1.sh", "fix2.sh", "unmanaged.sh"}, DownloadManagerService.GetAllJobs().Select(j => j.FileDownload.Name).OrderBy(n => n));
             Assert.Equal(2, DownloadManagerService.GetDownloadCountByContext(patchMe.ID));
             DownloadManager.Resume();
 
             Assert.True(TestEnvironment.WaitFor(() => Traces().Contains("fix2.sh") && Status("Patch Me") == BaseSoftware.SoftwareStatus.PATCHED
-                                                      && Status("Fail Me") == BaseSoftware.SoftwareStatus.FAILED, 60), string.Join(",", Traces()));
+                                                      && Status("Fail Me") == BaseSoftware.SoftwareStatus.FAILED && Traces().Contains("unmanaged.sh")
+                                                      && Status("Copy Me") == BaseSoftware.SoftwareStatus.PATCHED, 60), string.Join(",", Traces()));
+            Assert.True(TestEnvironment.WaitFor(() => Status("Fail Unmanaged") == BaseSoftware.SoftwareStatus.FAILED, 10));
+            Assert.True(File.Exists(Path.Combine(_folder, "db", "keep.bck")));
             var traces = Traces();
             Assert.True(traces.IndexOf("fix1.sh") < traces.IndexOf("fix2.sh"));
             Assert.Contains("fail.sh", traces);
