@@ -197,12 +197,12 @@ namespace Agent.Core.SecDNS
         {
             if (dnsLookup != null)
             {
-                Log.DebugFormat("verifyLoopupResult no.{5} --> A = {0} CNAME = {2} Dns msg {1} connectId {3} replyCode {4}", string.Join(",", dnsLookup.AnswerRecords.OfType<ARecord>().Select(c => c.Address)), CommonAlvelioData.SecDNS.TestDnsHostname, retry, dnsLookup.ReturnCode, string.Join(",", dnsLookup.AnswerRecords.OfType<CNameRecord>().Select(c => c.CanonicalName)), string.Join(" ", dnsLookup.AnswerRecords.OfType<TxtRecord>().Select(c => c.TextData)));
+                Log.DebugFormat("verifyLoopupResult no.{2} --> A = {0} CNAME = {4} Dns msg {1} connectId {5} replyCode {3}", string.Join(",", dnsLookup.AnswerRecords.OfType<ARecord>().Select(c => c.Address)), CommonAlvelioData.SecDNS.TestDnsHostname, retry, dnsLookup.ReturnCode, string.Join(",", dnsLookup.AnswerRecords.OfType<CNameRecord>().Select(c => c.CanonicalName)), string.Join(" ", dnsLookup.AnswerRecords.OfType<TxtRecord>().Select(c => c.TextData)));
 
             }
             else
             {
-                Log.DebugFormat("verifyLoopupResult no.{0} --> wrong Dns answer nothing found");
+                Log.DebugFormat("verifyLoopupResult no.{0} --> wrong Dns answer nothing found", retry);
             }
         }
 

@@ -192,9 +192,11 @@ namespace Agent.Core.SecDNS
         /// </summary>
         private void RegisterForRunning(StringKey key, string statekey)
         {
-            _blackBoard.Subscribe<bool>(key,
+            BlackboardSubscriptionChanged<bool> runningChanged =
                 (changeType, old, newValue) =>
-                    _stateManager.UpdateValue(statekey, newValue));
+                    _stateManager.UpdateValue(statekey, newValue);
+            _blackBoard.Subscribe(key, runningChanged);
+            handlersList.Add(() => _blackBoard.Unsubscribe(runningChanged));
         }
 
         /// <summary> Starts the monitoring when the feature becomes available, stops and cleans up otherwise </summary>
@@ -911,7 +913,10 @@ namespace Agent.Core.SecDNS
                 if (setFlag)
                 {
                     Logger.DebugFormat("Work is already being done... ");
-                    checkDnsTimer.Change(TimeSpan.FromSeconds(2), CommonAlvelioData.SecDNS.ConfigCheckInterval);
+                    // Monitoring that is being stopped has no timer left to move.
+                    var timer = checkDnsTimer;
+                    if (timer != null)
+                        timer.Change(TimeSpan.FromSeconds(2), CommonAlvelioData.SecDNS.ConfigCheckInterval);
                 }
             }
 
@@ -1204,8 +1209,9 @@ namespace Agent.Core.SecDNS
                 nameServers = NetworkInterfaceHelper.DnsServerList(oInterface.networkInterface);
             }
 
+            // A DHCP backup whose DHCP servers are unknown has no name servers to add.
             foreach (var dnsServer in
-                nameServers.Where(
+                (nameServers ?? Enumerable.Empty<IPAddress>()).Where(
                     s => !oInterface.dnsServers.Contains(
                         s)))
             {
@@ -1462,7 +1468,7 @@ namespace Agent.Core.SecDNS
                     {
                         Logger.InfoFormat("No static DNS to revert to {0}, {1}, {2}, dhcp {3}",
                                           networkInterface.Name, networkInterface.Id,
-                                          string.Join(";", backup.NameServers),
+                                          string.Join(";", backup.NameServers ?? new List<IPAddress>()),
                                           backup.UseDhcp);
                     }
 
