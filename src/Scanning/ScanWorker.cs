@@ -58,6 +58,8 @@ namespace Agent.Core.Scanning
         private PolicyWrapper _policyWrapper;
 
         private bool _scanningEnabled;
+        // Set by CancelScan; the running scan stops at its next entry.
+        private volatile bool _cancelRequested;
 
         private TimeSpan _scanInterval;
 
@@ -143,6 +145,7 @@ namespace Agent.Core.Scanning
             }
 
             State = WorkerState.WORKING;
+            _cancelRequested = false;
 
             try
             {
@@ -196,7 +199,8 @@ namespace Agent.Core.Scanning
                     // never used.
                     division = 100.0 / Convert.ToDouble(applicationLists.Count);
 
-                    for (int index = 0; index < applicationLists.Count; index++)
+                    // A cancelled scan stops at the next entry and leaves the system state as it was.
+                    for (int index = 0; index < applicationLists.Count && !_cancelRequested; index++)
                     {
                         // One failing entry, such as one with a null type or name, is logged and
                         // skipped so the rest of the scan continues.
@@ -221,6 +225,11 @@ namespace Agent.Core.Scanning
                         {
                             FireOnProgressChanged(progressPercent);
                         }
+                    }
+
+                    if (_cancelRequested)
+                    {
+                        return;
                     }
 
                     // The synch and count updates run only after every entry is scanned, so the
@@ -386,9 +395,11 @@ namespace Agent.Core.Scanning
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CancelScan()
         {
+            // The running scan ends itself, so State stays WORKING until it has and no second scan
+            // can start meanwhile.
             if (State.Equals(WorkerState.WORKING))
             {
-                State = WorkerState.SLEEPING;
+                _cancelRequested = true;
             }
 
             if (OnCancelled != null)
@@ -535,9 +546,10 @@ namespace Agent.Core.Scanning
             _scanInterval = eventArgs.PolicySetting.GetValue();
 
             // Convert.ToInt32 throws OverflowException for intervals longer than Int32.MaxValue
-            // milliseconds, about 24.8 days. The timer is restarted here even while scanning is
-            // disabled, in which case StartScan fires OnCancelled on each tick.
-            _scanTimer.Change(Convert.ToInt32(eventArgs.PolicySetting.GetValue().TotalMilliseconds),
+            // milliseconds, about 24.8 days. While scanning is disabled the timer stays stopped;
+            // enabling it starts the timer with this interval.
+            if (_scanningEnabled)
+                _scanTimer.Change(Convert.ToInt32(eventArgs.PolicySetting.GetValue().TotalMilliseconds),
                               Convert.ToInt32(eventArgs.PolicySetting.GetValue().TotalMilliseconds));
         }
 

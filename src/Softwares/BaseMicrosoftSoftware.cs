@@ -233,17 +233,18 @@ namespace Agent.Core.Softwares
                         if (packageKeyName.StartsWith(subKeyName2))
                         {
                            // With add false, a package key is taken only if it has one of the four
-                           // NetFramework subkeys.
+                           // NetFramework subkeys; each package key is tested on its own.
+                           bool take = add;
                            if (!add)
                            {
                               bool condition1 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework20") != null;
                               bool condition2 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30") != null;
                               bool condition3 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework35") != null;
                               bool condition4 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30SP1") != null;
-                              add = condition1 || condition2 || condition3 || condition4;
+                              take = condition1 || condition2 || condition3 || condition4;
                            }
 
-                           if (add)
+                           if (take)
                            {
                               string[] kbSubKeys = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).GetSubKeyNames();
 
@@ -256,7 +257,8 @@ namespace Agent.Core.Softwares
                                     // list holds the Group, not a string.
                                     Regex r = new Regex(@"KB\d{6,7}", RegexOptions.CultureInvariant);
                                     Match m = r.Match(kbSubKey);
-                                    kbList.Add(m.Groups[0]);
+                                    if (m.Success)
+                                       kbList.Add(m.Groups[0]);
                                  }
                               }
                            }

@@ -516,7 +516,8 @@ namespace Agent.Core.Softwares
                         {
                             //if the user always includes the suffix, we don't need the Substring, but in the case he doesn't
                             //we need the extra Substr step
-                            installpath = RegValue.Substring(0,RegValue.IndexOf(sPathSuffix, StringComparison.OrdinalIgnoreCase));
+                            int suffixIndex = RegValue.IndexOf(sPathSuffix, StringComparison.OrdinalIgnoreCase);
+                            installpath = suffixIndex >= 0 ? RegValue.Substring(0, suffixIndex) : RegValue;
                         }
                     }
                 }

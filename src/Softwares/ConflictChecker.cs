@@ -138,7 +138,7 @@ namespace Agent.Core.Softwares
                     string[] dirs = Directory.GetDirectories(name);
                     foreach (string dir in dirs)
                     {
-                        if ((appDirName.LastIndexOf(@"\") >= 0) && (dir.IndexOf(appDirName.Substring(0, appDirName.LastIndexOf(@"\"))) != -1))
+                        if (dir.IndexOf(appDirName) != -1)
                         {
                             // Verify that the files exist in the directory
                             string[] files = Directory.GetFiles(dir);

@@ -226,7 +226,7 @@ namespace Agent.Core.Softwares
                   DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DumpMatcherInformation,
                      () => logger.DebugFormat("{0}: identification has {1} checks, combined with a '{2}' condition",
                      appStr,
-                     mainCustomizationPatchCheck.check.Length,
+                     mainCustomizationPatchCheck.check == null ? 0 : mainCustomizationPatchCheck.check.Length,
                      mainCustomizationPatchCheck.condition));
 
                   if (mainCustomizationPatchCheck.check != null)

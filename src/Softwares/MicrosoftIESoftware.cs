@@ -38,8 +38,9 @@ namespace Agent.Core.Softwares
             bool result = false;
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer");
-                string currentVersion = regKey.GetValue("Version").ToString();
+                string currentVersion;
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                    currentVersion = regKey.GetValue("Version").ToString();
                 bool isExist = false;
                 bool isVersionSame = false;
                 string version = c.version;

@@ -46,8 +46,9 @@ namespace Agent.Core.Softwares
             bool result = false;
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer");
-                string regVersion = regKey.GetValue("Build").ToString();
+                string regVersion;
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer"))
+                    regVersion = regKey.GetValue("Build").ToString();
                 // Only one digit is kept, so "6001.18702" gives "6" and a value starting "10"
                 // gives "1". With no leading digit the result is an empty string.
                 regVersion = Regex.Match(regVersion, @"^\d", RegexOptions.CultureInvariant).Groups[0].ToString(); //Using regular expression to get the MSDAC version

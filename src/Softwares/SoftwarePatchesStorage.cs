@@ -176,7 +176,8 @@ namespace Agent.Core.Softwares
         {
             lock (StoredSoftwarePatches)
             {
-                StoredSoftwarePatches = new Dictionary<BaseSoftware, List<BaseSoftware>>();
+                // Emptied in place, so every caller keeps locking the same dictionary.
+                StoredSoftwarePatches.Clear();
             }
         }
     }

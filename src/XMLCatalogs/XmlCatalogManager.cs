@@ -303,7 +303,8 @@ namespace Agent.Core.XMLCatalogs
                 {
                     lock (Writelock)
                     {
-                        _instance = new XmlCatalogManager();
+                        if (_instance == null)
+                            _instance = new XmlCatalogManager();
                     }
                 }
                 return _instance;
@@ -445,26 +446,18 @@ namespace Agent.Core.XMLCatalogs
             lock (XmlCatalogDictionaryLockObject[configXmlCatalog.CatalogType])
             {
                 // The stored ETag and checksum are copied into locals and written back only when
-                // the download returns Different. A 304 or a failed request leaves the saved
-                // values untouched.
+                // the download returns Different and the file verifies. A 304 or a failed request
+                // leaves the saved values untouched.
                 tempEtag = configXmlCatalog.ETag;
                 tempCheckSum = configXmlCatalog.CheckSum;
 
-                // The ETag and checksum are saved before the file is verified, so a Different
-                // download that then fails its signature check still has its tags stored.
+                // The ETag and checksum are saved only after the file is verified, so a download
+                // that fails its signature check is fetched in full again next time.
                 try
                 {
                     // download the encrypted catalog.
                     catalogState = DownloadEncryptedCatalogFromSource(catalogUrl, ref tempEtag, catalogFileName,
                                                                       ref tempCheckSum);
-
-                    // if we downloaded a different file as compared to local file,
-                    // we will update the stored catalog settings.
-                    if (catalogState.Equals(State.Different))
-                    {
-                        // update etag and md5 checksum.
-                        configXmlCatalog.SetConfigXmlCatalog(tempEtag, tempCheckSum);
-                    }
 
                     // check to see if the file exists.
                     destinationFileFullName = Path.Combine(CommonAlvelioData.AlvelioCommonDataDirectory, catalogFileName);
@@ -482,6 +475,14 @@ namespace Agent.Core.XMLCatalogs
                     // decrypted. The state passed by ref can be changed here to InvalidSignature
                     // or UnexpectedError.
                     retCatalog = GetDecryptedCatalog(catalogFileName, ref catalogState, configXmlCatalog);
+
+                    // if we downloaded a different file as compared to local file, and it verified,
+                    // we will update the stored catalog settings.
+                    if (catalogState.Equals(State.Different))
+                    {
+                        // update etag and md5 checksum.
+                        configXmlCatalog.SetConfigXmlCatalog(tempEtag, tempCheckSum);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -729,6 +730,7 @@ namespace Agent.Core.XMLCatalogs
                                     using (var streamWriter = new StreamWriter(stream1, Encoding.Default))
                                     {
                                         streamWriter.Write(xmlCatalog);
+                                        streamWriter.Flush();
                                         length = stream1.Length;
                                     }
 

@@ -105,6 +105,8 @@ namespace Agent.Core.Tests
             File.WriteAllText(Path.Combine(_served, "patches.xml.enc"), "A" + tampered.Substring(1));
             UpdateWorker.Instance.CheckForUpdate(false);
             Assert.Equal(XmlCatalogManager.State.InvalidSignature, XmlCatalogManager.Instance.PatchCatalogState);
+            // The tags of a file that failed its check are not kept, so each try fetches it in full.
+            Assert.Equal("200", LastStatus("patches.xml.enc"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Agent.Core.Common;
 using Agent.Core.Configuration;
+using Agent.Core.Softwares;
 using Belrabex.Utilities;
 using Xunit;
 
@@ -50,6 +51,18 @@ namespace Agent.Core.Tests
             Assert.Equal(_folder + @"\sample.bin", location);
             Assert.False(IO.CheckInfection(@"\%SAMPLEDIR%\missing.bin", out location));
             Assert.Equal(string.Empty, location);
+        }
+
+        [Fact]
+        public void AConflictingFolderIsOneWhoseFilesAreInUse()
+        {
+            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "App")).FullName, "app.dat");
+            File.WriteAllText(file, "in use");
+            var checker = new ConflictChecker {dirName = @"\%SAMPLEDIR%\App"};
+
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.True(checker.IsRunning(out _));
+            Assert.False(checker.IsRunning(out _));
         }
 
         [Fact]

@@ -126,6 +126,51 @@ namespace Agent.Core.Tests
         }
 
         [Fact]
+        public void ACancelledScanStopsAndLeavesTheStateAsItWas()
+        {
+            ServeCatalogs();
+            var state = SystemStateService.Singleton.GetCurrentState();
+            var lastScan = state.LastScanDate;
+            var scanner = new ScanWorker(new BlackBoard());
+            var events = new List<string>();
+            scanner.OnProgressChanged += percent =>
+            {
+                events.Add(percent.ToString());
+                scanner.CancelScan();
+            };
+            scanner.OnCancelled += () => events.Add("cancelled");
+            scanner.OnCompleted += () => events.Add("completed");
+
+            scanner.StartScan();
+
+            Assert.Equal(new[] {"0", "cancelled"}, events);
+            Assert.Equal(lastScan, state.LastScanDate);
+            Assert.Equal(ScanWorker.WorkerState.SLEEPING, scanner.State);
+        }
+
+        [Fact]
+        public void WithTheMatcherDumpAnEmptyCombinationIsUnmatched()
+        {
+            Serve("patches.xml.enc", "catalog", "<application>" + Entry("PATCHED", "Dumped App", Group("OR", Group("AND"), Directory)) + "</application>");
+            Serve("bankers.xml.enc", "catalog", "<application />");
+            Serve("policy.xml.enc", "policy", "<policy />");
+            UpdateWorker.Instance.CheckForUpdate(false);
+            const string flags = @"Software\Belrabex\Agent\DebugFlags";
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(flags))
+                key.SetValue(CommonAlvelioData.Registry.DumpMatcherInformation, "true");
+            try
+            {
+                new ScanWorker(new BlackBoard()).StartScan();
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(flags, false);
+            }
+
+            Assert.Contains("Dumped App", SystemStateService.Singleton.GetCurrentState().InstalledSoftwares.Select(s => s.Name));
+        }
+
+        [Fact]
         public void SystemMonitorReportsThisMachine()
         {
             var state = SystemStateService.Singleton.GetCurrentState();
