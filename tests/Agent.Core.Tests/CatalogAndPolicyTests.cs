@@ -168,7 +168,6 @@ namespace Agent.Core.Tests
             var worker = new PolicyWorker(UpdateWorker.Instance, board);
             var timer = typeof(PolicyWorker).GetField("_groupMembershipTimer", BindingFlags.Instance | BindingFlags.NonPublic);
             worker.Start();
-            worker.Start();
             worker.Stop();
             var stopped = timer.GetValue(worker);
 
