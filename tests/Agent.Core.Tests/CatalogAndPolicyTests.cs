@@ -102,7 +102,7 @@ namespace Agent.Core.Tests
             Assert.Equal(new[] {"2.0"}, TabledPatches());
 
             var tampered = Encoding.ASCII.GetString(Packer.Pack("catalog", Encoding.UTF8.GetBytes(Catalog())));
-            File.WriteAllText(Path.Combine(_served, "patches.xml.enc"), "A" + tampered.Substring(1));
+            File.WriteAllText(Path.Combine(_served, "patches.xml.enc"), (tampered[0] == 'A' ? "B" : "A") + tampered.Substring(1));
             UpdateWorker.Instance.CheckForUpdate(false);
             Assert.Equal(XmlCatalogManager.State.InvalidSignature, XmlCatalogManager.Instance.PatchCatalogState);
             // The tags of a file that failed its check are not kept, so each try fetches it in full.
