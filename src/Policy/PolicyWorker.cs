@@ -1,27 +1,37 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using Agent.Core.Licensing;
+using Agent.Core.Updating;
+using Agent.Core.XMLCatalogs;
+using Belrabex.Utilities;
+using Belrabex.Utilities.BlackBoard;
+using Belrabex.Utilities.Policy;
 
 namespace Agent.Core.Policy
 {
+    using Policy = Belrabex.Utilities.Policy.Policy;
+
     /// <summary>
     /// Class used to listen to policy updates, and apply these to a policy in the BlackBoard
     /// </summary>
     public class PolicyWorker
     {
-        private static readonly log4net.ILog Log;
+        private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(PolicyWorker));
 
-        private readonly Agent.Core.Updating.UpdateWorker _updateWorker;
+        private readonly UpdateWorker _updateWorker;
         private List<string> _userGroups;
-        private readonly Belrabex.Utilities.BlackBoard.IBlackBoard _blackBoard;
-        private Belrabex.Utilities.Policy.PolicyWrapper _policyWrapper;
-        private readonly Agent.Core.XMLCatalogs.XmlCatalogManager _xmlCatalogManager;
+        private readonly IBlackBoard _blackBoard;
+        private PolicyWrapper _policyWrapper;
+        private readonly XmlCatalogManager _xmlCatalogManager;
 
-        private Belrabex.Utilities.Policy.Policy _policy;
-        private System.Threading.Timer _groupMembershipTimer;
+        private Policy _policy;
+        private Timer _groupMembershipTimer;
 
-        private Belrabex.Utilities.Policy.IPolicySetting<System.TimeSpan> _refreshIntervalSetting;
-        private PolicyWorker.RefreshIntervalSubscription _refreshIntervalSubscription;
+        private IPolicySetting<TimeSpan> _refreshIntervalSetting;
+        private RefreshIntervalSubscription _refreshIntervalSubscription;
 
         /// <summary>
         ///     Construct new instance of the policy worker.
@@ -33,38 +43,32 @@ namespace Agent.Core.Policy
         /// <param name="xmlCatalogManager">The manager the current policy is read from.</param>
         /// <param name="licenseWorker">Not used.</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public PolicyWorker(Agent.Core.Updating.UpdateWorker updateWorker = null, Belrabex.Utilities.BlackBoard.IBlackBoard blackBoard = null, Belrabex.Utilities.Policy.PolicyWrapper pw = null, Agent.Core.XMLCatalogs.XmlCatalogManager xmlCatalogManager = null, Agent.Core.Licensing.LicenseWorker licenseWorker = null)
+        public PolicyWorker(UpdateWorker updateWorker = null, IBlackBoard blackBoard = null, PolicyWrapper pw = null, XmlCatalogManager xmlCatalogManager = null, LicenseWorker licenseWorker = null)
         {
             // Starts empty so that the first Start looks up the groups.
             _userGroups = new List<string>();
-            _updateWorker = updateWorker ?? Agent.Core.Updating.UpdateWorker.Instance;
-            Belrabex.Utilities.BlackBoard.IBlackBoard f = blackBoard;
-            if (blackBoard == null)
-            {
-                f = Belrabex.Utilities.BlackBoard.BlackBoard.Instance;
-            }
-
-            _blackBoard = f;
-            _policyWrapper = pw ?? new Belrabex.Utilities.Policy.PolicyWrapper(_blackBoard);
-            _xmlCatalogManager = xmlCatalogManager ?? Agent.Core.XMLCatalogs.XmlCatalogManager.Instance;
+            _updateWorker = updateWorker ?? UpdateWorker.Instance;
+            _blackBoard = blackBoard ?? BlackBoard.Instance;
+            _policyWrapper = pw ?? new PolicyWrapper(_blackBoard);
+            _xmlCatalogManager = xmlCatalogManager ?? XmlCatalogManager.Instance;
         }
 
         /// <summary>
         ///     Applies an updated policy to the BlackBoard for the current user groups.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void HandlePolicyUpdated(Belrabex.Utilities.Policy.Policy c)
+        private void HandlePolicyUpdated(Policy policy)
         {
             // Kept, so that a change of the user's groups reapplies this policy.
-            _policy = c;
-            c.Apply(_blackBoard, _userGroups);
+            _policy = policy;
+            policy.Apply(_blackBoard, _userGroups);
         }
 
         /// <summary>
         ///     Listens to refresh interval changes and recreates the group membership timer with the new period.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnRefreshRateChanged(object c, Belrabex.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> value)
+        private void OnRefreshRateChanged(object sender, PolicyChangedEventArgs<TimeSpan> value)
         {
             if (_groupMembershipTimer != null)
             {
@@ -75,7 +79,7 @@ namespace Agent.Core.Policy
 
             // This constructor leaves the timer stopped (infinite due time and period), so nothing
             // fires until Change below.
-            _groupMembershipTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnGroupMembershipTimerElapsed));
+            _groupMembershipTimer = new Timer(OnGroupMembershipTimerElapsed);
             // Due time and period are both the interval, so with 10 minutes the first group check
             // runs 10 minutes from now and then every 10 minutes.
             _groupMembershipTimer.Change(value.PolicySetting.GetValue(), value.PolicySetting.GetValue());
@@ -89,7 +93,7 @@ namespace Agent.Core.Policy
         {
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(_refreshIntervalSubscription.OnIntervalChanged));
+                _refreshIntervalSetting.Unsubscribe(_refreshIntervalSubscription.OnIntervalChanged);
                 _refreshIntervalSetting = null;
             }
 
@@ -98,7 +102,7 @@ namespace Agent.Core.Policy
                 _groupMembershipTimer.Dispose();
             }
 
-            _updateWorker.OnPolicyUpdated -= new Agent.Core.Updating.OnPolicyUpdated(HandlePolicyUpdated);
+            _updateWorker.OnPolicyUpdated -= HandlePolicyUpdated;
         }
 
         /// <summary>
@@ -109,14 +113,14 @@ namespace Agent.Core.Policy
         {
             // Registered before the policy is read, so updates that arrive during the read are
             // still handled.
-            _updateWorker.OnPolicyUpdated += new Agent.Core.Updating.OnPolicyUpdated(HandlePolicyUpdated);
+            _updateWorker.OnPolicyUpdated += HandlePolicyUpdated;
             try
             {
                 _policy = _xmlCatalogManager.GetPolicy();
             }
-            catch (System.Exception c)
+            catch (Exception e)
             {
-                Log.Error(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18326), c);
+                Log.Error(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18326), e);
             }
 
             if (_policy != null)
@@ -137,21 +141,21 @@ namespace Agent.Core.Policy
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SubscribeToRefreshInterval()
         {
-            PolicyWorker.RefreshIntervalSubscription c = new PolicyWorker.RefreshIntervalSubscription();
-            c.owner = this;
+            RefreshIntervalSubscription subscription = new RefreshIntervalSubscription();
+            subscription.owner = this;
             // Drops any earlier setting before fetching it again, so Start can run more than once.
             if (_refreshIntervalSetting != null)
             {
-                _refreshIntervalSetting.Unsubscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(_refreshIntervalSubscription.OnIntervalChanged));
+                _refreshIntervalSetting.Unsubscribe(_refreshIntervalSubscription.OnIntervalChanged);
                 _refreshIntervalSetting = null;
             }
 
-            _refreshIntervalSetting = _policyWrapper.Get<System.TimeSpan>(Belrabex.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys.RefreshGroupMembershipInterval);
+            _refreshIntervalSetting = _policyWrapper.Get<TimeSpan>(CommonAlvelioData.BlackBoard.PolicyKeys.RefreshGroupMembershipInterval);
             // A fresh subscription starts with no known interval, so its first notification always
             // creates a timer.
-            c.currentInterval = default(System.Nullable<System.TimeSpan>);
-            _refreshIntervalSubscription = c;
-            _refreshIntervalSetting.Subscribe(new Belrabex.Utilities.Policy.PolicyChangedEventHandler<System.TimeSpan>(c.OnIntervalChanged));
+            subscription.currentInterval = null;
+            _refreshIntervalSubscription = subscription;
+            _refreshIntervalSetting.Subscribe(subscription.OnIntervalChanged);
         }
 
         /// <summary>
@@ -162,23 +166,23 @@ namespace Agent.Core.Policy
         {
             try
             {
-                System.String c = Belrabex.Utilities.SystemFunctions.GetExplorerUser();
-                System.String d = System.Environment.MachineName;
-                List<System.String> e = Belrabex.Utilities.SystemFunctions.GetGroups(c, d);
+                string user = SystemFunctions.GetExplorerUser();
+                string machineName = Environment.MachineName;
+                List<string> groups = SystemFunctions.GetGroups(user, machineName);
                 // Order-sensitive, so the same groups returned in another order count as a change
                 // and the policy is reapplied.
-                if (_userGroups.SequenceEqual(e))
+                if (_userGroups.SequenceEqual(groups))
                 {
                     return false;
                 }
 
-                _userGroups = e;
-                Log.DebugFormat(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18466), c, string.Join(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18606), _userGroups), d);
+                _userGroups = groups;
+                Log.DebugFormat(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18466), user, string.Join(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18606), _userGroups), machineName);
                 return true;
             }
-            catch (System.Exception f)
+            catch (Exception e)
             {
-                Log.Error(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18612), f);
+                Log.Error(eIOTCwgtN7fvJXNYMS.emYpxP33xAq8jO8oJ1.eopWKtZX1(18612), e);
                 return false;
             }
         }
@@ -188,22 +192,16 @@ namespace Agent.Core.Policy
         ///     Get the user groups and reapply policy if they were changed.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnGroupMembershipTimerElapsed(object c)
+        private void OnGroupMembershipTimerElapsed(object state)
         {
             // Runs on a thread-pool thread. The policy is reapplied only when the groups changed
             // and a policy was loaded.
-            System.Boolean d = UpdateUserGroups();
+            bool groupsChanged = UpdateUserGroups();
 
-            if (d && _policy != null)
+            if (groupsChanged && _policy != null)
             {
                 _policy.Apply(_blackBoard, _userGroups);
             }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static PolicyWorker()
-        {
-            Log = log4net.LogManager.GetLogger(typeof(PolicyWorker));
         }
 
         /// <summary>
@@ -213,29 +211,24 @@ namespace Agent.Core.Policy
         private sealed class RefreshIntervalSubscription
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void OnIntervalChanged(object sender, Belrabex.Utilities.Policy.PolicyChangedEventArgs<System.TimeSpan> e)
+            public void OnIntervalChanged(object sender, PolicyChangedEventArgs<TimeSpan> e)
             {
-                System.TimeSpan c = e.PolicySetting.GetValue();
+                TimeSpan interval = e.PolicySetting.GetValue();
                 // The first notification always rebuilds the timer, because currentInterval starts
                 // null; later ones with an unchanged interval are ignored.
-                if (currentInterval.HasValue)
+                if (currentInterval == interval)
                 {
-                    System.Nullable<System.TimeSpan> d = currentInterval;
-                    System.TimeSpan f = c;
-                    if (d.HasValue ? (d.GetValueOrDefault() == f) : false)
-                    {
-                        return;
-                    }
+                    return;
                 }
 
                 owner.OnRefreshRateChanged(sender, e);
                 // Recorded only after the timer was rebuilt, so if that throws, the next
                 // notification with the same value retries.
-                currentInterval = c;
+                currentInterval = interval;
             }
 
-            public System.Nullable<System.TimeSpan> currentInterval;
-            public Agent.Core.Policy.PolicyWorker owner;
+            public TimeSpan? currentInterval;
+            public PolicyWorker owner;
         }
     }
 }
