@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using Agent.Core.Configuration;
 using Belrabex.Utilities;
 using Belrabex.Utilities.Configuration.DebugFlags;
 
@@ -39,7 +40,7 @@ namespace Agent.Core.Common
             {
                 // The backslash before the variable is replaced too. The folder from GetPath must
                 // therefore supply everything up to the next separator.
-                dirPath = dirPath.Replace(@"\%" + parsedDir + @"%", Agent.Core.Configuration.Constants.Directories.GetPath(parsedDir));
+                dirPath = dirPath.Replace(@"\%" + parsedDir + @"%", Constants.Directories.GetPath(parsedDir));
             }
             dirExistOnDisk = Directory.Exists(dirPath);
 
@@ -124,11 +125,8 @@ namespace Agent.Core.Common
         public static bool BinaryExists(string fileName, string md5, string parentDir)
         {
             var existOnDisk = false;
-            string fullPathX86;
-            string fullPath;
-
-            fullPath = string.Empty;
-            fullPathX86 = string.Empty;
+            string fullPathX86 = string.Empty;
+            string fullPath = string.Empty;
 
             CheckFileExist(fileName, ref fullPath, ref fullPathX86);
 
@@ -182,10 +180,8 @@ namespace Agent.Core.Common
         private static void CheckFileExist(string fileName, ref string fullPath, ref string fullPathX86)
         {
             bool existOnDisk = false;
-            string pathX86;
-            string path;
-            path = string.Empty;
-            pathX86 = string.Empty;
+            string pathX86 = string.Empty;
+            string path = string.Empty;
 
             if (fileName.StartsWith("Root\\"))
             {
@@ -197,13 +193,13 @@ namespace Agent.Core.Common
             var parsedFilename = ExtractDirVariable(fileName);
             if (!string.IsNullOrEmpty(parsedFilename))
             {
-                pathX86 = fileName.Replace(@"\%" + parsedFilename + @"%", Agent.Core.Configuration.Constants.Directories.GetPath(parsedFilename));
+                pathX86 = fileName.Replace(@"\%" + parsedFilename + @"%", Constants.Directories.GetPath(parsedFilename));
             }
             else
             {
                 // For infection deletion code, files will exist in current directory with prepended '\'
-                var rootDirPath = Agent.Core.Configuration.Constants.Directories.GetPath("BASE_PATH");
-                var rootDirPathX86 = Agent.Core.Configuration.Constants.Directories.GetPath("BASE_PATH_X86");
+                var rootDirPath = Constants.Directories.GetPath("BASE_PATH");
+                var rootDirPathX86 = Constants.Directories.GetPath("BASE_PATH_X86");
                 var fileNameTrim = fileName;
                 // The leading backslash must go. Path.Combine treats "\a.sys" as rooted and would
                 // drop the base folder.
@@ -215,7 +211,7 @@ namespace Agent.Core.Common
                 if (!string.IsNullOrEmpty(rootDirPath))
                 {
                     path = rootDirPath == string.Empty ? string.Empty : Path.Combine(rootDirPath, fileNameTrim);
-                    rootDirPathX86 = Agent.Core.Configuration.Constants.Directories.GetPath("BASE_PATH_X86");
+                    rootDirPathX86 = Constants.Directories.GetPath("BASE_PATH_X86");
                 }
 
                 // If BASE_PATH_X86 is empty, the untrimmed name is used as given. It then resolves
@@ -253,7 +249,7 @@ namespace Agent.Core.Common
             var parsedDir = ExtractDirVariable(parsedPath);
             if (!string.IsNullOrEmpty(parsedDir))
             {
-                parsedPath = path.Replace(@"\%" + parsedDir + @"%", Agent.Core.Configuration.Constants.Directories.GetPath(parsedDir));
+                parsedPath = path.Replace(@"\%" + parsedDir + @"%", Constants.Directories.GetPath(parsedDir));
             }
             return parsedPath;
         }
@@ -293,7 +289,7 @@ namespace Agent.Core.Common
                     var pathMd5 = SecurityUtility.CalculateChecksum(path);
                     // The hex comparison ignores case, so upper and lower case checksums both
                     // match.
-                    match = string.Equals(pathMd5, md5, System.StringComparison.OrdinalIgnoreCase);
+                    match = string.Equals(pathMd5, md5, StringComparison.OrdinalIgnoreCase);
                     if (!match)
                     {
                         DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.DumpMatcherInformation, () => _logger.DebugFormat("Path: {0} : PathMD5: {1} : Incoming Md5: {2}", path, pathMd5, md5));
