@@ -93,7 +93,7 @@ namespace Agent.Core.Configuration
 		        if (!_directoriesByUser.ContainsKey(key) || !_directoriesByUser[key].ContainsKey(subkey.ToUpper()))
 		        {
 		            // An unknown user or name yields an empty string rather than null.
-		            return (string.Empty);
+		            return string.Empty;
 		        }
 		        return _directoriesByUser[key][subkey.ToUpper()];
 		    }
@@ -177,10 +177,10 @@ namespace Agent.Core.Configuration
 		    if (osName.ToLower().Equals(Resources.Constants_GenerateEnvs_windowsvista) || osName.ToLower().Equals(Resources.Constants_GenerateEnvs_windows7)) {
                 foreach (var knownFolderId in KnownFolderIds.GetIDList())
 		        {
-                    var knowFolderPath = KnownFolder.GetKnownFolderPath(knownFolderId.ID);
-		            if (!string.IsNullOrEmpty(knowFolderPath))
+                    var knownFolderPath = KnownFolder.GetKnownFolderPath(knownFolderId.ID);
+		            if (!string.IsNullOrEmpty(knownFolderPath))
 		            {
-		                result[knownFolderId.Name.ToUpper()] = knowFolderPath;
+		                result[knownFolderId.Name.ToUpper()] = knownFolderPath;
 		            }
 		        }
 		    }

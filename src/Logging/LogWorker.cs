@@ -83,8 +83,7 @@ namespace Agent.Core.Logging
                         Belrabex.Utilities.CommonAlvelioData.SqlLiteLogsDat,
                         LogStorage.StorageType.SQLite);
 
-            var bb = blackBoard ?? BlackBoard.Instance;
-            _blackBoard = bb;
+            _blackBoard = blackBoard ?? BlackBoard.Instance;
 
             var policyWrapper = new PolicyWrapper(_blackBoard);
 

@@ -192,7 +192,7 @@ namespace Agent.Core.Logging {
              using (var conn = new SQLiteConnection(connectionString)) {
                  using (var command = conn.CreateCommand()) {
                      conn.Open();
-                     command.CommandText = String.Format(@"SELECT TIMESTAMP, CATEGORY, EVENTTYPE, ACTIONRESOURCEKEY, ACTIONPARAMS FROM tbl_Log");
+                     command.CommandText = @"SELECT TIMESTAMP, CATEGORY, EVENTTYPE, ACTIONRESOURCEKEY, ACTIONPARAMS FROM tbl_Log";
                      
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {
@@ -225,11 +225,11 @@ namespace Agent.Core.Logging {
              using (var conn = new SQLiteConnection(connectionString)) {
                  using (var command = conn.CreateCommand()) {
                      conn.Open();
-                     command.CommandText = String.Format(@"
+                     command.CommandText = @"
                         SELECT LOG_ID, TIMESTAMP, CATEGORY, EVENTTYPE, ACTIONRESOURCEKEY, ACTIONPARAMS 
                         FROM tbl_Log 
                         WHERE FORWARDED = 0
-                      ");
+                      ";
                      
                      using (var reader = command.ExecuteReader()) {
                          while (reader.Read()) {

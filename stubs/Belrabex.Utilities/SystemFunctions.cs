@@ -197,7 +197,6 @@ namespace Belrabex.Utilities
         public static List<string> GetGroups(string user, string machineName)
         {
             const int timeoutMilliseconds = 10000;
-            ILog logger = LogManager.GetLogger(typeof(SystemFunctions));
             var groups = new List<string>();
             if (string.IsNullOrEmpty(user))
             {
@@ -220,13 +219,13 @@ namespace Belrabex.Utilities
                     var output = process.StandardOutput.ReadToEndAsync();
                     if (!process.WaitForExit(timeoutMilliseconds))
                     {
-                        logger.Warn("Looking up the groups of " + user + " timed out");
+                        Logger.Warn("Looking up the groups of " + user + " timed out");
                         process.Kill();
                         return groups;
                     }
                     if (process.ExitCode != 0)
                     {
-                        logger.Warn("Looking up the groups of " + user + " failed with exit code " + process.ExitCode);
+                        Logger.Warn("Looking up the groups of " + user + " failed with exit code " + process.ExitCode);
                         return groups;
                     }
                     groups.AddRange(output.Result.Split(new[] {' ', '\t', '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries));
@@ -234,7 +233,7 @@ namespace Belrabex.Utilities
             }
             catch (Exception e)
             {
-                logger.Warn("Could not look up the groups of " + user, e);
+                Logger.Warn("Could not look up the groups of " + user, e);
             }
             return groups;
         }
