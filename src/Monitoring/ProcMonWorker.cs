@@ -23,8 +23,8 @@ namespace Agent.Core.Monitoring
         private static readonly ILog log = LogManager.GetLogger(typeof(ProcMonWorker));
         private readonly List<string> runningProcList;
         private readonly ManagementEventWatcher stopWatcher;
-        public ProcMonWorker.ProcMonStopEvent OnStopped;
-        public ProcMonWorker.ProcMonWorkerState State { get; private set; }
+        public ProcMonStopEvent OnStopped;
+        public ProcMonWorkerState State { get; private set; }
 
         /// <summary>
         /// Blocks the calling thread and checks State once a second until Stop sets STOPPED.
@@ -65,7 +65,7 @@ namespace Agent.Core.Monitoring
         /// </summary>
         public void AddProcess(string processName)
         {
-            if (!(runningProcList.Contains(processName)))
+            if (!runningProcList.Contains(processName))
             {
                 runningProcList.Add(processName);
             }
@@ -78,7 +78,7 @@ namespace Agent.Core.Monitoring
         {
             foreach (var processName in processNames.Keys)
             {
-                AddProcess((processName));
+                AddProcess(processName);
             }
         }
 

@@ -33,7 +33,7 @@ namespace Agent.Core.Monitoring
         public OnLastScanDateChanged OnLastScanDateChanged;
         public OnSoftwareStateChanged OnSoftwareStateChanged;
         public OnSystemStateChanged OnSystemStateChanged;
-        public SysMonWorker.WorkerState State {get; private set; }
+        public WorkerState State {get; private set; }
 
         #region critical levels
         private long DISK_SPACE_CRITICAL_LOW
@@ -107,9 +107,9 @@ namespace Agent.Core.Monitoring
         {
             var avlSpaceInMb = totalAvailSpaceInMB();
             var freeSpaceState = SystemState.FreeDiskSpaceState.UNKNOWN;
-            if (avlSpaceInMb <= Convert.ToInt64(DISK_SPACE_LOW_CRIT_HIGH))
+            if (avlSpaceInMb <= DISK_SPACE_LOW_CRIT_HIGH)
             {
-                if (avlSpaceInMb >= Convert.ToInt64(DISK_SPACE_CRITICAL_LOW))
+                if (avlSpaceInMb >= DISK_SPACE_CRITICAL_LOW)
                 {
                     freeSpaceState = SystemState.FreeDiskSpaceState.LOW;
                 }

@@ -384,15 +384,15 @@ namespace Agent.Core.SystemStates
             {
                 // Example with 3 vulnerable of 10 monitored: 1 - 3 * (2/3) * (1/10) = 0.8. With no
                 // vulnerable software the score is 1.
-                score = (this.VulnerableSoftwareCount * 1) * (Convert.ToSingle(2) / Convert.ToSingle(3)) *
-                        (Convert.ToSingle(1) / this.MonitoredSoftwareCount);
+                score = this.VulnerableSoftwareCount * (2f / 3f) *
+                        (1f / this.MonitoredSoftwareCount);
                 score = 1 - score;
             }
             else
             {
                 // This reduces to 1 / (3 * DetectedMalwareCount), e.g. 2 detections give about
                 // 0.167. Any detection therefore scores at most 1/3, below every no-malware score.
-                score = Convert.ToSingle(1) / Convert.ToSingle(3) * Convert.ToSingle(1) / this.MonitoredMalwareCount * (Convert.ToSingle(this.MonitoredMalwareCount) / Convert.ToSingle(this.DetectedMalwareCount));
+                score = 1f / 3f * 1f / this.MonitoredMalwareCount * ((float)this.MonitoredMalwareCount / this.DetectedMalwareCount);
             }
 
             return score;
@@ -556,8 +556,7 @@ namespace Agent.Core.SystemStates
         private static double ConvertToGB(string value)
         {
             // Divides by 1073741824, e.g. 2147483648 gives 2.0.
-            double valueInGB = ((Convert.ToDouble(value)) / (1024 * 1024 * 1024));
-            return valueInGB;
+            return Convert.ToDouble(value) / (1024 * 1024 * 1024);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
