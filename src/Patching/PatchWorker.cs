@@ -121,12 +121,12 @@ namespace Agent.Core.Patching
 			// Patching Feature
 			var deploymentPatchingFeature = this.policy.Get<bool>(Belrabex.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys.PatchingFeature);
 			deploymentPatchingFeature.Subscribe(
-				((sender, val) =>
+				(sender, val) =>
 				{
-					Logger.DebugFormat(("PatchingFeature policy setting changed. LicenseFeatureAvailable: {0}  GetValue(): {1}"), val.PolicySetting.LicenseFeatureAvailable, val.PolicySetting.GetValue());
+					Logger.DebugFormat("PatchingFeature policy setting changed. LicenseFeatureAvailable: {0}  GetValue(): {1}", val.PolicySetting.LicenseFeatureAvailable, val.PolicySetting.GetValue());
 					this.WorkerControl(val.PolicySetting.LicenseFeatureAvailable);
 					this.PatchingControl(val.PolicySetting.GetValue());
-				}));
+				});
 
 			// Exceptions List
 			var exceptionsList = this.policy.Get<ExceptionList>(Belrabex.Utilities.CommonAlvelioData.BlackBoard.PolicyKeys.Exceptions);
@@ -236,7 +236,7 @@ namespace Agent.Core.Patching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void PopulatePatchingQueue()
 		{
-			lock (PatchWorker.readOnlyLock)
+			lock (readOnlyLock)
 			{
 				// Prepare a return type containing the list of softwares in the scan and their initial download counts.
 				var retList = new Dictionary<string, int>();
@@ -300,7 +300,7 @@ namespace Agent.Core.Patching
 							}
 							if (this.patchingHistory.ContainsKey(patch.ID) && this.patchingHistory[patch.ID].Trials >= Belrabex.Utilities.CommonAlvelioData.PatchingTrialLimit)
 							{
-								Logger.WarnFormat(("PopulatePatchingQueue: Vulnerable Software {0} was not patched for software {1} on {2} trials. Allowing after {2} seconds."),
+								Logger.WarnFormat("PopulatePatchingQueue: Vulnerable Software {0} was not patched for software {1} on {2} trials. Allowing after {2} seconds.",
 									patch.Name, installedSoftware.Name, Belrabex.Utilities.CommonAlvelioData.PatchingTrialLimit);
 								continue;
 							}
@@ -312,7 +312,7 @@ namespace Agent.Core.Patching
 								Logger.DebugFormat("PopulatePatchingQueue: Queuing for download - {4} {0} - {1} for Software: {2}. Prereq: {3}",
 									patch.ID, patch.DownloadUrl, installedSoftware.Name, prevDownloadID, patch.Name);
 
-								var patchFileDownload = new FileDownload(patch.ID, patch.DownloadUrl, Belrabex.Utilities.CommonAlvelioData.AlvelioCommonDataDirectory, ("")/*Remote directory*/);
+								var patchFileDownload = new FileDownload(patch.ID, patch.DownloadUrl, Belrabex.Utilities.CommonAlvelioData.AlvelioCommonDataDirectory, ""/*Remote directory*/);
 								var patchDownloadJob = new FileDownloadJob(patchFileDownload, FileDownloadJob.DownloadPriority.MEDIUM)
 								{
 									Context = installedSoftware.ID,
@@ -320,13 +320,12 @@ namespace Agent.Core.Patching
 									SequencetialDownloadRank = sequenceRank
 								};
 
-								var job = patchDownloadJob;
-								job.OnCompleted += OnDownloadCompleted;
-								job.OnError += OnDownloadError;
+								patchDownloadJob.OnCompleted += OnDownloadCompleted;
+								patchDownloadJob.OnError += OnDownloadError;
 
 								try
 								{
-									DownloadManager.AddDownload(job);
+									DownloadManager.AddDownload(patchDownloadJob);
 								}
 								catch (Exception ex)
 								{
@@ -339,7 +338,7 @@ namespace Agent.Core.Patching
 							}
 							else if (patchInstalled)
 							{
-								Logger.DebugFormat(("PopulatePatchingQueue: Already installed : {0} for Software : {1} . Skipping"), patch.Name, installedSoftware.Name);
+								Logger.DebugFormat("PopulatePatchingQueue: Already installed : {0} for Software : {1} . Skipping", patch.Name, installedSoftware.Name);
 							}
 						}
 						retList[installedSoftware.ID.ToString()] = DownloadManager.GetByContext(installedSoftware.ID).Count;
@@ -354,12 +353,12 @@ namespace Agent.Core.Patching
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void PatchingControl(bool c)
+		private void PatchingControl(bool enabled)
 		{
-			this.patchingEnabled = c;
-			Logger.Debug("Patching enabled: " + c);
+			this.patchingEnabled = enabled;
+			Logger.Debug("Patching enabled: " + enabled);
 
-			if (!c)
+			if (!enabled)
 			{
 				DownloadManager.Pause();
 				foreach (FileDownloadJob download in DownloadManager.GetAll())
@@ -414,10 +413,10 @@ namespace Agent.Core.Patching
 		{
 			var sw = SoftwarePatchesService.Singleton.GetSoftwareByID(fileDownload.FileDownload.ID);
 
-			Logger.InfoFormat(("Download Complete: {0} - {1} from {2}"), fileDownload.FileDownload.ID, fileDownload.FileDownload.CompletePath, fileDownload.FileDownload.SourceURL);
+			Logger.InfoFormat("Download Complete: {0} - {1} from {2}", fileDownload.FileDownload.ID, fileDownload.FileDownload.CompletePath, fileDownload.FileDownload.SourceURL);
 
 			// The queue is shared with Patch, so it is read and changed under the same lock.
-			lock (PatchWorker.readOnlyLock)
+			lock (readOnlyLock)
 			{
 				if (sw != null && !this.patchingQueue.Contains(sw))
 				{
@@ -426,15 +425,15 @@ namespace Agent.Core.Patching
 
 					this.patchingQueue.Enqueue(sw);
 
-					Logger.DebugFormat(("Queued for patching: Software {0} - {1}"), sw.Name, sw.ID);
+					Logger.DebugFormat("Queued for patching: Software {0} - {1}", sw.Name, sw.ID);
 				}
 				else if (sw != null && this.patchingQueue.Contains(sw))
 				{
-					Logger.DebugFormat(("OnDownloadCompleted : Software : {0} is already in the patching queue. Not adding."), sw.Name);
+					Logger.DebugFormat("OnDownloadCompleted : Software : {0} is already in the patching queue. Not adding.", sw.Name);
 				}
 				else if (sw == null)
 				{
-					Logger.DebugFormat(("OnDownloadCompleted: Could not find any software matching this patch: {0} - {1}"), fileDownload.FileDownload.Name, fileDownload.FileDownload.ID);
+					Logger.DebugFormat("OnDownloadCompleted: Could not find any software matching this patch: {0} - {1}", fileDownload.FileDownload.Name, fileDownload.FileDownload.ID);
 				}
 			}
 
@@ -444,7 +443,7 @@ namespace Agent.Core.Patching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnDownloadError(FileDownloadJob fileDownload)
 		{
-			Logger.WarnFormat(("Download Error: file: {0} from {1}"), fileDownload.FileDownload.CompletePath, fileDownload.FileDownload.SourceURL);
+			Logger.WarnFormat("Download Error: file: {0} from {1}", fileDownload.FileDownload.CompletePath, fileDownload.FileDownload.SourceURL);
 
 			this.crntState.SetInstalledSoftwareStatus(new Guid(fileDownload.Context.ToString()), BaseSoftware.SoftwareStatus.FAILED);
 
@@ -461,7 +460,7 @@ namespace Agent.Core.Patching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void Patch()
 		{
-			lock (PatchWorker.readOnlyLock)
+			lock (readOnlyLock)
 			{
 				if (this.forceRestartNeeded)
 				{
@@ -478,7 +477,7 @@ namespace Agent.Core.Patching
 					{
 						this.patchingQueue.Enqueue(patch);
 
-						Logger.InfoFormat(("The software {0} is currently running. Please stop the following process(es) ({1}) to continue."), patch.Name, String.Join(",", blockingProcesses));
+						Logger.InfoFormat("The software {0} is currently running. Please stop the following process(es) ({1}) to continue.", patch.Name, String.Join(",", blockingProcesses));
 
 						this.crntState.SetInstalledSoftwareStatus(new Guid(patch.Context.ToString()), BaseSoftware.SoftwareStatus.PAUSED);
 
@@ -495,7 +494,7 @@ namespace Agent.Core.Patching
 						{
 							this.blackBoard.SetValue(Belrabex.Utilities.CommonAlvelioData.BlackBoard.EventKeys.FundamentalSoftwareUpdate, sw.Name);
 						}
-						Logger.InfoFormat(("Starting patch process for {0}."), patch.Name);
+						Logger.InfoFormat("Starting patch process for {0}.", patch.Name);
 
 						var patchingProcess = new PatchingProcess(patch)
 						{
@@ -523,7 +522,7 @@ namespace Agent.Core.Patching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void OnPatchingProcessCompleted(PatchingProcess patchingProcess)
 		{
-			lock (PatchWorker.readOnlyLock)
+			lock (readOnlyLock)
 			{
 				this.patchingHistory[patchingProcess.Software.ID].Trials += 1;
 

@@ -383,7 +383,7 @@ namespace Agent.Core.Patching
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void ExecuteKill(string value) {
-			Process[] ps = System.Diagnostics.Process.GetProcessesByName(value);
+			Process[] ps = Process.GetProcessesByName(value);
 
 			if (ps.Length > 0) {
 				if (ps[0] != null) {
@@ -474,7 +474,7 @@ namespace Agent.Core.Patching
 
 				if (Software.Name.ToLower() == "skype") {
 					//kill skype
-					Process[] ps = System.Diagnostics.Process.GetProcessesByName("Skype");
+					Process[] ps = Process.GetProcessesByName("Skype");
 
 					if (ps.Length > 0) {
 						if (ps[0] != null) {
@@ -499,20 +499,20 @@ namespace Agent.Core.Patching
 		// New Protocol for Flash Player Patching
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void CustomInstallation() {
-			if (Belrabex.Utilities.SecurityUtility.CalculateChecksum(_localInstallerPathUnique).ToLower() != Software.MD5.ToLower()) {
+			if (SecurityUtility.CalculateChecksum(_localInstallerPathUnique).ToLower() != Software.MD5.ToLower()) {
 				log.Debug("FFDR Protocol::Hash search Failed, FFDR Protocol Aborted for file" + _localInstallerPathUnique);
 				return;
 			}
 
 			string arguments = string.Format("-s -d {0}", Constants.Directories.Temp);
-			ProcessStartInfo startinfo1 = new ProcessStartInfo
+			ProcessStartInfo extractStartInfo = new ProcessStartInfo
 			                              {
 			                              	FileName        = _localInstallerPathUnique,
 			                              	Arguments       = arguments,
 			                              	UseShellExecute = false,
 			                              	Verb            = "runas"
 			                              };
-			using (Process package = Process.Start(startinfo1)) {
+			using (Process package = Process.Start(extractStartInfo)) {
 				if (package != null) {
 					package.WaitForExit();
 
@@ -522,7 +522,7 @@ namespace Agent.Core.Patching
 				}
 
 				arguments = string.Format("/S /L{0}\\flash_uninstall_log.log", Constants.Directories.Temp);
-				ProcessStartInfo startInfo2 = new ProcessStartInfo
+				ProcessStartInfo uninstallStartInfo = new ProcessStartInfo
 				                              {
 				                              	FileName        = Constants.Directories.Temp + @"\flashuninstaller.exe",
 				                              	Arguments       = arguments,
@@ -530,9 +530,9 @@ namespace Agent.Core.Patching
 				                              	Verb            = "runas"
 				                              };
 
-				using (Process package2 = Process.Start(startInfo2)) {
-					if (package2 != null) {
-						package2.WaitForExit();
+				using (Process uninstaller = Process.Start(uninstallStartInfo)) {
+					if (uninstaller != null) {
+						uninstaller.WaitForExit();
 					}
 				}
 
@@ -540,16 +540,16 @@ namespace Agent.Core.Patching
 					string.Format(
 					              "/i {0}\\flashinstaller.msi /qr ALLUSERS=1 LICENSE_TYPE=0 EULA=1 /L* {0}\\flash_install_log.log",
 					              Constants.Directories.Temp);
-				ProcessStartInfo startInfo3 = new ProcessStartInfo
+				ProcessStartInfo installStartInfo = new ProcessStartInfo
 				                              {
 				                              	FileName        = @"msiexec.exe",
 				                              	Arguments       = arguments,
 				                              	UseShellExecute = false,
 				                              	Verb            = "runas"
 				                              };
-				using (Process package3 = Process.Start(startInfo3)) {
-					if (package3 != null) {
-						package3.WaitForExit();
+				using (Process installer = Process.Start(installStartInfo)) {
+					if (installer != null) {
+						installer.WaitForExit();
 					}
 				}
 				CleanFFDRTempFiles(Constants.Directories.Temp);

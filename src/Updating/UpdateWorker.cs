@@ -85,7 +85,7 @@ namespace Agent.Core.Updating
         private readonly Timer _voSleepBetweenErrorRetrysTimer;
 
         #region Logging
-        private static readonly ILog s_log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly ILog s_log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static LogWorker _log
         {
             get { return LogWorker.Instance(); }
@@ -132,7 +132,7 @@ namespace Agent.Core.Updating
             _systemState = SystemStateService.Singleton.GetCurrentState();
             this.State = WorkerState.SLEEPING;
 
-            _policyWrapper = new PolicyWrapper((IBlackBoard)null);
+            _policyWrapper = new PolicyWrapper(null);
             IPolicySetting<TimeSpan> updatePolicy = _policyWrapper.Get<TimeSpan>(PolicyKeys.UpdateInterval);
             IPolicySetting<TimeSpan> errorRetryPolicy = _policyWrapper.Get<TimeSpan>(PolicyKeys.UpdateErrorRetryInterval);
 
@@ -148,12 +148,12 @@ namespace Agent.Core.Updating
             // System.Timers.Timer rejects an interval of zero or less, so the policy must yield a
             // positive TimeSpan, e.g. 15 minutes gives 900000 ms.
             _voUpdateTimer.Interval = _updateInterval.TotalMilliseconds;
-            _voUpdateTimer.Elapsed += new ElapsedEventHandler(_voUpdateTimer_Elapsed);
+            _voUpdateTimer.Elapsed += _voUpdateTimer_Elapsed;
             _voUpdateTimer.Enabled = true;
 
             _voSleepBetweenErrorRetrysTimer = new Timer();
             _voSleepBetweenErrorRetrysTimer.Interval = _updateErrorRetryInterval.TotalMilliseconds;
-            _voSleepBetweenErrorRetrysTimer.Elapsed += new ElapsedEventHandler(_voSleepBetweenErrorRetrysTimer_Elapsed);
+            _voSleepBetweenErrorRetrysTimer.Elapsed += _voSleepBetweenErrorRetrysTimer_Elapsed;
             // Stays off until an automatic run with an error result arms it.
             _voSleepBetweenErrorRetrysTimer.Enabled = false;
         }
