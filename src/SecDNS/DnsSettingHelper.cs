@@ -162,11 +162,10 @@ namespace Agent.Core.SecDNS
             {
                 try
                 {
-                    DnsClient dnsClient;
                     string hostname = CommonAlvelioData.SecDNS.TestDnsHostname;
                     // The second argument is the query timeout in milliseconds. With the default 5
                     // tries, a dead server costs roughly 5 × 1.5 s = 7.5 s.
-                    dnsClient = new DnsClient(CommonAlvelioData.SecDNS.BindAddress, 1500);
+                    DnsClient dnsClient = new DnsClient(CommonAlvelioData.SecDNS.BindAddress, 1500);
                     var dnsLookup = dnsClient.Resolve(hostname);
                     TraceLookupResult(retry, dnsLookup);
                     success = (dnsLookup != null && dnsLookup.AnswerRecords.Count > 0);

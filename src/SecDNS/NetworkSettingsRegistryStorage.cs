@@ -36,7 +36,7 @@ namespace Agent.Core.SecDNS
         public void Ping()
         {
             _registryLocalMachine.UsingWritableSubKey(CommonAlvelioData.SecDNS.TcpLinkage,
-                                                      c => c.SetValue(CommonAlvelioData.SecDNS.LastUpdatedField,
+                                                      key => key.SetValue(CommonAlvelioData.SecDNS.LastUpdatedField,
                                                                       DateTime.UtcNow));
         }
 
@@ -66,41 +66,40 @@ namespace Agent.Core.SecDNS
             // Every path shown here yields an empty sequence instead of null. Parsing is deferred
             // until the caller enumerates the result.
             return _registryLocalMachine.UsingWritableSubKey(
-                CommonAlvelioData.SecDNS.TcpLinkage, c =>
+                CommonAlvelioData.SecDNS.TcpLinkage, key =>
                 {
-                    object objecte = c.GetValue("Bind");
-                    if (objecte == null)
+                    object bind = key.GetValue("Bind");
+                    if (bind == null)
                     {
-                        _log.ErrorFormat("{0}:Bind is not set", c);
+                        _log.ErrorFormat("{0}:Bind is not set", key);
                         return Enumerable.Empty<String>();
                     }
-                    if (objecte is string)
+                    if (bind is string)
                     {
-                        string s = objecte.ToString();
-                        return ParseNetworkBindingGuids(s);
+                        return ParseNetworkBindingGuids(bind.ToString());
 
                     }
-                    if (objecte is string[])
+                    if (bind is string[])
                     {
                         // A multi-string value is parsed entry by entry and flattened in order, so
                         // the binding order is kept.
-                        return ((string[])objecte).SelectMany(ParseNetworkBindingGuids);
+                        return ((string[])bind).SelectMany(ParseNetworkBindingGuids);
                     }
-                    _log.ErrorFormat("Unknown type of network bind list {0} of type {1}", objecte, objecte.GetType());
+                    _log.ErrorFormat("Unknown type of network bind list {0} of type {1}", bind, bind.GetType());
                     return Enumerable.Empty<String>();
                 },
-                c =>
+                name =>
                 {
-                    _log.ErrorFormat("Contract justification unknown {0} for NetworkBindingOrder", c);
+                    _log.ErrorFormat("Contract justification unknown {0} for NetworkBindingOrder", name);
                     return Enumerable.Empty<string>();
                 });
         }
 
-        private static IEnumerable<string> ParseNetworkBindingGuids(string c)
+        private static IEnumerable<string> ParseNetworkBindingGuids(string bind)
         {
             // Pieces that are empty or do not parse as a GUID are dropped. A GUID is re-emitted as
             // the lowercase braced form, as ByBindingOrder matches it with NetworkInterface.Id.
-            return c.Split(new[] {CommonAlvelioData.SecDNS.TCPIP_PREFIX},StringSplitOptions.RemoveEmptyEntries)
+            return bind.Split(new[] {CommonAlvelioData.SecDNS.TCPIP_PREFIX},StringSplitOptions.RemoveEmptyEntries)
                 .Select(s =>
                 {
                     Guid guid;
@@ -151,12 +150,12 @@ namespace Agent.Core.SecDNS
         internal static InterfaceBackup RegistryCacheSubkey2InterfaceBackup(IRegistryKey ikey)
         {
             object isDhcpObject = ikey.GetValue(CommonAlvelioData.SecDNS.IsDhcpField);
-            object nameSerers = ikey.GetValue(CommonAlvelioData.SecDNS.NameServersField);
+            object nameServers = ikey.GetValue(CommonAlvelioData.SecDNS.NameServersField);
             //Not using DHCP if it is not indicated that we do, or if there is name servers
             return new InterfaceBackup
                        {
-                           NameServers = RegistryFunctions.RegistryObject2NameServerList(nameSerers),
-                           UseDhcp = isDhcpObject != null ? bool.Parse(isDhcpObject.ToString()) : nameSerers == null || string.IsNullOrWhiteSpace(nameSerers.ToString())
+                           NameServers = RegistryFunctions.RegistryObject2NameServerList(nameServers),
+                           UseDhcp = isDhcpObject != null ? bool.Parse(isDhcpObject.ToString()) : nameServers == null || string.IsNullOrWhiteSpace(nameServers.ToString())
                        };
         }
 
@@ -264,17 +263,17 @@ namespace Agent.Core.SecDNS
         /// Logs a message at the given level (Debug if none is given) and returns the default value.
         /// </summary>
         /// <typeparam name="T"></typeparam>
-        /// <param name="c">error</param>
+        /// <param name="message">error</param>
         /// <param name="def">default</param>
-        /// <param name="d">log level</param>
+        /// <param name="level">log level</param>
         /// <returns></returns>
-        private T WarnLogReturnDefault<T>(string c, T def, Level d = null)
+        private T WarnLogReturnDefault<T>(string message, T def, Level level = null)
         {
             // Debug is the default, so the missing-key messages from CacheInterface are logged at
             // Debug, not Warn.
-            if (d == null)
-                d = Level.Debug;
-            _log.Logger.Log(typeof(NetworkSettingsRegistryStorage), d, c, null);
+            if (level == null)
+                level = Level.Debug;
+            _log.Logger.Log(typeof(NetworkSettingsRegistryStorage), level, message, null);
             return def;
         }
     }

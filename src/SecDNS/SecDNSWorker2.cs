@@ -120,36 +120,36 @@ namespace Agent.Core.SecDNS
         /// </summary>
         private static readonly OSInfo OSInfo = new OSInfo();
 
-        private AdapterDnsBackup CreateBackup(NetworkInterface c)
+        private AdapterDnsBackup CreateBackup(NetworkInterface adapter)
         {
             InterfaceBackup backup = null;
 
-            if (NetworkInterfaceHelper.HasSecureDnsEnabled(c))
+            if (NetworkInterfaceHelper.HasSecureDnsEnabled(adapter))
             {
-                backup = regStorage.CachedValue(c.Id);
+                backup = regStorage.CachedValue(adapter.Id);
                 Logger.InfoFormat(
                     "DnsAddress backup cache entry found for SecureDns enabled {0} {1}",
-                    c.Id, backup);
+                    adapter.Id, backup);
             }
 
-            var nameServers = backup == null ? NetworkInterfaceHelper.DnsServerList(c) : backup.NameServers;
+            var nameServers = backup == null ? NetworkInterfaceHelper.DnsServerList(adapter) : backup.NameServers;
             var useDhcp = backup == null
-                ? regStorage.HasDnsViaDhcp(c.Id)
+                ? regStorage.HasDnsViaDhcp(adapter.Id)
                 : backup.UseDhcp;
             
-            var what = new AdapterDnsBackup
+            var adapterBackup = new AdapterDnsBackup
                            {
                                UseDhcp
                                    = useDhcp,
                                Adapter
-                                   = c
+                                   = adapter
                             };
-            what.NameServers = nameServers;
+            adapterBackup.NameServers = nameServers;
             
             // For DHCP adapters the name servers are replaced by the ones the DHCP server handed
             // out, when those are known.
-            CacheDhcpServers(what);
-            return what;
+            CacheDhcpServers(adapterBackup);
+            return adapterBackup;
         }
 
         /// <summary>
@@ -344,8 +344,7 @@ namespace Agent.Core.SecDNS
             _blackBoard.Subscribe(CommonAlvelioData.BlackBoard.EventKeys.
                                           SecDNSInterfaceOverridden,
                                   networkInterfaceOverride);
-            var networkInterfaceOverride1 = networkInterfaceOverride;
-            handlersList.Add(() => { _blackBoard.Unsubscribe(networkInterfaceOverride1); });
+            handlersList.Add(() => { _blackBoard.Unsubscribe(networkInterfaceOverride); });
         }
 
         private void RegisterForPolicyChanges(StringKey availabilityFeature,
@@ -381,14 +380,14 @@ namespace Agent.Core.SecDNS
                     .SecDnsDownCountMax);
 
             var changedEventHandler =
-                new PolicyChangedEventHandler<int>((c, e) => DownCount = e.PolicySetting.GetValue());
+                new PolicyChangedEventHandler<int>((sender, e) => DownCount = e.PolicySetting.GetValue());
             maxCountpw.Subscribe(changedEventHandler);
             handlersList.Add(() => maxCountpw.Unsubscribe(changedEventHandler));
         }
 
         /// <summary> The event handler to be called when the network address changes </summary>
         /// <remarks>Equivalent to OnNetworkAvailabilityChanged, but for different event type </remarks>
-        private void OnNetworkAddressChanged(object c, EventArgs d)
+        private void OnNetworkAddressChanged(object sender, EventArgs e)
         {
             var possibleDebugAction = default(Action);
             var stopWatch = Stopwatch.StartNew();
@@ -396,11 +395,11 @@ namespace Agent.Core.SecDNS
             try
             {
                 Logger.DebugFormat("NetworkAddressChanged detected on one of the interfaces: {0}",
-                                   d);
+                                   e);
                 // On lock contention the set flag makes the check retry through the DNS timer in 2
                 // seconds.
                 var setFlag = true;
-                CheckDNS(c, setFlag);
+                CheckDNS(sender, setFlag);
             }
             finally
             {
@@ -418,7 +417,7 @@ namespace Agent.Core.SecDNS
 
         /// <summary> The event handler to be called when availability of the network changed </summary>
         private void OnNetworkAvailabilityChanged(
-            object c, NetworkAvailabilityEventArgs d)
+            object sender, NetworkAvailabilityEventArgs e)
         {
             var possibleDebugAction = default(Action);
             var stopWatch = Stopwatch.StartNew();
@@ -426,9 +425,9 @@ namespace Agent.Core.SecDNS
             try
             {
                 Logger.DebugFormat("NetworkAvailabilityChanged IsAvailable: {0}",
-                                   d.IsAvailable);
+                                   e.IsAvailable);
                 var setFlag = true;
-                CheckDNS(c, setFlag);
+                CheckDNS(sender, setFlag);
             }
             finally
             {
@@ -550,9 +549,9 @@ namespace Agent.Core.SecDNS
                 {
                     action.Invoke();
                 }
-                catch (Exception E)
+                catch (Exception e)
                 {
-                    Logger.Info("!!Stop", E);
+                    Logger.Info("!!Stop", e);
                 }
             }
 
@@ -650,7 +649,7 @@ namespace Agent.Core.SecDNS
         /// <summary>
         /// Timer callback checking that the secure dns server still responds and the controlled adapter still uses it
         /// </summary>
-        private void CheckConnection(object c)
+        private void CheckConnection(object state)
         {
             var stopWatch = Stopwatch.StartNew();
 
@@ -873,15 +872,15 @@ namespace Agent.Core.SecDNS
         /// <summary>
         /// Timer interval which states the DNS settings should be checked again
         /// </summary>
-        private void OnCheckDnsTimer(object c)
+        private void OnCheckDnsTimer(object state)
         {
-            CheckDNS(c, true);
+            CheckDNS(state, true);
         }
 
         /// <summary>
         /// backend CheckDNS
         /// </summary>
-        private void CheckDNS(object c, bool setFlag = false)
+        private void CheckDNS(object state, bool setFlag = false)
         {
             DebugFlags.DebugFlagsCtrl.AssumeSet(CommonAlvelioData.Registry.TimingDebugKey,
                                                 () => Logger.DebugFormat("Checking DNS settings"));
@@ -893,7 +892,7 @@ namespace Agent.Core.SecDNS
             {
                 try
                 {
-                    ProcessChanges(c);
+                    ProcessChanges(state);
                 }
                 catch (Exception e)
                 {
@@ -931,7 +930,7 @@ namespace Agent.Core.SecDNS
         /// <summary>
         /// Applies the changes of the binding order to the controlled adapter
         /// </summary>
-        private void ProcessChanges(object c)
+        private void ProcessChanges(object state)
         {
             // Both steps use one interface list. The controlled adapter is chosen first, then
             // every other adapter still on the resolver is released, so at most the controlled one
@@ -941,8 +940,7 @@ namespace Agent.Core.SecDNS
             EnforceBoundPreference(bindOrdered);
             if (IsEnabled && controlledAdapter != null)
             {
-                var flag = true;
-                DnsSettingHelper.VerifyRunningServer(flag, 5, null);
+                DnsSettingHelper.VerifyRunningServer(true, 5, null);
             }
             if (controlledAdapter != null)
             {
@@ -1133,17 +1131,17 @@ namespace Agent.Core.SecDNS
 
         /// <summary>
         /// Looks up the exact Id among all interfaces, not only those NetworkInterfaceHelper lists.
-        /// Returns null when there is no match or when c is null.
+        /// Returns null when there is no match or when adapter is null.
         /// </summary>
-        private NetworkInterface InterfaceById(NetworkInterface c)
+        private NetworkInterface InterfaceById(NetworkInterface adapter)
         {
-            if (c == null)
+            if (adapter == null)
             {
                 Logger.DebugFormat("No controllered adapter specified - no interface to get");
                 return null;
             }
             // find the matching interface, with id
-            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Id.Equals(c.Id));
+            return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Id.Equals(adapter.Id));
         }
 
         #region  Work Methods
@@ -1151,11 +1149,11 @@ namespace Agent.Core.SecDNS
         /// <summary>
         /// Determines the dns client info in effect on the interface and stores it when it changed
         /// </summary>
-        private void UpdateEffectiveDns(NetworkInterface c)
+        private void UpdateEffectiveDns(NetworkInterface adapter)
         {
             var oInterface = new
                 {
-                    networkInterface = c
+                    networkInterface = adapter
                     ,
                     dnsServers =
                         new
@@ -1333,9 +1331,8 @@ namespace Agent.Core.SecDNS
         {
             var networkInterfaces = NetworkInterfaceHelper.NetworkInterfaces();
 
-            var orderedList = ByBindingOrder(networkInterfaces)
+            return ByBindingOrder(networkInterfaces)
                 .ToList();
-            return orderedList;
         }
 
         /// <summary>
@@ -1558,8 +1555,7 @@ namespace Agent.Core.SecDNS
 
         private bool IsServerRunning()
         {
-            var running = DnsSettingHelper.VerifyRunningServer(false, 5, null);
-            return running;
+            return DnsSettingHelper.VerifyRunningServer(false, 5, null);
         }
 
         /// <summary>
