@@ -29,18 +29,12 @@ namespace Agent.Core.Scanning
     /// </summary>
     public class ScanWorker
     {
-        private static readonly ILog _log;
+        private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public enum WorkerState
         {
             WORKING,
             SLEEPING
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static ScanWorker()
-        {
-            _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         }
 
         private static ScanWorker _instance;
@@ -197,7 +191,7 @@ namespace Agent.Core.Scanning
 
                     // An empty list gives Infinity here, but the loop body never runs, so it is
                     // never used.
-                    division = 100.0 / Convert.ToDouble(applicationLists.Count);
+                    division = 100.0 / applicationLists.Count;
 
                     // A cancelled scan stops at the next entry and leaves the system state as it was.
                     for (int index = 0; index < applicationLists.Count && !_cancelRequested; index++)
@@ -421,7 +415,7 @@ namespace Agent.Core.Scanning
             string softwareType = app.type.ToUpper();
             BaseSoftware bankerSoftware;
             Malware malware;
-            Belrabex.Utilities.Logging.StatsLog.App appStat;
+            App appStat;
 
             switch (softwareType)
             {
@@ -465,7 +459,7 @@ namespace Agent.Core.Scanning
                     if (bankerSoftware.IsInstalled)
                     {
                         // Only installed software reaches the stats log and installedSoftware.
-                        appStat = new Belrabex.Utilities.Logging.StatsLog.App(bankerSoftware.ID, bankerSoftware.Name, bankerSoftware.Version, bankerSoftware.Status.ToString());
+                        appStat = new App(bankerSoftware.ID, bankerSoftware.Name, bankerSoftware.Version, bankerSoftware.Status.ToString());
 
                         if (bankerSoftware.Version != null)
                         {
@@ -566,8 +560,8 @@ namespace Agent.Core.Scanning
             }
             else
             {
-                // -1 is Timeout.Infinite, so this stops both the due time and the period.
-                _scanTimer.Change(-1, -1);
+                // This stops both the due time and the period.
+                _scanTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 

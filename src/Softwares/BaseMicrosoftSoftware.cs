@@ -237,11 +237,11 @@ namespace Agent.Core.Softwares
                            bool take = add;
                            if (!add)
                            {
-                              bool condition1 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework20") != null;
-                              bool condition2 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30") != null;
-                              bool condition3 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework35") != null;
-                              bool condition4 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30SP1") != null;
-                              take = condition1 || condition2 || condition3 || condition4;
+                              bool hasNetFramework20 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework20") != null;
+                              bool hasNetFramework30 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30") != null;
+                              bool hasNetFramework35 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework35") != null;
+                              bool hasNetFramework30Sp1 = registryPath.OpenSubKey(subKeyName).OpenSubKey(packageKeyName).OpenSubKey("NetFramework30SP1") != null;
+                              take = hasNetFramework20 || hasNetFramework30 || hasNetFramework35 || hasNetFramework30Sp1;
                            }
 
                            if (take)

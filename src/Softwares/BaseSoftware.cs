@@ -5,6 +5,7 @@ namespace Agent.Core.Softwares
     using System.Collections.Generic;
     using System.Reflection;
     using System.Runtime.Serialization;
+    using Agent.Core.XMLCatalogs;
     using Belrabex.Utilities;
     using Microsoft.Win32;
 
@@ -33,7 +34,7 @@ namespace Agent.Core.Softwares
         /// <param name="application">the com.bigfix.model.applicationApp object that corresponds to this software</param>
         /// <param name="applicationList">the com.bigfix.model.XMLCatalog object that contains the available patch lists for this software</param>
         /// <returns></returns>
-        public abstract bool BuildAvailablePatchList(Agent.Core.XMLCatalogs.applicationApp application, Agent.Core.XMLCatalogs.XMLCatalog applicationList);
+        public abstract bool BuildAvailablePatchList(applicationApp application, XMLCatalog applicationList);
 
         /// <summary>
         /// builds the collection of patches that are installed on this system
@@ -334,7 +335,7 @@ namespace Agent.Core.Softwares
         /// </summary>
         /// <param name="application">the com.bigfix.xmlcatalog.apps.applicationApp object which contains the main fields for this software</param>
         /// <returns></returns>
-        protected bool Initialize(Agent.Core.XMLCatalogs.applicationApp application)
+        protected bool Initialize(applicationApp application)
         {
             bool result = false;
 
@@ -427,7 +428,7 @@ namespace Agent.Core.Softwares
         /// </summary>
         /// <param name="application">the com.bigfix.model.application object that corresponds to the current patch being constructed</param>
         /// <returns></returns>
-        protected string GetApplicationInstallFolderPath(Agent.Core.XMLCatalogs.applicationApp application)
+        protected string GetApplicationInstallFolderPath(applicationApp application)
         {
             //dim the sub key is appended to the HKLM, HKCU, etc part of the reg key so as to find the proper subkey value under the HKEY that the user specified
             RegistryKey rootKey = null;
@@ -535,7 +536,7 @@ namespace Agent.Core.Softwares
         /// </summary>
         /// <param name="mainCustomizationPatchCheck">the com.bigfix.model.applicationAppCustomizationPatchCheck which contains the checks to be performed</param>
         /// <returns></returns>
-        protected bool MeetsPatchRequirements(Agent.Core.XMLCatalogs.applicationAppCustomizationPatchCheck mainCustomizationPatchCheck)
+        protected bool MeetsPatchRequirements(applicationAppCustomizationPatchCheck mainCustomizationPatchCheck)
         {
             // A null check or an unrecognized check type counts as met.
             bool result = true;
@@ -552,7 +553,7 @@ namespace Agent.Core.Softwares
                         // condition is "AND", and at the first true child otherwise (OR). An empty
                         // child array leaves the result true, while a missing one makes it false.
                         // A null type or condition throws.
-                        isOneCondition = mainCustomizationPatchCheck.condition.ToUpper().Equals("AND") ? true : false;
+                        isOneCondition = mainCustomizationPatchCheck.condition.ToUpper().Equals("AND");
 
                         if (mainCustomizationPatchCheck.check != null)
                         {
@@ -589,7 +590,7 @@ namespace Agent.Core.Softwares
         /// <param name="patchToApply">the patch to populate</param>
         /// <param name="patch">the com.bigfix.model.applicationAppCustomizationPatch which contains the patch in question</param>
         /// <param name="application">the com.bigfix.model.applicationApp object that holds the application of which this software patch correponds to</param>
-        protected void BuildPatchObj(ref BaseSoftware patchToApply, Agent.Core.XMLCatalogs.applicationAppCustomizationPatch patch, Agent.Core.XMLCatalogs.applicationApp application)
+        protected void BuildPatchObj(ref BaseSoftware patchToApply, applicationAppCustomizationPatch patch, applicationApp application)
         {
             // The ID is overwritten with the patch id, so Equals and GetHashCode then identify the
             // object by patch, not by application.
@@ -640,21 +641,21 @@ namespace Agent.Core.Softwares
                     {
                         // A cmd that names no CommandType member throws here rather than falling
                         // back to UNKNOWN.
-                        installmanager.CommandType = (CommandType)Enum.Parse(typeof(CommandType), param.cmd.ToUpper()); ;
+                        installmanager.CommandType = (CommandType)Enum.Parse(typeof(CommandType), param.cmd.ToUpper());
                     }
                     else
                     {
                         installmanager.CommandType = CommandType.UNKNOWN;
                     }
-                    installmanager.Priority = System.Convert.ToInt32((param.priority));
+                    installmanager.Priority = Convert.ToInt32(param.priority);
                     patchToApply.InstallParameterList.Add(installmanager);
                 }
             }
 
             // Only the text "true" in any case sets these flags. A null attribute throws.
-            patchToApply.RequiresFlagging = patch.requireflagging.ToLower().Equals("true") ? true : false;
+            patchToApply.RequiresFlagging = patch.requireflagging.ToLower().Equals("true");
 
-                patchToApply.RequiresMD5Check = patch.requiremd5check.ToLower().Equals("true") ? true : false;
+                patchToApply.RequiresMD5Check = patch.requiremd5check.ToLower().Equals("true");
             
             
             
@@ -666,7 +667,7 @@ namespace Agent.Core.Softwares
 
             // The value is read back from Installation_AutoStart, so a null auto attribute throws
             // here.
-            patchToApply.CanAutoPatch = patchToApply.Installation_AutoStart.ToLower().Equals("true") ? true : false;
+            patchToApply.CanAutoPatch = patchToApply.Installation_AutoStart.ToLower().Equals("true");
 
             
         }
@@ -678,7 +679,7 @@ namespace Agent.Core.Softwares
         /// <param name="check">the com.bigfix.model.applicationAppConflictsUpdaterCheck object  which contains the conflict object definitions</param>
         /// <param name="checker">the ConflictChecker object that contains any blocker of updater patches</param>
         /// <returns></returns>
-        private bool BuildConflictWorker(Agent.Core.XMLCatalogs.applicationAppUpdaterCheck check, ref ConflictChecker checker)
+        private bool BuildConflictWorker(applicationAppUpdaterCheck check, ref ConflictChecker checker)
         {
             bool result = false;
 

@@ -129,7 +129,7 @@ namespace Agent.Core.Softwares
                 // After parsing, the last path segment becomes appDirName and the rest becomes the
                 // folder whose subdirectories are searched. A parsed path with no backslash makes
                 // Substring(0, -1) throw out of IsRunning.
-                name = Agent.Core.Common.IO.GetParsedPath(name);
+                name = IO.GetParsedPath(name);
                 string appDirName = name.Substring(name.LastIndexOf(@"\") + 1);
                 name = name.Substring(0, name.LastIndexOf(@"\"));
                     

@@ -122,45 +122,45 @@ namespace Agent.Core.Softwares
       /// <returns></returns>
       public static string IdentificationToString(applicationAppIdentificationCheck check)
       {
-         string identficationCheck = check.type + ": ";
+         string identificationCheck = check.type + ": ";
          // The type is compared case-insensitively and must not be null. INFECTION and MULTIPLE
          // have no case here and print as "<unknown type>". For example, an OS check gives "OS:
          // name | arch | servicepack" followed by a newline.
          switch (check.type.ToUpper())
          {
             case "OS":
-               identficationCheck += check.name + " | " + check.arch + " | " + check.servicepack;
+               identificationCheck += check.name + " | " + check.arch + " | " + check.servicepack;
                break;
             case "RAM":
-               identficationCheck += check.value;
+               identificationCheck += check.value;
                break;
             case "CPU":
-               identficationCheck += check.value;
+               identificationCheck += check.value;
                break;
             case "MSI":
-               identficationCheck += check.value;
+               identificationCheck += check.value;
                break;
             case "DISKSPACE":
-               identficationCheck += check.path + " | " + check.value;
+               identificationCheck += check.path + " | " + check.value;
                break;
             case "REGISTRY":
-               identficationCheck += check.path + " | " + check.value;
+               identificationCheck += check.path + " | " + check.value;
                break;
             case "BINARY":
-               identficationCheck += check.value;
+               identificationCheck += check.value;
                break;
             case "DIRECTORY":
-               identficationCheck += check.path;
+               identificationCheck += check.path;
                break;
             case "MUTEX":
-               identficationCheck += check.name;
+               identificationCheck += check.name;
                break;
             default:
-               identficationCheck += "<unknown type>";
+               identificationCheck += "<unknown type>";
                break;
          }
 
-         return identficationCheck + "\n";
+         return identificationCheck + "\n";
       }
 
       /// <summary>

@@ -33,7 +33,7 @@ namespace Agent.Core.Softwares
 	    /// registry key or Version value, is logged and gives false with nothing set.
 	    /// </summary>
 	    [MethodImpl(MethodImplOptions.NoInlining)]
-	    private bool isMicrosoftIEInstalled(applicationApp c)
+	    private bool isMicrosoftIEInstalled(applicationApp application)
         {
             bool result = false;
             try
@@ -43,7 +43,7 @@ namespace Agent.Core.Softwares
                     currentVersion = regKey.GetValue("Version").ToString();
                 bool isExist = false;
                 bool isVersionSame = false;
-                string version = c.version;
+                string version = application.version;
                 string tempKB = null;
                 bool needCheck = false;
 
@@ -59,8 +59,8 @@ namespace Agent.Core.Softwares
                 {
                     // isExist is true only when the installed version begins with "1". It becomes
                     // Add and is passed to the registry KB lookup.
-                    isExist = currentVersion.Substring(0, 1).CompareTo("1") == 0 ? true : false;
-                    isVersionSame = (currentVersion.Substring(0, currentVersion.IndexOf('.')).CompareTo(version) == 0 ? true : false);
+                    isExist = currentVersion.Substring(0, 1).CompareTo("1") == 0;
+                    isVersionSame = currentVersion.Substring(0, currentVersion.IndexOf('.')).CompareTo(version) == 0;
                 }
                 catch (Exception ex)
                 {
@@ -69,7 +69,7 @@ namespace Agent.Core.Softwares
 
                 // On Windows XP or Server 2003 with an installed version starting "7", KBs read by
                 // the registry lookup are ignored. The OS name is compared case-insensitively.
-                bool doCheck = ((SystemFunctions.GetOSName().ToLower().CompareTo("windows xp") == 0 || SystemFunctions.GetOSName().ToLower().CompareTo("windows server 2003") == 0) && currentVersion.Substring(0, 1).CompareTo("7") == 0) ? true : false;
+                bool doCheck = ((SystemFunctions.GetOSName().ToLower().CompareTo("windows xp") == 0 || SystemFunctions.GetOSName().ToLower().CompareTo("windows server 2003") == 0) && currentVersion.Substring(0, 1).CompareTo("7") == 0);
 
                 if (isVersionSame)
                 {
@@ -80,11 +80,11 @@ namespace Agent.Core.Softwares
                     if (!needCheck)
                     {
                         ArrayList installedKBsFromRegistry = GetInstalledKBListFromRegistry(RegistryName, SubKeyName1, SubKeyName2, isExist);
-                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(c);
+                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(application);
 
                         if (doCheck)
                         {
-                            installedKBsFromRegistry = null; ;
+                            installedKBsFromRegistry = null;
                         }
 
                         if (installedKBsFromRegistry != null)
@@ -98,7 +98,7 @@ namespace Agent.Core.Softwares
                                 if (KBsToSearch.Contains(tempKB))
                                 {
                                     KBsToSearch.Remove(tempKB);
-                                    InstalledKBs.Add(c.displayname + " " + tempKB);
+                                    InstalledKBs.Add(application.displayname + " " + tempKB);
                                 }
                             }
                         }
@@ -112,10 +112,10 @@ namespace Agent.Core.Softwares
                         {
                             // Entries under the Updates key are looked up as the display name, a
                             // space, then the KB.
-                            if (RegistryFunctions.CheckRegistryForMSPatch("SOFTWARE\\Microsoft\\Updates", c.displayname + " " + kbListArr[i]))
+                            if (RegistryFunctions.CheckRegistryForMSPatch("SOFTWARE\\Microsoft\\Updates", application.displayname + " " + kbListArr[i]))
                             {
                                 KBsToSearch.Remove(kbListArr[i]);
-                                InstalledKBs.Add(c.displayname + " " + kbListArr[i]);
+                                InstalledKBs.Add(application.displayname + " " + kbListArr[i]);
                             }
                         }
 

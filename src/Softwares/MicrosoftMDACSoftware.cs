@@ -41,7 +41,7 @@ namespace Agent.Core.Softwares
 	    /// is never set here.
 	    /// </summary>
 	    [MethodImpl(MethodImplOptions.NoInlining)]
-	    private bool IsMicrosoftMDACInstalled(applicationApp c)
+	    private bool IsMicrosoftMDACInstalled(applicationApp application)
         {
             bool result = false;
             try
@@ -54,7 +54,7 @@ namespace Agent.Core.Softwares
                 regVersion = Regex.Match(regVersion, @"^\d", RegexOptions.CultureInvariant).Groups[0].ToString(); //Using regular expression to get the MSDAC version
 
                 // Get Microsoft SQL Server Drivers version (Microsoft Data Access Components) in XML
-                string appVersion = c.displayversion;
+                string appVersion = application.displayversion;
                 // The same reduction is applied on the catalogue side, so only the first digit of
                 // each must agree.
                 appVersion = Regex.Match(appVersion, @"^\d", RegexOptions.CultureInvariant).Groups[0].ToString(); //Using regular expression to get the MSDAC version
@@ -74,7 +74,7 @@ namespace Agent.Core.Softwares
                         // Add is never assigned in this class, so the registry lookup gets the
                         // value left by base construction.
                         ArrayList installedKBsFromRegistry = GetInstalledKBListFromRegistry(RegistryName, SubKeyName1, SubKeyName2, Add);
-                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(c);
+                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(application);
 
                         if (installedKBsFromRegistry != null)
                         {
@@ -84,7 +84,7 @@ namespace Agent.Core.Softwares
                                 if (KBsToSearch.Contains(tempKB))
                                 {
                                     KBsToSearch.Remove(tempKB);
-                                    InstalledKBs.Add(c.displayname + " " + tempKB);
+                                    InstalledKBs.Add(application.displayname + " " + tempKB);
                                 }
                             }
                         }
@@ -96,10 +96,10 @@ namespace Agent.Core.Softwares
                         // the loop.
                         for (int i = 0; i < kbListArr.Length; i++)
                         {
-                            if (RegistryFunctions.CheckRegistryForMSPatch(@"SOFTWARE\Microsoft\Updates", c.displayname + " " + kbListArr[i]))
+                            if (RegistryFunctions.CheckRegistryForMSPatch(@"SOFTWARE\Microsoft\Updates", application.displayname + " " + kbListArr[i]))
                             {
                                 KBsToSearch.Remove(kbListArr[i]);
-                                InstalledKBs.Add(c.displayname + " " + kbListArr[i]);
+                                InstalledKBs.Add(application.displayname + " " + kbListArr[i]);
                             }
                         }
 

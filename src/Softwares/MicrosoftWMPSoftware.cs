@@ -33,7 +33,7 @@ namespace Agent.Core.Softwares
 	    /// returns true once the KB check has run.
 	    /// </summary>
 	    [MethodImpl(MethodImplOptions.NoInlining)]
-	    private bool isMicrosoftWMPInstalled(applicationApp c)
+	    private bool isMicrosoftWMPInstalled(applicationApp application)
         {
             bool result = false;
             try
@@ -47,7 +47,7 @@ namespace Agent.Core.Softwares
                 bool needCheck = false;
                 string tempKB = null;
 
-                string currentVersion = c.version;
+                string currentVersion = application.version;
                 // The catalogue version is cut at the first "_", so "12_x" gives "12". Without "_"
                 // it is compared whole.
                 if (currentVersion.IndexOf("_") != -1)
@@ -56,20 +56,20 @@ namespace Agent.Core.Softwares
                 }
 
                 // A file version of "12.0.7601.17514" is compared as "12".
-                bool isVersionSame = ((wmpVersion.Substring(0, wmpVersion.IndexOf("."))).CompareTo(currentVersion) == 0 ? true : false);
+                bool isVersionSame = wmpVersion.Substring(0, wmpVersion.IndexOf(".")).CompareTo(currentVersion) == 0;
 
                 if (isVersionSame)
                 {
                     Type = SoftwareType.MICROSOFTWMP;
 
-                    // The full file version overwrites c.version before c goes to the KB lookup,
-                    // so the caller's application object is changed too.
-                    c.version = Version = wmpVersion;
+                    // The full file version overwrites application.version before application goes to
+                    // the KB lookup, so the caller's application object is changed too.
+                    application.version = Version = wmpVersion;
 
                     if (!needCheck)
                     {
                         ArrayList installedKBsFromRegistry = GetInstalledKBListFromRegistry(RegistryName, SubKeyName1, SubKeyName2, Add);
-                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(c);
+                        ArrayList KBsToSearch = GetInstalledKBListFromApplicationObj(application);
 
                         if (installedKBsFromRegistry != null)
                         {
@@ -79,7 +79,7 @@ namespace Agent.Core.Softwares
                                 if (KBsToSearch.Contains(tempKB))
                                 {
                                     KBsToSearch.Remove(tempKB);
-                                    InstalledKBs.Add(c.displayname + " " + tempKB);
+                                    InstalledKBs.Add(application.displayname + " " + tempKB);
                                 }
                             }
                         }
@@ -91,10 +91,10 @@ namespace Agent.Core.Softwares
                         // the loop.
                         for (int i = 0; i < kbListArr.Length; i++)
                         {
-                            if (RegistryFunctions.CheckRegistryForMSPatch(@"SOFTWARE\Microsoft\Updates", c.displayname + " " + kbListArr[i]))
+                            if (RegistryFunctions.CheckRegistryForMSPatch(@"SOFTWARE\Microsoft\Updates", application.displayname + " " + kbListArr[i]))
                             {
                                 KBsToSearch.Remove(kbListArr[i]);
-                                InstalledKBs.Add(c.displayname + " " + kbListArr[i]);
+                                InstalledKBs.Add(application.displayname + " " + kbListArr[i]);
                             }
                         }
 

@@ -498,12 +498,12 @@ namespace Agent.Core.XMLCatalogs
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void UpdateGlobalAvailableSoftwarePatchesList(XMLCatalog xmlCatalog, State xmlCatalogPartState)
         {
-            object l = XmlCatalogDictionaryLockObject[CatalogTypes.Patches];
+            object patchesLock = XmlCatalogDictionaryLockObject[CatalogTypes.Patches];
             BaseSoftware softwarePatchList = null;
             // The count is read before the lock is taken. An empty in-memory list forces a rebuild
             // even when the catalog state is Identical.
             int patchesCountInMemory = SoftwarePatchesService.Singleton.GetGlobalPatchCount();
-            lock (l)
+            lock (patchesLock)
             {
                 if (xmlCatalog != null)
                 {
@@ -628,9 +628,9 @@ namespace Agent.Core.XMLCatalogs
         /// <param name="checksum"></param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private XmlCatalogManager.State DownloadEncryptedCatalogFromSource(string url, ref string etag, string filename, ref string checksum)
+        private State DownloadEncryptedCatalogFromSource(string url, ref string etag, string filename, ref string checksum)
         {
-            XmlCatalogManager.State retVal = XmlCatalogManager.State.Unknown;
+            State retVal = State.Unknown;
             string destinationDirectory = CommonAlvelioData.AlvelioCommonDataDirectory;
             string destinationFileFullName = Path.Combine(destinationDirectory, filename);
 
@@ -710,7 +710,7 @@ namespace Agent.Core.XMLCatalogs
 
                                 // Any successful response counts as Different, even if the body
                                 // matches the old file. Only a 304 yields Identical.
-                                retVal = XmlCatalogManager.State.Different;
+                                retVal = State.Different;
 
                                 if (File.Exists(destinationFileFullName))
                                 {
@@ -724,14 +724,14 @@ namespace Agent.Core.XMLCatalogs
 
                                 // write the xml strings into a file.
                                 using (
-                                    var stream1 = new FileStream(destinationFileFullName, FileMode.Create, FileAccess.Write))
+                                    var fileStream = new FileStream(destinationFileFullName, FileMode.Create, FileAccess.Write))
                                 {
                                     long length;
-                                    using (var streamWriter = new StreamWriter(stream1, Encoding.Default))
+                                    using (var streamWriter = new StreamWriter(fileStream, Encoding.Default))
                                     {
                                         streamWriter.Write(xmlCatalog);
                                         streamWriter.Flush();
-                                        length = stream1.Length;
+                                        length = fileStream.Length;
                                     }
 
                                     // calculate md5 checksum of the xml catalog that has been downloaded.
@@ -847,15 +847,11 @@ namespace Agent.Core.XMLCatalogs
         [MethodImpl(MethodImplOptions.NoInlining)]
         private HttpWebRequest GetHttpWebRequest(string url)
         {
-            HttpWebRequest webReq;
-          
             if (!string.IsNullOrEmpty(_configWorker.AgentId) && _configWorker.AgentId.Equals("12345678901234567890123456789012345678901234567890"))
             {
                 Log.Debug("alvelioUpdateCommon <here> downloading" + url);
             }
-            webReq = url.ToWebReq(null);
-            
-            return webReq;
+            return url.ToWebReq(null);
         }
         #endregion
 
