@@ -113,10 +113,9 @@ namespace Agent.Core.Tests
         {
             var worker = new ConfigWorker(blackBoard: new BlackBoard());
             var previous = WebRequest.DefaultWebProxy;
-            var port = 20000;
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            while (!TryStart(listener))
-                listener = new TcpListener(IPAddress.Loopback, ++port);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
             try
             {
                 Assert.Equal("Default", worker.TryProxy("127.0.0.1", port));
@@ -132,19 +131,6 @@ namespace Agent.Core.Tests
             {
                 listener.Stop();
                 WebRequest.DefaultWebProxy = previous;
-            }
-        }
-
-        private static bool TryStart(TcpListener listener)
-        {
-            try
-            {
-                listener.Start();
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
             }
         }
 
